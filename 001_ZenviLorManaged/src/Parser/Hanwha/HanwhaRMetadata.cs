@@ -1,0 +1,315 @@
+using ZenviLorManaged.Meta;
+using System;
+using System.Drawing;
+using System.Xml.Serialization;
+
+namespace ZenviLorManaged.Parser.Hanwha
+{
+    [System.SerializableAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://www.onvif.org/ver10/schema")]
+    public class MetadataStreamVideoAnalyticsFrame
+    {
+
+        private MetadataStreamVideoAnalyticsFrameTransformation transformationField;
+
+        private MetadataStreamVideoAnalyticsFrameObject[] objectField;
+
+        private System.DateTime utcTimeField;
+
+        public MetadataStreamVideoAnalyticsFrameTransformation Transformation
+        {
+            get
+            {
+                return this.transformationField;
+            }
+            set
+            {
+                this.transformationField = value;
+            }
+        }
+
+        /// <summary>
+        /// Repeated Object elements are read directly into the array without a wrapper element.
+        /// </summary>
+        [System.Xml.Serialization.XmlElementAttribute("Object")]
+        public MetadataStreamVideoAnalyticsFrameObject[] Object
+        {
+            get
+            {
+                return this.objectField;
+            }
+            set
+            {
+                this.objectField = value;
+            }
+        }
+
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public System.DateTime UtcTime
+        {
+            get
+            {
+                return this.utcTimeField;
+            }
+            set
+            {
+                this.utcTimeField = value;
+            }
+        }
+    }
+
+    [System.SerializableAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://www.onvif.org/ver10/schema")]
+    public class MetadataStreamVideoAnalyticsPoint
+    {
+
+        private decimal xField;
+
+        private decimal yField;
+
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public decimal x
+        {
+            get
+            {
+                return this.xField;
+            }
+            set
+            {
+                this.xField = value;
+            }
+        }
+
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public decimal y
+        {
+            get
+            {
+                return this.yField;
+            }
+            set
+            {
+                this.yField = value;
+            }
+        }
+
+        /// <summary>
+        /// True only when both coordinates are exactly zero.
+        /// </summary>
+        public bool IsZero()
+        {
+            return this.xField == 0 && this.yField == 0;
+        }
+
+    }
+
+    [System.SerializableAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://www.onvif.org/ver10/schema")]
+    public class MetadataStreamVideoAnalyticsFrameObject
+    {
+
+        private MetadataStreamVideoAnalyticsFrameObjectAppearance appearanceField;
+
+        private int objectIdField;
+
+        private string videoAnaliticsType;
+
+        private int parentField;
+
+        /// <summary>
+        /// XmlSerializer uses the ParentSpecified pattern, so Parent is valid only when
+        /// ParentSpecified is true; an absent attribute leaves Parent at 0.
+        /// </summary>
+        private bool parentFieldSpecified;
+
+        public MetadataStreamVideoAnalyticsFrameObjectAppearance Appearance
+        {
+            get
+            {
+                return this.appearanceField;
+            }
+            set
+            {
+                this.appearanceField = value;
+            }
+        }
+
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public int ObjectId
+        {
+            get
+            {
+                return this.objectIdField;
+            }
+            set
+            {
+                this.objectIdField = value;
+            }
+        }
+
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string Type
+        {
+            get
+            {
+                return this.videoAnaliticsType;
+            }
+            set
+            {
+                this.videoAnaliticsType = value;
+            }
+        }
+
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public int Parent
+        {
+            get
+            {
+                return this.parentField;
+            }
+            set
+            {
+                this.parentField = value;
+            }
+        }
+
+        [System.Xml.Serialization.XmlIgnoreAttribute()]
+        public bool ParentSpecified
+        {
+            get
+            {
+                return this.parentFieldSpecified;
+            }
+            set
+            {
+                this.parentFieldSpecified = value;
+            }
+        }
+    }
+
+    [System.SerializableAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://www.onvif.org/ver10/schema")]
+    public class MetadataStreamVideoAnalyticsFrameObjectAppearance
+    {
+
+        private MetadataStreamVideoAnalyticsObjectShape shapeField;
+
+        private MetadataStreamVideoAnalyticsColorCluster[] colorField;
+
+        private MetadataStreamVideoAnalyticsObjectClass classField;
+
+        private MetadataStreamVideoAnalyticsFrameObjectAppearanceVehicleInfo vehicleInfoField;
+
+        private MetadataStreamVideoAnalyticsFrameObjectAppearanceHumanFace humanFaceField;
+
+        private MetadataStreamVideoAnalyticsFrameObjectAppearanceHumanBody humanBodyField;
+
+        private string imageRefField;
+
+        private MetadataStreamVideoAnalyticsObjectShape imageRefShapeField;
+
+        public MetadataStreamVideoAnalyticsObjectShape Shape
+        {
+            get
+            {
+                return this.shapeField;
+            }
+            set
+            {
+                this.shapeField = value;
+            }
+        }
+
+        /// <summary>
+        /// Colors sit inside a Color wrapper, and each entry is a ColorCluster element.
+        /// </summary>
+        [System.Xml.Serialization.XmlArrayItemAttribute("ColorCluster", IsNullable = false)]
+        public MetadataStreamVideoAnalyticsColorCluster[] Color
+        {
+            get
+            {
+                return this.colorField;
+            }
+            set
+            {
+                this.colorField = value;
+            }
+        }
+
+        public MetadataStreamVideoAnalyticsObjectClass Class
+        {
+            get
+            {
+                return this.classField;
+            }
+            set
+            {
+                this.classField = value;
+            }
+        }
+
+        public MetadataStreamVideoAnalyticsFrameObjectAppearanceVehicleInfo VehicleInfo
+        {
+            get
+            {
+                return this.vehicleInfoField;
+            }
+            set
+            {
+                this.vehicleInfoField = value;
+            }
+        }
+
+        public MetadataStreamVideoAnalyticsFrameObjectAppearanceHumanFace HumanFace
+        {
+            get
+            {
+                return this.humanFaceField;
+            }
+            set
+            {
+                this.humanFaceField = value;
+            }
+        }
+
+        public MetadataStreamVideoAnalyticsFrameObjectAppearanceHumanBody HumanBody
+        {
+            get
+            {
+                return this.humanBodyField;
+            }
+            set
+            {
+                this.humanBodyField = value;
+            }
+        }
+
+        public string ImageRef
+        {
+            get
+            {
+                return this.imageRefField;
+            }
+            set
+            {
+                this.imageRefField = value;
+            }
+        }
+
+        public MetadataStreamVideoAnalyticsObjectShape ImageRefShape
+        {
+            get
+            {
+                return this.imageRefShapeField;
+            }
+            set
+            {
+                this.imageRefShapeField = value;
+            }
+        }
+    }
+}

@@ -1,0 +1,34 @@
+namespace LANBENEX.Managed.Ats.Request
+{
+    using Ats.Panels;
+    using Ace;
+
+    /// <summary>
+    /// index is sent as given to select one DGP record.
+    /// </summary>
+    internal class Ats_select_DGP : AtsRequest
+    {
+        #region Private Variables
+        private readonly int index;
+        #endregion
+
+        #region Constructors
+        public Ats_select_DGP(AtsPanel atsPanel, int index)
+            :
+            base(atsPanel, "select.DGP")
+        {
+            this.index = index;
+        }
+        #endregion
+
+        #region Overrides
+        protected override IMessage DoCreateRequest()
+        {
+            IMessage request = atsPanel.CreateMessage(this.command);
+            request.SetProperty("index", this.index);
+
+            return request;
+        }
+        #endregion
+    }
+}
