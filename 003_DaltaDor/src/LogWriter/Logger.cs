@@ -5,7 +5,6 @@ using System.Collections.Generic;
 
 using System.Threading;
 using System.Reflection;
-using DaltaDor.Exceptions;
 using DaltaDor.Utils;
 
 namespace DaltaDor.LogWriter

@@ -413,7 +413,7 @@ namespace DaltaDor.RCData
             return Default;
         }
 
-        public Guid ReadGUID(String Name, Guid Default)
+        public Guid ReadGUID(String Name, Guid Default = default)
         {
             int Res = IndexOf(Name);
             if (Res != -1)

@@ -1,4 +1,4 @@
-using DaltaDor.Meta.Descriptor;
+using ObjectProperty = DaltaDor.Meta.Descriptor.ObjectProperty;
 using System;
 
 namespace DaltaDor.RCData

@@ -1,4 +1,5 @@
 using DaltaDor.LogWriter;
+using FFmpeg.AutoGen;
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;

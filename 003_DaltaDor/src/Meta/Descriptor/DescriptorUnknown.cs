@@ -9,7 +9,7 @@ namespace DaltaDor.Meta.Descriptor
     {
         /// <summary>
         /// UnknownType has no ProtoMember, so it is lost in protobuf form and travels only in the
-        /// RCData record.
+        /// RCData record, which SerializeData and DeserializeData below extend with it.
         /// </summary>
         [RCDataNameAttr("UnknownType")]
         public string UnknownType { get; set; }
@@ -24,6 +24,19 @@ namespace DaltaDor.Meta.Descriptor
         public DescriptorUnknown(string p_UnknownType):this()
         {
             UnknownType = p_UnknownType;
+        }
+
+        public override DaltaDor.RCData.RCData SerializeData()
+        {
+            DaltaDor.RCData.RCData rcData = base.SerializeData();
+            rcData.WriteString("UnknownType", UnknownType);
+            return rcData;
+        }
+
+        public override void DeserializeData(DaltaDor.RCData.RCData p_Data)
+        {
+            base.DeserializeData(p_Data);
+            UnknownType = p_Data.ReadString("UnknownType", UnknownType);
         }
 
         /// <summary>

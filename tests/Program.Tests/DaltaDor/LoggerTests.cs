@@ -1,0 +1,39 @@
+using System.IO;
+using System.Linq;
+using DaltaDor.LogWriter;
+using Xunit;
+
+namespace Program.Tests.DaltaDor
+{
+    public class LoggerTests
+    {
+        [Fact]
+        public void WritesFramedLinesIntoTheLogFileAndConsoleOut()
+        {
+            Logger.StartLogger(true);
+            string consoleLine = null;
+            Logger.StdMgr.MessageReceived += p => { if (p.Contains("console text")) consoleLine = p; };
+
+            Logger.WriteLog(LogLevel.WARN, "logger test line", true);
+            Logger.StdMgr.ConsoleOut.Write("console text");
+
+            var text = string.Concat(Directory.GetFiles(Logger.LogPath, "LOG_*.txt")
+                .Select(f => { using var r = new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)); return r.ReadToEnd(); }));
+            Assert.Contains("[ WARN      ] - | logger test line", text);
+            Assert.Contains("[ CONSOLE   ] - | console text", consoleLine);
+        }
+
+        [Fact]
+        public void CreateLogSplitsLongLinesUnderThePrefix()
+        {
+            var log = Logger.CreateLog("P> ", new string('a', 150) + System.Environment.NewLine + "b", "S");
+
+            var lines = log.Split(System.Environment.NewLine, System.StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(3, lines.Length);
+            Assert.Equal("P> | " + new string('a', 100) + " | - S", lines[0]);
+            Assert.StartsWith("   | " + new string('a', 50) + " ", lines[1]);
+            Assert.StartsWith("   | b", lines[2]);
+            Assert.Equal("", Logger.CreateLog("P> ", System.Environment.NewLine));
+        }
+    }
+}
