@@ -17,7 +17,7 @@ namespace AIAnalytics
         public List<DescriptorBase> RunAnalyzer(Bitmap p_Image, Rectangle p_Roi);
         public List<DescriptorBase> RunAnalyzer(Size p_ImageSize, nint p_ImagePtr, Rectangle p_Roi, int p_Stride);
         /// <summary>
-        /// p_RGBImage must be tightly packed RGB data of width * height pixels; p_Debug enables
+        /// p_RGBImage must be tightly packed BGR data of width * height pixels; p_Debug enables
         /// optional snapshot saving.
         /// </summary>
         public List<DescriptorBase> RunAnalyzer(nint p_RGBImage, int p_ImgWidth, int p_ImgHeight, ulong p_TargetID = 0, DebugFunctions p_Debug = null);

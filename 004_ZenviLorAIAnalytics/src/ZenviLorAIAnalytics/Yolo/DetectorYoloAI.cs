@@ -153,16 +153,16 @@ namespace ZenviLorAIAnalytics.Yolo
                         var saveFileName = "";
                         switch (result.ObjectType)
                         {
-                            case ObjectType.eHuman:
+                            case ObjectType.HUMAN:
                                 saveDir = Path.Combine(saveDir, "HUMAN");
                                 saveFileName = $"C{result.Likehood}";
                                 break;
-                            case ObjectType.eVehicle:
-                                var vehicleType = (VehicleCategory)BaseProperty.GetProperty<VehicleCategoryProperty>(PropertyNames.VEHICLE_CATEGORY, result.Properties).EnumValue;
+                            case ObjectType.VEHICLE:
+                                var vehicleType = (VehicleCategory)BaseProperty.GetProperty<VehicleCategoryProperty>(PropertyNames.VehicleCategory, result.Properties).EnumValue;
                                 saveDir = Path.Combine(saveDir, $"{vehicleType}");
                                 saveFileName = $"C{result.Likehood}";
                                 break;
-                            case ObjectType.eUnKnown:
+                            case ObjectType.UNKNOWN:
                                 saveDir = Path.Combine(saveDir, "UNKNOWN");
                                 saveFileName = (result as DescriptorUnknown)?.UnknownType;
                                 break;
@@ -258,7 +258,7 @@ namespace ZenviLorAIAnalytics.Yolo
                         {
                             personList.Add(boundingBox);
                         }
-                        else if (YoloUtil.GetVehicleType(boundingBox) != VehicleCategory.eUnCategory)
+                        else if (YoloUtil.GetVehicleType(boundingBox) != VehicleCategory.UNKNOWN)
                         {
                             vehicleList.Add(boundingBox);
                         }
@@ -308,17 +308,17 @@ namespace ZenviLorAIAnalytics.Yolo
                             t_Descriptor.Likehood = (int)(nearestObj.Confidence * 100);
                             // Accessories are taken from every box in the frame, not only those
                             // overlapping the chosen person.
-                            BaseProperty.SetPropertyValue(PropertyNames.ACCESSORY, GetAccessories(nearestObj, p_AIDetectResult), t_Descriptor.Properties);
+                            BaseProperty.SetPropertyValue(PropertyNames.Accesories, GetAccessories(nearestObj, p_AIDetectResult), t_Descriptor.Properties);
                             p_Descriptors.Add(t_Descriptor);
                         }
                         else
                         {
-                            if (YoloUtil.GetVehicleType(nearestObj) != VehicleCategory.eUnCategory)
+                            if (YoloUtil.GetVehicleType(nearestObj) != VehicleCategory.UNKNOWN)
                             {
                                 var t_Descriptor = AIDescriptorCommon.CreateVehicleDescriptor(true);
                                 t_Descriptor.ObjectBound = Rectangle.FromLTRB(nearestObj.Bounds.Left, nearestObj.Bounds.Top, nearestObj.Bounds.Right, nearestObj.Bounds.Bottom);
                                 t_Descriptor.Likehood = (int)(nearestObj.Confidence * 100);
-                                BaseProperty.SetPropertyValue(PropertyNames.VEHICLE_CATEGORY, new VehicleCategoryProperty(null, YoloUtil.GetVehicleType(nearestObj)), t_Descriptor.Properties);
+                                BaseProperty.SetPropertyValue(PropertyNames.VehicleCategory, new VehicleCategoryProperty(null, YoloUtil.GetVehicleType(nearestObj)), t_Descriptor.Properties);
                                 p_Descriptors.Add(t_Descriptor);
                             }
                         }

@@ -6,6 +6,7 @@ using DaltaDor.LogWriter;
 using DaltaDor.Meta.Descriptor;
 using DaltaDor.Meta.Descriptor.ObjectProperty;
 using DaltaDor.Utils;
+using FFmpeg.AutoGen;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -38,7 +39,7 @@ namespace ZenviLorAIAnalytics.Yolo
                 case "tie":
                     return AccessoryType.TIE;
                 case "baseball bat":
-                    return AccessoryType.BASEBALL_BAT;
+                    return AccessoryType.BASEBALLBAT;
                 case "skateboard":
                     return AccessoryType.SKATEBOARD;
                 case "bottle":
@@ -46,7 +47,7 @@ namespace ZenviLorAIAnalytics.Yolo
                 case "knife":
                     return AccessoryType.KNIFE;
                 case "cell phone":
-                    return AccessoryType.CELL_PHONE;
+                    return AccessoryType.CELLPHONE;
                 case "book":
                     return AccessoryType.BOOK;
             }
@@ -55,7 +56,7 @@ namespace ZenviLorAIAnalytics.Yolo
         }
 
         /// <summary>
-        /// Bicycles and motorcycles share the two-wheeled category; any other name is eUnCategory.
+        /// Bicycles and motorcycles share the two-wheeled category; any other name is UNKNOWN.
         /// </summary>
         public static VehicleCategory GetVehicleType(BoundingBox p_Object)
         {
@@ -63,22 +64,22 @@ namespace ZenviLorAIAnalytics.Yolo
             {
                 case "bicycle":
                 case "motorcycle":
-                    return VehicleCategory.eTwoWheeled;
+                    return VehicleCategory.TWOWHEELED;
                 case "car":
-                    return VehicleCategory.eCar;
+                    return VehicleCategory.CAR;
                 case "truck":
-                    return VehicleCategory.eTruck;
+                    return VehicleCategory.TRUCK;
                 case "bus":
-                    return VehicleCategory.eBus;
+                    return VehicleCategory.BUS;
                 case "train":
-                    return VehicleCategory.eTrain;
+                    return VehicleCategory.TRAIN;
                 case "boat":
-                    return VehicleCategory.eBoat;
+                    return VehicleCategory.BOAT;
                 case "airplane":
-                    return VehicleCategory.eAircraft;
+                    return VehicleCategory.AIRPLANE;
             }
 
-            return VehicleCategory.eUnCategory;
+            return VehicleCategory.UNKNOWN;
         }
 
         public static void SaveImg(SixLabors.ImageSharp.Image img, string filename)
@@ -194,7 +195,7 @@ namespace ZenviLorAIAnalytics.Yolo
         }
 
         /// <summary>
-        /// Converts into the shared ring buffer as packed RGB24. Returns zero when FFmpeg
+        /// Converts into the shared ring buffer as packed BGR24. Returns zero when FFmpeg
         /// conversion fails; otherwise the pointer stays valid only until the ring wraps over it.
         /// </summary>
         public unsafe void* ConvertPixelformat(void* p_InputImage, void* p_InputStride, AVPixelFormat p_InputFormat, Rectangle p_InputROI)
@@ -208,7 +209,7 @@ namespace ZenviLorAIAnalytics.Yolo
             
             var detectZeroPointer = m_DetectImageHandle.AddrOfPinnedObject() + m_OffsetPointer;
             // FFmpeg takes arrays of plane pointers and strides, so single-element arrays are
-            // pinned for the one RGB plane.
+            // pinned for the one BGR plane.
             GCHandle destPtrArrayHandle = GCHandle.Alloc(new byte*[]{(byte*)detectZeroPointer}, GCHandleType.Pinned);
             GCHandle stridesArrayHandle = GCHandle.Alloc(new int[] { GlobalType.RGB_BYTE_SIZE * p_InputROI.Width }, GCHandleType.Pinned);
             // The space is claimed before conversion, so a failed conversion still advances the
@@ -217,7 +218,7 @@ namespace ZenviLorAIAnalytics.Yolo
 
             if (!FFMpegConverter.ConvertPixelformat(
                 p_InputImage,p_InputStride, p_InputFormat, p_InputROI,
-                (void*)destPtrArrayHandle.AddrOfPinnedObject(), (void*)stridesArrayHandle.AddrOfPinnedObject(), AVPixelFormat.RGB24, new Rectangle(0, 0, p_InputROI.Width, p_InputROI.Height)))
+                (void*)destPtrArrayHandle.AddrOfPinnedObject(), (void*)stridesArrayHandle.AddrOfPinnedObject(), AVPixelFormat.AV_PIX_FMT_BGR24, new Rectangle(0, 0, p_InputROI.Width, p_InputROI.Height)))
             {
                 detectZeroPointer = nint.Zero;
             }
