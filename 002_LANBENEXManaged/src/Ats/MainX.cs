@@ -40,6 +40,19 @@ namespace LANBENEX.Managed.Ats
                 LANBENEXPinvokeMethods.OnWarnCallback?.Invoke(pWarn);
             }
         }
+
+        /// <summary>
+        /// procName names the failing call as "Class.Method"; both texts are pinned for the call
+        /// only, like DoInfo's.
+        /// </summary>
+        internal static unsafe void DoError(string procName, string message)
+        {
+            Log(String.Format("ERROR: {0}: {1}", procName, message));
+            fixed (char* pProcName = procName, pError = message)
+            {
+                LANBENEXPinvokeMethods.OnErrorCallback?.Invoke(pProcName, pError);
+            }
+        }
         #endregion
         #region private members
 

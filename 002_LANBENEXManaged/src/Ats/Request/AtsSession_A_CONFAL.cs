@@ -39,8 +39,8 @@ namespace LANBENEX.Managed.Ats.Request
             if (StartConfirm())
             {
                 // x == 1 only on the first pass, so the first fetch sends next=false and each
-                // later fetch sends next=true. The loop ends when GetEvent reports it is not
-                // completed.
+                // later fetch sends next=true. The loop ends when GetEvent's reply, judged as
+                // A_RESET judges it, says no event is left.
                 for(int x = 1; GetEvent(x == 1); x++)
                 {
                     ConfirmEvents();
@@ -78,7 +78,7 @@ namespace LANBENEX.Managed.Ats.Request
             }
 
             IMessage responseMessage;
-            return SendRequest(getMessageFilter, out responseMessage);
+            return SendRequest(getMessageFilter, out responseMessage) && AtsSession_A_RESET.ProcessResponse(responseMessage, out _);
         }
 
         /// <summary>

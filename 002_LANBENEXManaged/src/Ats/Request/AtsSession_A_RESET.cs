@@ -49,7 +49,7 @@ namespace LANBENEX.Managed.Ats.Request
         /// Maps a reply to go on (true) or stop (false). eventUniqueID is filled in only for a
         /// sysevent and stays -1 otherwise.
         /// </summary>
-        private bool ProcessResponse(IMessage response, out int eventUniqueID)
+        internal static bool ProcessResponse(IMessage response, out int eventUniqueID)
         {
             bool result = false; eventUniqueID = -1;
 
@@ -96,7 +96,7 @@ namespace LANBENEX.Managed.Ats.Request
                         break;
 
                     case StateID.CSMS_UC_Ready:
-                        Main.DoError(GetType().Name + ".ProcessResponse", "CSMS_UC_Ready");
+                        Main.DoError(nameof(AtsSession_A_RESET) + ".ProcessResponse", "CSMS_UC_Ready");
                         result = false;
                         break;
 
@@ -133,7 +133,7 @@ namespace LANBENEX.Managed.Ats.Request
                         break;
 
                     default:
-                        Main.DoError(GetType().Name + ".ProcessResponse", string.Format("error [stateID={0}]", resp.StateID));
+                        Main.DoError(nameof(AtsSession_A_RESET) + ".ProcessResponse", string.Format("error [stateID={0}]", resp.StateID));
                         result = false;
                         break;
                 }

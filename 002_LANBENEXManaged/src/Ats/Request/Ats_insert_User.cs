@@ -1,7 +1,7 @@
 namespace LANBENEX.Managed.Ats.Request
 {
     using Ats.Panels;
-    using Common.Ats;
+    using LANBENEX.Managed.Common.Ats;
     using Ace;
 
     /// <summary>

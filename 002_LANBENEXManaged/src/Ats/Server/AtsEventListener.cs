@@ -5,6 +5,11 @@ using Newtonsoft.Json;
 namespace LANBENEX.Managed.Ats.Server
 {
     /// <summary>
+    /// Given each message the panel sends unasked, with the centre id it belongs to.
+    /// </summary>
+    internal delegate void OnEventReceived(int alarmCenterId, ISender device, IMessage message);
+
+    /// <summary>
     /// Tags each panel event with the centre id the listener was made for.
     /// </summary>
     class AtsEventListener : IEventListener

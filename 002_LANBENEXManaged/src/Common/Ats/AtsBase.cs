@@ -1,12 +1,7 @@
 using LANBENEX.Managed.Common.Ats.AlarmCenter;
 using LANBENEX.Managed.Ats.Response;
-using NAce.Api;
-using NAce.Communication.ConnectionCData;
-using NAce.Message;
-using NAce.Message.Management.ApiRequest;
 using Newtonsoft.Json;
 using System.Xml.Serialization;
-using static LANBENEX.Managed.Common.ExternalAlarmObject;
 
 namespace LANBENEX.Managed.Common.Ats
 {

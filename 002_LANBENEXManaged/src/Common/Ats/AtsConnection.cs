@@ -1052,8 +1052,8 @@ namespace LANBENEX.Managed.Common.Ats
 		{
 			int encryptionKeySize = Utils.GetEncryptionKeySize(encryptionMode);
 			byte[] destinationArray = new byte[encryptionKeySize];
-			// Copies encryptionKeySize / 2 bytes from the local array, which is 16 bytes long. Key
-			// sizes above 32 would read past it.
+			// Copies encryptionKeySize / 2 bytes from the local array, which SetEncryption sizes
+			// for the key.
 			Buffer.BlockCopy(sessionKey, 0, destinationArray, 0, encryptionKeySize / 2);
 			sessionKey = atsPanel.ReadExternalSessionKey(confirmEncryptionResponse);
 			Buffer.BlockCopy(sessionKey, 0, destinationArray, encryptionKeySize / 2, encryptionKeySize / 2);
@@ -1071,8 +1071,8 @@ namespace LANBENEX.Managed.Common.Ats
 		private void SetEncryption(string password, int encryptionMode)
 		{
 			atsPanel.SetEncryptionKey(new AtsMasterKeyProvider(password).GetKeyData(encryptionMode));
-			byte[] array = new byte[16];
-			// These 16 random bytes are the local contribution to the session key.
+			byte[] array = new byte[Utils.GetEncryptionKeySize(encryptionMode)];
+			// These random bytes are the local contribution to the session key.
 			// DoConfirmEncryption takes the first half of the key size from them.
 			Utils.FillRandomBytes(array);
 			var ats_Begin_ChangeSessionKey = new Ats_begin_changeSessionKey(atsPanel, array);

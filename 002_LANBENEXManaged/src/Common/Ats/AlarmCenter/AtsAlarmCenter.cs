@@ -315,6 +315,18 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
         }
 
         /// <summary>
+        /// Like DoGeneralMessage, for an event of one object: its type goes to the host by name,
+        /// with its id.
+        /// </summary>
+        private static unsafe void DoObjectMessage(int alarmCenterId, ExternalAlarmObjectType objectType, string objectId, EventType eventType, string eventDetailsJson)
+        {
+            fixed (char* pType = objectType.ToString(), pId = objectId, pStr = eventDetailsJson)
+            {
+                LANBENEXPinvokeMethods.OnObjectMessageCallback?.Invoke(alarmCenterId, pType, pId, (int)eventType, pStr);
+            }
+        }
+
+        /// <summary>
         /// Turns one monitor message into a JSON object. The base fields are always present. Detail
         /// fields are added only for the event types that carry them. The result goes to either an
         /// object message or a general message, depending on the event source.

@@ -1,7 +1,5 @@
 using System;
-using LANBENEX.Managed.Common.Ats.Trigrams;
 using LANBENEX.Managed.Ats;
-using LANBENEX.Managed.Ats.Objects;
 using LANBENEX.Managed.Ats.Panels;
 using LANBENEX.Managed.Ats.Request;
 
