@@ -192,7 +192,7 @@ namespace ZenviLorAIAnalytics.Yolo
                             // The file name joins target id, confidence or unknown type, and a
                             // millisecond timestamp, so separate results from one frame get
                             // separate files.
-                            clone.Save(Path.Combine(saveDir, $"{p_TargetID}__{saveFileName}__{DateTime.Now.ToString("yyyyMMdd_HHmmss_fff")}.bmp"));
+                            clone.Save(Path.Combine(saveDir, $"{p_TargetID}__{saveFileName}__{DateTime.Now.ToString("yyyyMMdd_HHmmss_fff")}.bmp"), ImageFormat.Bmp);
                             image.Dispose();
                             clone.Dispose();
                             image = null;
