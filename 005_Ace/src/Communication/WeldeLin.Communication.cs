@@ -505,13 +505,13 @@ namespace Ace.Communication
                 return;
             }
 
-            // Calling EndInvoke in the callback collects any exception the handler threw and
+            // Ending the call in the callback collects any exception the handler threw and
             // forwards it.
             AsyncCallback escapedCallback = new AsyncCallback(raiser.OnEndInvoke);
 
             try
             {
-                raiser.handler.BeginInvoke(this, result, escapedCallback, null);
+                Task.Run(() => raiser.handler(this, result)).ContinueWith(task => escapedCallback(task));
             }
             catch (Exception ex)
             {
@@ -588,7 +588,7 @@ namespace Ace.Communication
             {
                 try
                 {
-                    handler.EndInvoke(ar);
+                    ((Task)ar).GetAwaiter().GetResult();
                 }
                 catch (Exception ex)
                 {
