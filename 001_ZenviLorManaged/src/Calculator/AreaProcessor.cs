@@ -32,7 +32,7 @@ namespace ZenviLorManaged.Calculator
                         iLife.ReOrderByTimeStamp();
                         intersects = intersects.OrderBy(l => l.CenterTimeStamp).ToList();
 
-                        var forbiddenDir = detector.ForbiddenAreaDirection == AreaDirection.ToOutside ? PointLocation.OUTSIDE : PointLocation.INSIDE;
+                        var forbiddenDir = detector.ForbiddenAreaDirection == AreaDirection.ToOutside ? PointLocation.Outside : PointLocation.Inside;
 
                         var mlp = iLife.GetMetaLifePointer(p_Cache);
 

@@ -90,7 +90,7 @@ namespace ZenviLorManaged.Calculator
             List<DetectorResultElement> res_Calc = Calculate(bd, res_life, p_Cache, false);
 
             // Filter out result that did not fall into precise generator times.
-            res_Calc.RemoveAll(r => r.EventType == EventType.Violation && (r.Timestamp < Query.DateFrom || r.Timestamp > Query.DateTo));
+            res_Calc.RemoveAll(r => r.EventType == EventType.Signal && (r.Timestamp < Query.DateFrom || r.Timestamp > Query.DateTo));
 
             return res_Calc;
         }
@@ -124,7 +124,7 @@ namespace ZenviLorManaged.Calculator
             // Result for base type detectors. 
             DetectorResultElement d = new DetectorResultElement();
             d.TargetID = evtLife[0].TargetID;
-            d.EventType = p_IsSimpleEvent ? EventType.SimpleEvent : EventType.Violation;
+            d.EventType = p_IsSimpleEvent ? EventType.SimpleEvent : EventType.Signal;
             if (evtLife.Count > 0)
             {
                 d.Timestamp = evtLife[0].CenterTimeStamp;

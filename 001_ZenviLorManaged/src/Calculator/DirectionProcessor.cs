@@ -57,7 +57,7 @@ namespace ZenviLorManaged.Calculator
                         {
                             // Border crossing points count as inside, even if the point test puts
                             // them outside.
-                            if (MetaGeometry.PointInPolygon(metaEl.Center, od.Mask) != MetaGeometry.Intersections.Outside ||
+                            if (MetaGeometry.PointInPolygon(metaEl.Center, od.Mask) != PointLocation.Outside ||
                                 intersections.Contains(metaEl))
                             {
                                 LifeSection.Add(metaEl);

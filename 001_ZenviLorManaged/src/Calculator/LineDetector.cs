@@ -23,8 +23,8 @@ namespace ZenviLorManaged.Calculator
                         for (int i = 0; i < crossDetectorElements.Count; i++)
                         {
                             MetaElement lineElement = crossDetectorElements[i];
-                            // BothDirections matches every crossing, whatever its CrossDirection.
-                            if (lineElement.CrossDirection == _LineDetector.ForbiddenLineDirection || _LineDetector.ForbiddenLineDirection == LineDirection.BothDirections)
+                            // Both matches every crossing, whatever its CrossDirection.
+                            if (lineElement.CrossDirection == _LineDetector.ForbiddenLineDirection || _LineDetector.ForbiddenLineDirection == LineDirection.Both)
                             {
                                 // A crossing counts only if the object stays past the line longer
                                 // than ViolationTimeSec: for the last crossing, until the life

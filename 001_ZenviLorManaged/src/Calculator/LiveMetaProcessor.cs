@@ -64,7 +64,7 @@ namespace ZenviLorManaged.Calculator
                 // as a warning.
                 if (sw.ElapsedMilliseconds > 5)
                 {
-                    Logger.WriteLog(LogLevel.Warning, $"LiveEventCallback is running to much time : Time - {sw.ElapsedMilliseconds} ms - {p_LiveEventResults.Count} pcs");
+                    Logger.WriteLog(LogLevel.WARN, $"LiveEventCallback is running to much time : Time - {sw.ElapsedMilliseconds} ms - {p_LiveEventResults.Count} pcs");
                 }
             }
 
@@ -143,7 +143,7 @@ namespace ZenviLorManaged.Calculator
                 DllWrapper.StartAiTaskSceduler();
             }
             DllWrapper.AITaskScheduler.AddTask(newTask);
-            Logger.WriteLog(LogLevel.Debug, $"{string.Join(",", copiedResults.Select(r => r.TargetIDString))} - TARGET(S) - AITask created (DetectorID:{m_LiveDetector.DetectorID})");
+            Logger.WriteLog(LogLevel.DEBUG, $"{string.Join(",", copiedResults.Select(r => r.TargetIDString))} - TARGET(S) - AITask created (DetectorID:{m_LiveDetector.DetectorID})");
         }
         private List<DescriptorBase> AIAnalytics(List<DetectorResultElement> p_Results, BaseDetector p_Detector)
         {
@@ -158,7 +158,7 @@ namespace ZenviLorManaged.Calculator
             for(int i = 0;i<p_Results.Count;i++)
             {
                 DetectorResultElement iRes = p_Results[i];
-                Logger.WriteLog(LogLevel.Debug, "=========================== " + iRes.TargetIDString + " - TARGET AI CALCULATE STARTED  =========================== ");
+                Logger.WriteLog(LogLevel.DEBUG, "=========================== " + iRes.TargetIDString + " - TARGET AI CALCULATE STARTED  =========================== ");
                 // Restore events are never run through AI. They inherit AINotPassed from the
                 // Signal posted just before them for the same target, so a closing event only goes
                 // out if its opening one did.
@@ -182,18 +182,18 @@ namespace ZenviLorManaged.Calculator
                                     }
                                     else
                                     {
-                                        Logger.WriteLog(LogLevel.Error,"Restore does not have Signal!");
+                                        Logger.WriteLog(LogLevel.ERROR,"Restore does not have Signal!");
                                     }
                                 }
                             }
                             else
                             {
-                                Logger.WriteLog(LogLevel.Debug, "Posted results must be contains the actual Restore result!");
+                                Logger.WriteLog(LogLevel.DEBUG, "Posted results must be contains the actual Restore result!");
                             }
                         }
                         else
                         {
-                            Logger.WriteLog(LogLevel.Error,"Targets does not have posted results");
+                            Logger.WriteLog(LogLevel.ERROR,"Targets does not have posted results");
                         }
                     }
                 }
@@ -220,7 +220,7 @@ namespace ZenviLorManaged.Calculator
                     }
                     else
                     {
-                        Logger.WriteLog(LogLevel.Error, iRes.TargetIDString+ " - Target - NO Object result by AI , but it not possible !");
+                        Logger.WriteLog(LogLevel.ERROR, iRes.TargetIDString+ " - Target - NO Object result by AI , but it not possible !");
                     }
                     lock (m_PostedTargetResultlock)
                     {
@@ -241,7 +241,7 @@ namespace ZenviLorManaged.Calculator
                         }
                         else
                         {
-                            Logger.WriteLog(LogLevel.Debug, "PostedTargetResults must be contains the actual Signal result!");
+                            Logger.WriteLog(LogLevel.DEBUG, "PostedTargetResults must be contains the actual Signal result!");
                         }
                     }
                 }
@@ -254,18 +254,18 @@ namespace ZenviLorManaged.Calculator
                     i--;
                     if (iRes.EventType != EventType.Restore)
                     {
-                        Logger.WriteLog(LogLevel.Debug, $"{iRes.TargetIDString} - Target - There is no matching detector descriptor (ThreadID : {Task.CurrentId})");
+                        Logger.WriteLog(LogLevel.DEBUG, $"{iRes.TargetIDString} - Target - There is no matching detector descriptor (ThreadID : {Task.CurrentId})");
                     }
                     else
                     {
-                        Logger.WriteLog(LogLevel.Debug, $"{iRes.TargetIDString} - Target - Signal AI not passed , Restore will not created (ThreadID : {Task.CurrentId})");
+                        Logger.WriteLog(LogLevel.DEBUG, $"{iRes.TargetIDString} - Target - Signal AI not passed , Restore will not created (ThreadID : {Task.CurrentId})");
                     }
                 }
                 else
                 {
-                    Logger.WriteLog(LogLevel.Debug, $"{iRes.TargetIDString} - Target - Create event {iRes.EventType} (ThreadID : {Task.CurrentId})");
+                    Logger.WriteLog(LogLevel.DEBUG, $"{iRes.TargetIDString} - Target - Create event {iRes.EventType} (ThreadID : {Task.CurrentId})");
                 }
-                Logger.WriteLog(LogLevel.Debug, $"--------------------------- {iRes.TargetIDString} - TARGET AI CALCULATE FINISHED --------------------------- {Environment.NewLine} ");
+                Logger.WriteLog(LogLevel.DEBUG, $"--------------------------- {iRes.TargetIDString} - TARGET AI CALCULATE FINISHED --------------------------- {Environment.NewLine} ");
             }
             // Everything still in the list passed AI, or is a Restore whose Signal passed.
             if (p_Results != null)
@@ -291,7 +291,7 @@ namespace ZenviLorManaged.Calculator
             if (metaLifeCycle == null)
             {
                 metaLifeCycle = iRes.LifeCycle;
-                Logger.WriteLog(LogLevel.Debug, "Calculate result form detector result lifecycle");
+                Logger.WriteLog(LogLevel.DEBUG, "Calculate result form detector result lifecycle");
             }
 
             metaLifeCycle = Meta.MetaLife.ReOrderByTimeStamp(metaLifeCycle);
@@ -299,7 +299,7 @@ namespace ZenviLorManaged.Calculator
             // The frame time comes from the largest recent box. It is then moved to the nearest
             // key frame, if any key frames exist in the lifecycle's time span.
             var BigMetaTime = GetBigMetaTimeStamp(metaLifeCycle);
-            Logger.WriteLog(LogLevel.Debug, "Calculate time by size : " + BigMetaTime.ToString("yyyy.MM.dd HH:mm:ss.fff"));
+            Logger.WriteLog(LogLevel.DEBUG, "Calculate time by size : " + BigMetaTime.ToString("yyyy.MM.dd HH:mm:ss.fff"));
             var timeToGetImage = BigMetaTime;
             DateTime firstTimestamp = metaLifeCycle.First().CenterTimeStamp;
             DateTime lastTimestamp = metaLifeCycle.Last().CenterTimeStamp;
@@ -307,12 +307,12 @@ namespace ZenviLorManaged.Calculator
             if (keyFrames == null || keyFrames.Count == 0 || !keyFrames.Exists(k => k >= firstTimestamp || k <= lastTimestamp))
             {
                 var cnt = keyFrames == null ? 0 : keyFrames.Count;
-                Logger.WriteLog(LogLevel.Debug, $"(Count : {cnt})GetKeyImageTimeStampRange({firstTimestamp.ToString("yyyy.MM.dd HH:mm:ss.fff")} <===> {lastTimestamp.ToString("yyyy.MM.dd HH:mm:ss.fff")}) => NO timestamp in the time range !!!");
+                Logger.WriteLog(LogLevel.DEBUG, $"(Count : {cnt})GetKeyImageTimeStampRange({firstTimestamp.ToString("yyyy.MM.dd HH:mm:ss.fff")} <===> {lastTimestamp.ToString("yyyy.MM.dd HH:mm:ss.fff")}) => NO timestamp in the time range !!!");
             }
             else
             {
                 timeToGetImage = keyFrames.Where(k => k >= firstTimestamp || k <= lastTimestamp).ToList().MinBy(m => Math.Abs((m - BigMetaTime).TotalMilliseconds));
-                Logger.WriteLog(LogLevel.Debug, $"Get time by keyframerange(Count : {keyFrames.Count}) : "
+                Logger.WriteLog(LogLevel.DEBUG, $"Get time by keyframerange(Count : {keyFrames.Count}) : "
                     + Environment.NewLine + "Best time Stamp : " + BigMetaTime.ToString("yyyy.MM.dd HH:mm:ss.fff") + " "
                     + Environment.NewLine + "Key time Stamp : " + timeToGetImage.ToString("yyyy.MM.dd HH:mm:ss.fff"));
             }
@@ -346,7 +346,7 @@ namespace ZenviLorManaged.Calculator
             var processTime = sw.CalculateMSec();
             sw.Restart();
 
-            Logger.WriteLog(LogLevel.Debug, $"{iRes.TargetIDString} - Target ||| " +
+            Logger.WriteLog(LogLevel.DEBUG, $"{iRes.TargetIDString} - Target ||| " +
                     $"GetImg : {getImgTime.ToString("0.000")}ms ||| " +
                     $"Process : {processTime.ToString("0.000")}ms ||| " +
                     $"Total : {(getImgTime + processTime).ToString("0.000")}ms |||");
@@ -362,17 +362,17 @@ namespace ZenviLorManaged.Calculator
                     m_LastAIBanchmarkTime = DateTime.Now;
                     if (m_AverageAIProcessTime.Average > 0)
                     {
-                        Logger.WriteLog(LogLevel.Information, "AI average process time : " + m_AverageAIProcessTime.Average.ToString("0.000") +"ms");
-                        Logger.WriteLog(LogLevel.Information, "AI process object count : " + (1000d / m_AverageAIProcessTime.Average).ToString("0.00")+ " object/Sec");
-                        Logger.WriteLog(LogLevel.Information, $"Count of pending AItasks : {DllWrapper.AITaskScheduler.GetTaskCount()}");
+                        Logger.WriteLog(LogLevel.INFO, "AI average process time : " + m_AverageAIProcessTime.Average.ToString("0.000") +"ms");
+                        Logger.WriteLog(LogLevel.INFO, "AI process object count : " + (1000d / m_AverageAIProcessTime.Average).ToString("0.00")+ " object/Sec");
+                        Logger.WriteLog(LogLevel.INFO, $"Count of pending AItasks : {DllWrapper.AITaskScheduler.GetTaskCount()}");
                     }
                 }
             }
             
             if (aiResults != null)
             {
-                Logger.WriteLog(LogLevel.Debug, "AI descriptor : " + (string.Join(",", (aiResults != null ? aiResults.Select(r => r.GetInfo()) : null))));
-                Logger.WriteLog(LogLevel.Debug, "Cam descriptor : " + (camDes != null ? camDes.GetInfo() : null));
+                Logger.WriteLog(LogLevel.DEBUG, "AI descriptor : " + (string.Join(",", (aiResults != null ? aiResults.Select(r => r.GetInfo()) : null))));
+                Logger.WriteLog(LogLevel.DEBUG, "Cam descriptor : " + (camDes != null ? camDes.GetInfo() : null));
             }
             return aiResults;
         }
@@ -385,13 +385,13 @@ namespace ZenviLorManaged.Calculator
             {
                 var p_ImgWidth = config.ImageCoordinatesROI.Width;
                 var p_ImgHeight = config.ImageCoordinatesROI.Height;
-                Logger.WriteLog(LogLevel.Debug, "!!!!!!!!!!!!!!!!!!!!! TARGET (" + iRes.TargetIDString + ") HAS MORE THAN ONE DESCRIPTOR !!!!!!!!!!!!!!!!!!!!!");
+                Logger.WriteLog(LogLevel.DEBUG, "!!!!!!!!!!!!!!!!!!!!! TARGET (" + iRes.TargetIDString + ") HAS MORE THAN ONE DESCRIPTOR !!!!!!!!!!!!!!!!!!!!!");
 
                 // Boxes covering the whole ROI are removed, since they do not locate the target.
                 AIDescResults.RemoveAll(v => { return v.ObjectBound.X == 0 && v.ObjectBound.Y == 0 && v.ObjectBound.Width == p_ImgWidth && v.ObjectBound.Height == p_ImgHeight; });
                 // The default pick is the box closest to the image centre.
                 var descriptor = AIDescResults.MinBy(v => { return DetectorYoloAI.DistanceCenter(Rectangle.FromLTRB(v.ObjectBound.Left, v.ObjectBound.Top, v.ObjectBound.Right, v.ObjectBound.Bottom), p_ImgWidth, p_ImgHeight); });
-                // When both a human and a vehicle are found, a vehicle whose category is Other
+                // When both a human and a vehicle are found, a two-wheeled vehicle (a person riding)
                 // replaces the centre pick.
                 if (AIDescResults.Count >= 2)
                 {
@@ -401,7 +401,7 @@ namespace ZenviLorManaged.Calculator
                         {
                             var vdesriptor = AIDescResults.Find(d => d is DescriptorVehicle) as DescriptorVehicle;
                             var cat = BaseProperty.GetProperty<VehicleCategoryProperty>(PropertyNames.VehicleCategory, vdesriptor?.Properties);
-                            if (cat != null && (VehicleCategory)cat.EnumValue == VehicleCategory.Other)
+                            if (cat != null && (VehicleCategory)cat.EnumValue == VehicleCategory.TWOWHEELED)
                                 descriptor = vdesriptor;
                         }
                     }
@@ -427,7 +427,7 @@ namespace ZenviLorManaged.Calculator
                 ).MaxBy(m => Math.Sqrt(m.Width * m.Width + m.Height * m.Height));
             if (metaElemw == null)
             {
-                Logger.WriteLog(LogLevel.Debug, "No matching metadata found ... ");
+                Logger.WriteLog(LogLevel.DEBUG, "No matching metadata found ... ");
                 // If no box lies fully inside, the time window alone is applied.
                 metaElemw = p_LifeCycle.Where(m => m.CenterTimeStamp > DateTime.Now.AddMilliseconds(offsetMSec)).
                     MaxBy(m => Math.Sqrt(m.Width * m.Width + m.Height * m.Height));
@@ -506,7 +506,7 @@ namespace ZenviLorManaged.Calculator
                             fakeCloseEvent.EventLifeCycleIndx = new List<int> { fakeCloseEvent.LifeCycle.Count - 1 };
                             fakeCloseEvent.EventMeta = fakeCloseEvent.EventLifeCycle[0];
                             restoredEvents.Add(fakeCloseEvent);
-                            Logger.WriteLog(LogLevel.Debug, $"{fakeCloseEvent.TargetIDString} - Target - RESTORE EVENT EOF created");
+                            Logger.WriteLog(LogLevel.DEBUG, $"{fakeCloseEvent.TargetIDString} - Target - RESTORE EVENT EOF created");
                         }
                     }
 
@@ -572,7 +572,7 @@ namespace ZenviLorManaged.Calculator
             // Duplicates are removed and the posted history updated before AI or sending. Results
             // dropped later by AI stay recorded as posted.
             RemovePostedResult(p_EventTimeTolerance, ref detectionResults);
-            if (m_LiveDetector.UseAI != DescriptorUsage.Ignore && detectionResults != null && detectionResults.Count > 0)
+            if (m_LiveDetector.UseAI != AIMode.AIOFF && detectionResults != null && detectionResults.Count > 0)
             {
                 foreach (var iRes in detectionResults)
                 {

@@ -207,7 +207,7 @@ namespace ZenviLorManaged.Calculator
             }
             else
             {
-                LogWriter.Logger.WriteLog(LogLevel.ERROR, $"{p_Date}, {p_TargetID} - no MetaLife Pointer found !", false);
+                Logger.WriteLog(LogLevel.ERROR, $"{p_Date}, {p_TargetID} - no MetaLife Pointer found !", false);
             }
             return result;
         }

@@ -191,7 +191,7 @@ namespace ZenviLorManaged.Meta
         public MetaElement()
         {
             TargetID = 0;
-            MetaType = ObjectType.None;
+            MetaType = ObjectType.UNKNOWN;
         }
 
         /// <summary>
@@ -223,7 +223,7 @@ namespace ZenviLorManaged.Meta
                 CenterTimeStamp = DateTime.Now
             };
             ret.NextTimeStamp = ret.CenterTimeStamp.AddSeconds(1);
-            ret.MetaType = ObjectType.Human;
+            ret.MetaType = ObjectType.HUMAN;
             return ret;
         }
 
@@ -281,7 +281,7 @@ namespace ZenviLorManaged.Meta
             this.MovelessTime = p_Data.ReadInteger("MovelessTime", 0);
             if (Debugger.IsAttached)
             {
-                this.CenterTimeStamp = p_Data.ReadUTCTime("TimeStamp", default);
+                this.CenterTimeStamp = p_Data.ReadUTCTime("TimeStamp", default(DateTime));
             }
         }
         #endregion

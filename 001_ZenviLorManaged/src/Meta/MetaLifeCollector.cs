@@ -1,4 +1,3 @@
-using DaltaDor.Exceptions;
 using DaltaDor.LogWriter;
 using DaltaDor.Meta.Descriptor;
 using DaltaDor.Meta.Descriptor.ObjectProperty;
@@ -152,7 +151,7 @@ namespace ZenviLorManaged.Meta
                         MetaLife tmpMeta;
                         if (!m_ActiveTargets.TryRemove(iTargetID, out tmpMeta))
                         {
-                            Logger.WriteLog(LogLevel.Error, $"Old metalife ({actualMeta.TargetID}) has not been removed from active targets");
+                            Logger.WriteLog(LogLevel.ERROR, $"Old metalife ({actualMeta.TargetID}) has not been removed from active targets");
                         }
                     }
                     else if (MetaGeometry.CalculateAbsTimeSec(actualMeta.LifeCycle[actualMeta.LifeCycle.Count - 1].CenterTimeStamp, actualMeta.LongStorageTime) >= m_LongLifeInterval) // Ha a hosszú storage tárolási intervallum eltelt
@@ -237,7 +236,7 @@ namespace ZenviLorManaged.Meta
                 }
                 else
                 {
-                    Logger.WriteLog(LogLevel.Error, $"Unknown descriptor incoming - {p_ActualLife.Descriptor.GetType()}");
+                    Logger.WriteLog(LogLevel.ERROR, $"Unknown descriptor incoming - {p_ActualLife.Descriptor.GetType()}");
                 }
             }
         }
@@ -302,6 +301,9 @@ namespace ZenviLorManaged.Meta
                     {
                         lock (actualLife)
                         {
+                            // Moveless time is measured against the life before the new element
+                            // joins it.
+                            CheckMovelessTime(iElement);
                             actualLife.AddLifeStep(iElement);
                         }
                         tobeDeleteTargets.Remove(iElement.MetaID);
@@ -344,7 +346,7 @@ namespace ZenviLorManaged.Meta
                     }
                     else
                     {
-                        Logger.WriteLog(LogLevel.Error, $"Descriptor " + iDescriptor.Tag + " does not have object - " + iDescriptor.ParentID);
+                        Logger.WriteLog(LogLevel.ERROR, $"Descriptor " + iDescriptor.Tag + " does not have object - " + iDescriptor.ParentID);
                     }
                 }
             }
@@ -537,7 +539,7 @@ namespace ZenviLorManaged.Meta
         public void InstantFlushOldTargets()
         {
             StorageOldTargets(m_ActiveTargets.Keys.ToList(), false, true);
-            Logger.WriteLog(LogLevel.Error, $"Storages have been flushed. - {CameraID}");
+            Logger.WriteLog(LogLevel.ERROR, $"Storages have been flushed. - {CameraID}");
         }
 
         /// <summary>
@@ -657,12 +659,12 @@ namespace ZenviLorManaged.Meta
                     }
                     else
                     {
-                        Logger.WriteLog(LogLevel.Error, $"Detector cannot be added to live process - Cam : {p_Detector.CameraID} Detector : {p_Detector.DetectorID}");
+                        Logger.WriteLog(LogLevel.ERROR, $"Detector cannot be added to live process - Cam : {p_Detector.CameraID} Detector : {p_Detector.DetectorID}");
                     }
                 }
                 else
                 {
-                    Logger.WriteLog(LogLevel.Error, $"This detector is already added - Cam : {p_Detector.CameraID} Detector : {p_Detector.DetectorID}");
+                    Logger.WriteLog(LogLevel.ERROR, $"This detector is already added - Cam : {p_Detector.CameraID} Detector : {p_Detector.DetectorID}");
                     // Adding an already registered detector counts as success, so the existing one
                     // is kept and the new settings are not applied.
                     returnValue = true;
@@ -688,12 +690,12 @@ namespace ZenviLorManaged.Meta
                     }
                     else
                     {
-                        Logger.WriteLog(LogLevel.Error, $"Detector cannot be removed from live process - Detector : {p_DetectorID}");
+                        Logger.WriteLog(LogLevel.ERROR, $"Detector cannot be removed from live process - Detector : {p_DetectorID}");
                     }
                 }
                 else
                 {
-                    Logger.WriteLog(LogLevel.Error, $"This detector is already removed -  DetectorID : {p_DetectorID}");
+                    Logger.WriteLog(LogLevel.ERROR, $"This detector is already removed -  DetectorID : {p_DetectorID}");
                     // Removing a detector that is not registered counts as success.
                     returnValue = true;
                 }

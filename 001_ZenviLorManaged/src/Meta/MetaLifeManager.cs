@@ -11,7 +11,6 @@ using DaltaDor.LogWriter;
 using DaltaDor.Proto;
 using DaltaDor.Utils;
 using ZenviLorManaged.Calculator;
-using ZenviLorManaged.Item;
 using ZenviLorManaged.Parser;
 using ZenviLorManaged.Wrapper;
 

@@ -3,8 +3,6 @@ using System.Xml.Serialization;
 using System.Xml;
 using ZenviLorManaged.Meta;
 using ZenviLorManaged.Parser.HIK;
-using DaltaDor.Meta.Model;
-using DaltaDor.Base;
 using DaltaDor.LogWriter;
 using DaltaDor.Meta.Descriptor;
 

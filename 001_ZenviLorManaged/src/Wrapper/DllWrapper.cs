@@ -19,6 +19,8 @@ using DaltaDor.Meta.Descriptor.HIK;
 using DaltaDor.RCData;
 using DaltaDor.Utils;
 
+using FFmpeg.AutoGen;
+
 using ZenviLorManaged.Calculator;
 using ZenviLorManaged.Meta;
 using ZenviLorManaged.Parser;
@@ -42,6 +44,7 @@ namespace ZenviLorManaged.Wrapper
         static int m_LifeFinishInterval = 10;
         static int m_StorageFlushIntervalSec = 20;
         static int m_MaxStorageDays = 45;
+        static int m_MaxKeyImageCount = 1000;
 
         static string m_BaseMetaPath = "c:\\META\\";
         static string VER_PRODUCTVERSION_STR = FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).FileVersion;
@@ -244,7 +247,7 @@ namespace ZenviLorManaged.Wrapper
                     }
                     else
                     {
-                        Logger.WriteLog(LogLevel.WARNING, "No memory object found : " + p_MemObject.ToString());
+                        Logger.WriteLog(LogLevel.WARN, "No memory object found : " + p_MemObject.ToString());
                     }
                 }
                 catch (Exception ex)
@@ -287,7 +290,7 @@ namespace ZenviLorManaged.Wrapper
                 else
                 {
                     isSuccess = false;
-                    Logger.WriteLog(LogLevel.WARNING, "MetaStorage can not be stopped - LifeManager is null !");
+                    Logger.WriteLog(LogLevel.WARN, "MetaStorage can not be stopped - LifeManager is null !");
                 }
             }
             catch (Exception ex)
@@ -557,7 +560,7 @@ namespace ZenviLorManaged.Wrapper
                 Stopwatch swCalc = new Stopwatch();
                 swCalc.Restart();
 
-                Logger.WriteLog(LogLevel.DEBUG_TEST, " ===> ExecuteQuery call  <===" + Environment.NewLine);
+                Logger.WriteLog(LogLevel.DEBUG, " ===> ExecuteQuery call  <===" + Environment.NewLine);
 
                 var mCache = new MetaCache(m_BaseMetaPath, myDetector.CameraID);
                 var detResult = detClalculator.Run(calcReq, mCache);
@@ -568,7 +571,7 @@ namespace ZenviLorManaged.Wrapper
                 // them in.
                 detResult = detResult.OrderBy(r => r.Timestamp).ToList();
 
-                Logger.WriteLog(LogLevel.DEBUG_TEST, $" <=== ExecuteQuery RESULT : {detResult.Count} pcs. - {swCalc.ElapsedMilliseconds} ms ===>");
+                Logger.WriteLog(LogLevel.DEBUG, $" <=== ExecuteQuery RESULT : {detResult.Count} pcs. - {swCalc.ElapsedMilliseconds} ms ===>");
                 swCalc.Restart();
 
                 AllocObject(new QueryResult() { ResultList = detResult, CameraID = myDetector.CameraID, DetectorID = myDetector.DetectorID }, p_ResultMemObject, p_QueryResultData, p_QueryResultDataLength);
@@ -614,14 +617,14 @@ namespace ZenviLorManaged.Wrapper
 
                     if (m_LifeManager.Collectors.TryGetValue(myDetector.CameraID, out var actCollector))
                     {
-                        Logger.WriteLog(LogLevel.DEBUG_TEST, $"---=== Add detector ===--- ({myDetector.DetectorID}) {Environment.NewLine}{GetPropertiesAndValues(myDetector)}");
+                        Logger.WriteLog(LogLevel.DEBUG, $"---=== Add detector ===--- ({myDetector.DetectorID}) {Environment.NewLine}{GetPropertiesAndValues(myDetector)}");
 
                         return actCollector.AddDetector(myDetector);
                     }
                 }
                 else
                 {
-                    Logger.WriteLog(LogLevel.WARNING, "Add detector : Error , detector is null !!! ");
+                    Logger.WriteLog(LogLevel.WARN, "Add detector : Error , detector is null !!! ");
                 }
 
                 return false;
@@ -643,13 +646,13 @@ namespace ZenviLorManaged.Wrapper
                 {
                     if (m_LifeManager!.Collectors.TryGetValue(myDetector.CameraID, out var actCollector))
                     {
-                        Logger.WriteLog(LogLevel.DEBUG_TEST, $"---=== Remove detector ===--- ({myDetector.DetectorID}){Environment.NewLine}{GetPropertiesAndValues(myDetector)}");
+                        Logger.WriteLog(LogLevel.DEBUG, $"---=== Remove detector ===--- ({myDetector.DetectorID}){Environment.NewLine}{GetPropertiesAndValues(myDetector)}");
                         return actCollector.RemoveDetector(myDetector.DetectorID);
                     }
                 }
                 else
                 {
-                    Logger.WriteLog(LogLevel.WARNING, "Remove detector : Error , detector is null !!! ");
+                    Logger.WriteLog(LogLevel.WARN, "Remove detector : Error , detector is null !!! ");
                 }
 
                 return false;
@@ -671,7 +674,7 @@ namespace ZenviLorManaged.Wrapper
                 {
                     // Any AI use starts the scheduler on modify. AddLiveDetector does not do this,
                     // so AI detectors need StartAiTaskSceduler or a later modify.
-                    if (myDetector.UseAI != AreaDetectorUseAI.NONE)
+                    if (myDetector.UseAI != AIMode.AIOFF)
                     {
                         if (AITaskScheduler == null || !AITaskScheduler.IsRunning())
                         {
@@ -682,13 +685,13 @@ namespace ZenviLorManaged.Wrapper
 
                     if (m_LifeManager!.Collectors.TryGetValue(myDetector.CameraID, out var actCollector))
                     {
-                        Logger.WriteLog(LogLevel.DEBUG_TEST, $"---=== Modify detector ===--- ({myDetector.DetectorID}){Environment.NewLine}{GetPropertiesAndValues(myDetector)}");
+                        Logger.WriteLog(LogLevel.DEBUG, $"---=== Modify detector ===--- ({myDetector.DetectorID}){Environment.NewLine}{GetPropertiesAndValues(myDetector)}");
                         return actCollector.ModifyDetector(myDetector);
                     }
                 }
                 else
                 {
-                    Logger.WriteLog(LogLevel.WARNING, "Modify detector : Error , detector is null !!! ");
+                    Logger.WriteLog(LogLevel.WARN, "Modify detector : Error , detector is null !!! ");
                 }
 
                 return false;
@@ -738,13 +741,13 @@ namespace ZenviLorManaged.Wrapper
                             }
                             else
                             {
-                                Logger.WriteLog(LogLevel.INFORMATION, $"GetLiveDetectors : Error , detectorsData is null - {camID} {Environment.NewLine} {actCollector.CameraID} - Collectors count : {actCollector.LiveProcessors.Count()}!!! ");
+                                Logger.WriteLog(LogLevel.INFO, $"GetLiveDetectors : Error , detectorsData is null - {camID} {Environment.NewLine} {actCollector.CameraID} - Collectors count : {actCollector.LiveProcessors.Count()}!!! ");
                             }
                         }
                     }
                     else
                     {
-                        Logger.WriteLog(LogLevel.WARNING, $"GetLiveDetectors : Error , collector is null !!! - {camID} ");
+                        Logger.WriteLog(LogLevel.WARN, $"GetLiveDetectors : Error , collector is null !!! - {camID} ");
                     }
                 }
             }
@@ -892,7 +895,7 @@ namespace ZenviLorManaged.Wrapper
 
                 else
                 {
-                    Logger.WriteLog(LogLevel.INFORMATION, $"GetDetectorDescriptor : Error , descriptorsData is null - {camID} {Environment.NewLine}");
+                    Logger.WriteLog(LogLevel.INFO, $"GetDetectorDescriptor : Error , descriptorsData is null - {camID} {Environment.NewLine}");
                     isSuccess = false;
                 }
             }
@@ -915,6 +918,45 @@ namespace ZenviLorManaged.Wrapper
                 var ret = LANBENEXPinvokeMethodes.GetKeyImageTimestamp(rcCamId, &kstmp);
                 p_KeyTimeStamp = RCUTCTime.dateFromUtc(kstmp);
                 return ret;
+            }
+        }
+
+        /// <summary>
+        /// Asks the host for the key image times of a camera between two times, into a buffer of
+        /// m_MaxKeyImageCount values; the host returns how many it wrote.
+        /// </summary>
+        public static List<DateTime> GetKeyImageTimeStampRange(Guid p_CamID, DateTime p_From, DateTime p_To)
+        {
+            var dateRange = new long[m_MaxKeyImageCount];
+
+            fixed (byte* rcCamId = p_CamID.ToByteArray())
+            fixed (long* rcDateRange = dateRange)
+            {
+                var count = LANBENEXPinvokeMethodes.GetKeyImageTimestampRange(rcCamId, RCUTCTime.utcFromDate(p_From), RCUTCTime.utcFromDate(p_To), rcDateRange, dateRange.Length);
+                return dateRange.Take(count).Select(d => RCUTCTime.dateFromUtc(d)).ToList();
+            }
+        }
+
+        /// <summary>
+        /// Asks the host for the image of a camera at a time. The config goes to the host as a
+        /// GCHandle, which the host hands back to PreprocessImageByTime as p_PreprocessParams; the
+        /// returned pointer is the buffer PreprocessImageByTime gave the host.
+        /// </summary>
+        public static IntPtr GetImagByDate(Guid p_CamID, DateTime p_Timestamp, PixelFormatCoverterConfig p_Config)
+        {
+            var configHandle = GCHandle.Alloc(p_Config);
+
+            try
+            {
+                fixed (byte* rcCamId = p_CamID.ToByteArray())
+                {
+                    var date = RCUTCTime.utcFromDate(p_Timestamp);
+                    return (IntPtr)LANBENEXPinvokeMethodes.GetImageByDate(rcCamId, &date, GCHandle.ToIntPtr(configHandle).ToPointer());
+                }
+            }
+            finally
+            {
+                configHandle.Free();
             }
         }
 
@@ -948,17 +990,17 @@ namespace ZenviLorManaged.Wrapper
                         var boundBox = prepParam.LifePath.MinBy(m => Math.Abs((m.TimeStamp - frameTimeStamp).TotalMilliseconds))!.ObjectRegion;
                         prepParam.ImageCoordinatesROI = TransformBoundingBox(boundBox, p_InputWidth, p_InputHeight);
 
-                        Logger.WriteLog(LogLevel.DEBUG_TEST, $"Copy image  at {frameTimeStamp.ToString("yyyy.MM.dd HH:mm:ss.fff")} from {prepParam.ImageCoordinatesROI}");
+                        Logger.WriteLog(LogLevel.DEBUG, $"Copy image  at {frameTimeStamp.ToString("yyyy.MM.dd HH:mm:ss.fff")} from {prepParam.ImageCoordinatesROI}");
                         outputBuffer = prepParam.Converter.ConvertPixelformat(p_InputImage, p_InputStride, (AVPixelFormat)p_InputFormat, prepParam.ImageCoordinatesROI);
                     }
                     else
                     {
-                        Logger.WriteLog(LogLevel.WARNING, "Preprocsessor parameter can not be null !");
+                        Logger.WriteLog(LogLevel.WARN, "Preprocsessor parameter can not be null !");
                     }
                 }
                 else
                 {
-                    Logger.WriteLog(LogLevel.DEBUG_TEST, $"LANBENEX frame timestamp {frameTimeStamp.ToString("yyyy.MM.dd HH:mm:ss.fff")} is out of life cycle... {Environment.NewLine} " +
+                    Logger.WriteLog(LogLevel.DEBUG, $"LANBENEX frame timestamp {frameTimeStamp.ToString("yyyy.MM.dd HH:mm:ss.fff")} is out of life cycle... {Environment.NewLine} " +
                         $"Lifecycle : {boundingBoxStart.ToString("yyyy.MM.dd HH:mm:ss.fff")} -> {boundingBoxEnd.ToString("yyyy.MM.dd HH:mm:ss.fff")}");
                 }
             }

@@ -41,7 +41,7 @@ namespace ZenviLorManaged.Wrapper
         public static GetKeyImageTimestampDelegate GetKeyImageTimestamp = null;
         public static GetKeyImageTimestampRangeDelegate GetKeyImageTimestampRange = null;
 
-        private static LANBENEXStructMethodes m_LANBENEXMethodes = null;
+        private static LANBENEXStructMethodes m_LANBENEXMethodes;
 
         /// <summary>
         /// Sets the lanbenex pinvoke funktions.
@@ -73,7 +73,7 @@ namespace ZenviLorManaged.Wrapper
                 }
                 else
                 {
-                    Logger.WriteLog(LogLevel.Warning, "Registered LANBENEX function is null !");
+                    Logger.WriteLog(LogLevel.WARN, "Registered LANBENEX function is null !");
                 }
             }
             catch (Exception ex)

@@ -173,6 +173,40 @@ namespace ZenviLorManaged.Parser.HIK
     [System.SerializableAttribute()]
     [System.ComponentModel.DesignerCategoryAttribute("code")]
     [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://www.isapi.org/ver20/XMLSchema")]
+    public class MetadataTargetDetection
+    {
+        /// <summary>
+        /// Targets sit inside a TargetList wrapper, and each entry is a Target element.
+        /// </summary>
+        [System.Xml.Serialization.XmlArrayItemAttribute("Target", IsNullable = false)]
+        public MetadataTargetDetectionTarget[] TargetList { get; set; }
+    }
+
+    [System.SerializableAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://www.isapi.org/ver20/XMLSchema")]
+    public class MetadataTargetDetectionTargetRegionList
+    {
+        /// <summary>
+        /// Repeated Region elements, one polygon corner each, without a wrapper element.
+        /// </summary>
+        [System.Xml.Serialization.XmlElementAttribute("Region")]
+        public MetadataTargetDetectionTargetRegionListRegion[] Region { get; set; }
+    }
+
+    [System.SerializableAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://www.isapi.org/ver20/XMLSchema")]
+    public class MetadataTargetDetectionTargetRegionListRegion
+    {
+        public int x { get; set; }
+
+        public int y { get; set; }
+    }
+
+    [System.SerializableAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://www.isapi.org/ver20/XMLSchema")]
     public class MetadataTargetDetectionTarget
     {
 
@@ -222,6 +256,9 @@ namespace ZenviLorManaged.Parser.HIK
                         break;
                     case "vehicle":
                         this.targetTypeField = (int)HIKTypes.vehicle; // Vehicle Object
+                        break;
+                    case "nonMotor":
+                        this.targetTypeField = (int)HIKTypes.nonMotor; // Bicycle or other non-motor vehicle
                         break;
                     case "unknown":
                         this.targetTypeField = (int)HIKTypes.unknown; // unknow object or something else
@@ -287,14 +324,14 @@ namespace ZenviLorManaged.Parser.HIK
                     }
                     else
                     {
-                        Logger.WriteLog(LogLevel.Warning, $"Too few polygon points exist for the given Metadata : {obj.RegionList.Region.Length} pcs - {mObj.MetaID}");
+                        Logger.WriteLog(LogLevel.WARN, $"Too few polygon points exist for the given Metadata : {obj.RegionList.Region.Length} pcs - {mObj.MetaID}");
                         continue;
                     }
 
                     // An unknown descriptor is the default; targets of other types keep it with
                     // likelihood 0, while human, vehicle and nonMotor replace it with likelihood
                     // 100.
-                    mObj.MetaType = ObjectType.Unknown;
+                    mObj.MetaType = ObjectType.UNKNOWN;
                     DescriptorBase metaobj = new DescriptorUnknown();
                     metaobj.ParentID = obj.targetID.ToString();
                     metaobj.Likehood = 0;
@@ -302,7 +339,7 @@ namespace ZenviLorManaged.Parser.HIK
                     switch (obj.targetType)
                     {
                         case (int)HIKTypes.human:
-                            mObj.MetaType = ObjectType.Person;
+                            mObj.MetaType = ObjectType.HUMAN;
                             metaobj = new DescriptorHuman();
                             metaobj.ParentID = obj.targetID.ToString();
                             metaobj.Likehood = 100;
@@ -311,7 +348,7 @@ namespace ZenviLorManaged.Parser.HIK
                         case (int)HIKTypes.vehicle:
                         // nonMotor targets are reported as vehicles.
                         case (int)HIKTypes.nonMotor:
-                            mObj.MetaType = ObjectType.Vehicle;
+                            mObj.MetaType = ObjectType.VEHICLE;
                             metaobj = new DescriptorVehicle();
                             metaobj.ParentID = obj.targetID.ToString();
                             metaobj.Likehood = 100;

@@ -10,6 +10,10 @@ namespace ZenviLorManaged.Parser.HIK
         /// </summary>
         unknown = 4,
         human = 1,
-        vehicle = 2
+        vehicle = 2,
+        /// <summary>
+        /// Non-motor vehicles such as bicycles.
+        /// </summary>
+        nonMotor = 3
     }
 }

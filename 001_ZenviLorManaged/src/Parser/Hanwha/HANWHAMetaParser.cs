@@ -59,7 +59,7 @@ namespace ZenviLorManaged.Parser.Hanwha
                             {
                                 var element = new MetaElement();
                                 bool bElement = true;
-                                element.MetaType = ObjectType.None;
+                                element.MetaType = ObjectType.UNKNOWN;
                                 if (resultObject.Appearance.Class != null)
                                 {
                                     // This reads Type.Value without a null check on Type, unlike
@@ -68,7 +68,7 @@ namespace ZenviLorManaged.Parser.Hanwha
                                     switch (hanwhaTye)
                                     {
                                         case "Vehicle":
-                                            element.MetaType = ObjectType.Vehicle;
+                                            element.MetaType = ObjectType.VEHICLE;
                                             DescriptorBase typeDesc = new DescriptorVehicle();
                                             typeDesc.ParentID = resultObject.ObjectId.ToString();
                                             // Likelihood is scaled to a percentage and truncated:
@@ -78,7 +78,7 @@ namespace ZenviLorManaged.Parser.Hanwha
                                             metaParserResult.Descriptors.Add(typeDesc);
                                             break;
                                         case "Human":
-                                            element.MetaType = ObjectType.Human;
+                                            element.MetaType = ObjectType.HUMAN;
                                             typeDesc = new DescriptorHuman();
                                             typeDesc.ParentID = resultObject.ObjectId.ToString();
                                             typeDesc.Likehood = (int)(resultObject.Appearance.Class.Type.Likelihood * 100);
@@ -124,9 +124,9 @@ namespace ZenviLorManaged.Parser.Hanwha
                                     // sets bElement false for unknown classes. A zero-likelihood
                                     // placeholder descriptor keeps such elements linked to a
                                     // descriptor.
-                                    if (element.MetaType == ObjectType.None)
+                                    if (element.MetaType == ObjectType.UNKNOWN)
                                     {
-                                        element.MetaType = ObjectType.None;
+                                        element.MetaType = ObjectType.UNKNOWN;
                                         DescriptorBase Unknown = new DescriptorUnknown();
                                         Unknown.ParentID = resultObject.ObjectId.ToString();
                                         Unknown.Likehood = 0;
@@ -175,20 +175,20 @@ namespace ZenviLorManaged.Parser.Hanwha
                             body.ParentID = (p_Target.Parent != 0) ? p_Target.Parent.ToString() : p_Target.ObjectId.ToString();
                             ret.Likehood = (int)(p_Target.Appearance.Class.Type.Likelihood * 100);
                             ret.Tag = "BODY";
-                            BaseProperty.SetPropertyValue(PropertyNames.GenderProperty, new GenderProperty(null, GetGender(p_Target.Appearance.HumanBody.Gender)), ret.Properties);
+                            BaseProperty.SetPropertyValue(PropertyNames.Gender, new GenderProperty(null, GetGender(p_Target.Appearance.HumanBody.Gender)), ret.Properties);
                             var accList = new List<BaseProperty>();
                             // The body path dereferences Clothing, Hat, Tops and Bottoms without
                             // null checks. The XML must carry them whenever HumanBody is present.
                             if (p_Target.Appearance.HumanBody.Clothing.Hat.Wear == true)
-                                accList.Add(new AccessoryProperty(null, AccessoryType.Hat));
+                                accList.Add(new AccessoryProperty(null, AccessoryType.HAT));
                             // A bag counts only when its category is non-empty.
                             if (p_Target.Appearance.HumanBody.Belonging.Bag != null && string.IsNullOrEmpty(p_Target.Appearance.HumanBody.Belonging.Bag.Category) == false)
-                                accList.Add(new AccessoryProperty(null, AccessoryType.Bag));
+                                accList.Add(new AccessoryProperty(null, AccessoryType.BAG));
                             // The list is stored even when empty, so AccessoryProperty is always
                             // present on body descriptors.
-                            BaseProperty.SetPropertyValue(PropertyNames.AccessoryProperty, accList, ret.Properties);
-                            BaseProperty.SetPropertyValue(PropertyNames.ClothingTopProperty, new ClothingProperty(null, null, GetLength(p_Target.Appearance.HumanBody.Clothing.Tops.Length), GetColors(p_Target.Appearance.HumanBody.Clothing.Tops.Color)), ret.Properties);
-                            BaseProperty.SetPropertyValue(PropertyNames.ClothingBottomProperty, new ClothingProperty(null, null, GetLength(p_Target.Appearance.HumanBody.Clothing.Bottoms.Length), GetColors(p_Target.Appearance.HumanBody.Clothing.Bottoms.Color)), ret.Properties);
+                            BaseProperty.SetPropertyValue(PropertyNames.Accesories, accList, ret.Properties);
+                            BaseProperty.SetPropertyValue(PropertyNames.UpperClothing, new ClothingProperty(null, null, GetLength(p_Target.Appearance.HumanBody.Clothing.Tops.Length), GetColors(p_Target.Appearance.HumanBody.Clothing.Tops.Color)), ret.Properties);
+                            BaseProperty.SetPropertyValue(PropertyNames.LowerClothing, new ClothingProperty(null, null, GetLength(p_Target.Appearance.HumanBody.Clothing.Bottoms.Length), GetColors(p_Target.Appearance.HumanBody.Clothing.Bottoms.Color)), ret.Properties);
                         }
                         break;
                     case "Head":
@@ -202,19 +202,19 @@ namespace ZenviLorManaged.Parser.Hanwha
                             face.ParentID = (p_Target.Parent != 0) ? p_Target.Parent.ToString() : p_Target.ObjectId.ToString();
                             ret.Likehood = (int)(p_Target.Appearance.Class.Type.Likelihood * 100);
                             ret.Tag = "FACE";
-                            BaseProperty.SetPropertyValue(PropertyNames.GenderProperty, new GenderProperty(null, GetGender(p_Target.Appearance.HumanFace.Gender)), ret.Properties);
-                            BaseProperty.SetPropertyValue(PropertyNames.AgeProperty, new AgeProperty(null, GetAge(p_Target.Appearance.HumanFace.AgeType)), ret.Properties);
+                            BaseProperty.SetPropertyValue(PropertyNames.Gender, new GenderProperty(null, GetGender(p_Target.Appearance.HumanFace.Gender)), ret.Properties);
+                            BaseProperty.SetPropertyValue(PropertyNames.Age, new AgeProperty(null, GetAge(p_Target.Appearance.HumanFace.AgeType)), ret.Properties);
 
                             var accList = new List<BaseProperty>();
                             // Face accessories Hat, Mask and Opticals must all be present when
                             // HumanFace is.
                             if (p_Target.Appearance.HumanFace.Accessory.Hat.Wear == true)
-                                accList.Add(new AccessoryProperty(null, AccessoryType.Hat));
+                                accList.Add(new AccessoryProperty(null, AccessoryType.HAT));
                             if (p_Target.Appearance.HumanFace.Accessory.Mask.Wear == true)
-                                accList.Add(new AccessoryProperty(null, AccessoryType.Mask));
+                                accList.Add(new AccessoryProperty(null, AccessoryType.MASK));
                             if (p_Target.Appearance.HumanFace.Accessory.Opticals.Wear == true)
-                                accList.Add(new AccessoryProperty(null, AccessoryType.Eyeglass));
-                            BaseProperty.SetPropertyValue(PropertyNames.AccessoryProperty, accList, ret.Properties);
+                                accList.Add(new AccessoryProperty(null, AccessoryType.EYEGLASSES));
+                            BaseProperty.SetPropertyValue(PropertyNames.Accesories, accList, ret.Properties);
                             // ParentSpecified reflects whether Parent appeared in the XML. A face
                             // without it falls back to its own ObjectId above.
                             if (p_Target.ParentSpecified == false)
@@ -230,8 +230,8 @@ namespace ZenviLorManaged.Parser.Hanwha
                             vehicle.ParentID = (p_Target.Parent != 0) ? p_Target.Parent.ToString() : p_Target.ObjectId.ToString();
                             ret.Likehood = (int)(p_Target.Appearance.Class.Type.Likelihood * 100);
                             ret.Tag = "VEHICLE";
-                            BaseProperty.SetPropertyValue(PropertyNames.VehicleCategoryProperty, new VehicleCategoryProperty(null, GetVehicleType(p_Target.Appearance.VehicleInfo.Type.Value)), ret.Properties);
-                            BaseProperty.SetPropertyValue(PropertyNames.VehicleColorProperty, GetBaseColors(p_Target.Appearance.VehicleInfo.Color), ret.Properties);
+                            BaseProperty.SetPropertyValue(PropertyNames.VehicleCategory, new VehicleCategoryProperty(null, GetVehicleType(p_Target.Appearance.VehicleInfo.Type.Value)), ret.Properties);
+                            BaseProperty.SetPropertyValue(PropertyNames.Colors, GetBaseColors(p_Target.Appearance.VehicleInfo.Color), ret.Properties);
                         }
 
                         break;
@@ -254,37 +254,37 @@ namespace ZenviLorManaged.Parser.Hanwha
             switch (p_AgeType)
             {
                 case "Young":
-                    return Age.Young;
+                    return Age.YOUNG;
                 case "Adult":
-                    return Age.Adult;
+                    return Age.ADULT;
                 case "Middle":
-                    return Age.Middle;
+                    return Age.MIDDLE;
                 case "Senior":
-                    return Age.Senior;
+                    return Age.SENIOR;
             }
-            return Age.Unknown;
+            return Age.UNKNOWN;
         }
 
         /// <summary>
-        /// Exact, case-sensitive match. Bicycle shares the Motorcycle category, and unlisted types
-        /// give Unknown.
+        /// Exact, case-sensitive match. Motorcycle and Bicycle share the two-wheeled category, and
+        /// unlisted types give Unknown.
         /// </summary>
         static VehicleCategory GetVehicleType(string p_Type)
         {
             switch (p_Type)
             {
                 case "Car":
-                    return VehicleCategory.Car;
+                    return VehicleCategory.CAR;
                 case "Bus":
-                    return VehicleCategory.Bus;
+                    return VehicleCategory.BUS;
                 case "Truck":
-                    return VehicleCategory.Truck;
+                    return VehicleCategory.TRUCK;
                 case "Motorcycle":
-                    return VehicleCategory.Motorcycle;
+                    return VehicleCategory.TWOWHEELED;
                 case "Bicycle":
-                    return VehicleCategory.Motorcycle;
+                    return VehicleCategory.TWOWHEELED;
             }
-            return VehicleCategory.Unknown;
+            return VehicleCategory.UNKNOWN;
         }
 
         /// <summary>
@@ -292,12 +292,12 @@ namespace ZenviLorManaged.Parser.Hanwha
         /// </summary>
         static Gender GetGender(string p_Gender)
         {
-            var ret = Gender.Unknown;
+            var ret = Gender.UNKNOWN;
             if (p_Gender == "Male")
-                ret = Gender.Male;
+                ret = Gender.MALE;
 
             if (p_Gender == "Female")
-                ret = Gender.Female;
+                ret = Gender.FEMALE;
 
             return ret;
         }
@@ -315,7 +315,7 @@ namespace ZenviLorManaged.Parser.Hanwha
 
         /// <summary>
         /// One ColorProperty is produced per cluster, preserving order and duplicates. Unlisted
-        /// names become Unclassified. A null array gives an empty list.
+        /// names become UNKNOWN. A null array gives an empty list.
         /// </summary>
         static List<ColorProperty> GetColors(MetadataStreamVideoAnalyticsColorCluster[] p_Colors)
         {
@@ -324,35 +324,35 @@ namespace ZenviLorManaged.Parser.Hanwha
             {
                 foreach (var color_can in p_Colors)
                 {
-                    var color = ObjectColor.Unclassified;
+                    var color = ObjectColor.UNKNOWN;
                     switch (color_can.ColorString)
                     {
                         case "Black":
-                            color = ObjectColor.Black;
+                            color = ObjectColor.BLACK;
                             break;
                         case "Gray":
-                            color = ObjectColor.Gray;
+                            color = ObjectColor.GRAY;
                             break;
                         case "White":
-                            color = ObjectColor.White;
+                            color = ObjectColor.WHITE;
                             break;
                         case "Red":
-                            color = ObjectColor.Red;
+                            color = ObjectColor.RED;
                             break;
                         case "Orange":
-                            color = ObjectColor.Orange;
+                            color = ObjectColor.ORANGE;
                             break;
                         case "Yellow":
-                            color = ObjectColor.Yellow;
+                            color = ObjectColor.YELLOW;
                             break;
                         case "Green":
-                            color = ObjectColor.Green;
+                            color = ObjectColor.GREEN;
                             break;
                         case "Blue":
-                            color = ObjectColor.Blue;
+                            color = ObjectColor.BLUE;
                             break;
                         case "Purple":
-                            color = ObjectColor.Purple;
+                            color = ObjectColor.PURPLE;
                             break;
                     }
                     ret.Add(new ColorProperty(null, color));
@@ -366,14 +366,14 @@ namespace ZenviLorManaged.Parser.Hanwha
             // Matching is case-insensitive. A null argument throws here, so Length must be present
             // in the XML.
             p_Length = p_Length.ToLower();
-            var ret = Length.Unknown;
+            var ret = Length.UNKNOWN;
             switch (p_Length)
             {
                 case "short":
-                    ret = Length.Short;
+                    ret = Length.SHORT;
                     break;
                 case "long":
-                    ret = Length.Long;
+                    ret = Length.LONG;
                     break;
             }
             return ret;

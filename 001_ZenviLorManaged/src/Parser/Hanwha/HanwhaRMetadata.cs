@@ -312,4 +312,190 @@ namespace ZenviLorManaged.Parser.Hanwha
             }
         }
     }
+
+    [System.SerializableAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://www.onvif.org/ver10/schema")]
+    [System.Xml.Serialization.XmlRootAttribute(Namespace = "http://www.onvif.org/ver10/schema", IsNullable = false)]
+    public class MetadataStream
+    {
+        public MetadataStreamVideoAnalytics VideoAnalytics { get; set; }
+    }
+
+    [System.SerializableAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://www.onvif.org/ver10/schema")]
+    public class MetadataStreamVideoAnalytics
+    {
+        public MetadataStreamVideoAnalyticsFrame Frame { get; set; }
+    }
+
+    [System.SerializableAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://www.onvif.org/ver10/schema")]
+    public class MetadataStreamVideoAnalyticsFrameTransformation
+    {
+        public MetadataStreamVideoAnalyticsPoint Translate { get; set; }
+
+        public MetadataStreamVideoAnalyticsPoint Scale { get; set; }
+    }
+
+    [System.SerializableAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://www.onvif.org/ver10/schema")]
+    public class MetadataStreamVideoAnalyticsObjectShape
+    {
+        public MetadataStreamVideoAnalyticsBoundingBox BoundingBox { get; set; }
+
+        public MetadataStreamVideoAnalyticsPoint CenterOfGravity { get; set; }
+    }
+
+    [System.SerializableAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://www.onvif.org/ver10/schema")]
+    public class MetadataStreamVideoAnalyticsBoundingBox
+    {
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public decimal left { get; set; }
+
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public decimal top { get; set; }
+
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public decimal right { get; set; }
+
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public decimal bottom { get; set; }
+    }
+
+    [System.SerializableAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://www.onvif.org/ver10/schema")]
+    public class MetadataStreamVideoAnalyticsObjectClass
+    {
+        public MetadataStreamVideoAnalyticsObjectClassType Type { get; set; }
+    }
+
+    /// <summary>
+    /// A class or type name as element text, with the camera's confidence (0..1) as attribute.
+    /// </summary>
+    [System.SerializableAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://www.onvif.org/ver10/schema")]
+    public class MetadataStreamVideoAnalyticsObjectClassType
+    {
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public decimal Likelihood { get; set; }
+
+        [System.Xml.Serialization.XmlTextAttribute()]
+        public string Value { get; set; }
+    }
+
+    [System.SerializableAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://www.onvif.org/ver10/schema")]
+    public class MetadataStreamVideoAnalyticsFrameObjectAppearanceVehicleInfo
+    {
+        public MetadataStreamVideoAnalyticsObjectClassType Type { get; set; }
+
+        [System.Xml.Serialization.XmlArrayItemAttribute("ColorCluster", IsNullable = false)]
+        public MetadataStreamVideoAnalyticsColorCluster[] Color { get; set; }
+    }
+
+    [System.SerializableAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://www.onvif.org/ver10/schema")]
+    public class MetadataStreamVideoAnalyticsFrameObjectAppearanceHumanFace
+    {
+        public string Gender { get; set; }
+
+        public string AgeType { get; set; }
+
+        public MetadataStreamVideoAnalyticsFrameObjectAppearanceHumanFaceAccessory Accessory { get; set; }
+    }
+
+    [System.SerializableAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://www.onvif.org/ver10/schema")]
+    public class MetadataStreamVideoAnalyticsFrameObjectAppearanceHumanFaceAccessory
+    {
+        public MetadataStreamVideoAnalyticsWear Hat { get; set; }
+
+        public MetadataStreamVideoAnalyticsWear Mask { get; set; }
+
+        public MetadataStreamVideoAnalyticsWear Opticals { get; set; }
+    }
+
+    [System.SerializableAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://www.onvif.org/ver10/schema")]
+    public class MetadataStreamVideoAnalyticsWear
+    {
+        public bool Wear { get; set; }
+    }
+
+    [System.SerializableAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://www.onvif.org/ver10/schema")]
+    public class MetadataStreamVideoAnalyticsFrameObjectAppearanceHumanBody
+    {
+        public string Gender { get; set; }
+
+        public MetadataStreamVideoAnalyticsFrameObjectAppearanceHumanBodyClothing Clothing { get; set; }
+
+        public MetadataStreamVideoAnalyticsFrameObjectAppearanceHumanBodyBelonging Belonging { get; set; }
+    }
+
+    [System.SerializableAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://www.onvif.org/ver10/schema")]
+    public class MetadataStreamVideoAnalyticsFrameObjectAppearanceHumanBodyClothing
+    {
+        public MetadataStreamVideoAnalyticsWear Hat { get; set; }
+
+        public MetadataStreamVideoAnalyticsFrameObjectAppearanceHumanBodyClothingPiece Tops { get; set; }
+
+        public MetadataStreamVideoAnalyticsFrameObjectAppearanceHumanBodyClothingPiece Bottoms { get; set; }
+    }
+
+    /// <summary>
+    /// Tops or bottoms: the length as text (Short or Long) and the colors.
+    /// </summary>
+    [System.SerializableAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://www.onvif.org/ver10/schema")]
+    public class MetadataStreamVideoAnalyticsFrameObjectAppearanceHumanBodyClothingPiece
+    {
+        public string Length { get; set; }
+
+        [System.Xml.Serialization.XmlArrayItemAttribute("ColorCluster", IsNullable = false)]
+        public MetadataStreamVideoAnalyticsColorCluster[] Color { get; set; }
+    }
+
+    [System.SerializableAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://www.onvif.org/ver10/schema")]
+    public class MetadataStreamVideoAnalyticsFrameObjectAppearanceHumanBodyBelonging
+    {
+        public MetadataStreamVideoAnalyticsFrameObjectAppearanceHumanBodyBelongingBag Bag { get; set; }
+    }
+
+    [System.SerializableAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://www.onvif.org/ver10/schema")]
+    public class MetadataStreamVideoAnalyticsFrameObjectAppearanceHumanBodyBelongingBag
+    {
+        public string Category { get; set; }
+    }
+
+    /// <summary>
+    /// One color of an object, named by the camera (Black, Gray, White, Red, ...).
+    /// </summary>
+    [System.SerializableAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true, Namespace = "http://www.onvif.org/ver10/schema")]
+    public class MetadataStreamVideoAnalyticsColorCluster
+    {
+        public string ColorString { get; set; }
+    }
 }
