@@ -2,6 +2,7 @@ using System;
 
 using Ace;
 using Ace.Ats;
+using Ace.Communication;
 
 using LANBENEX.Managed.Common;
 using LANBENEX.Managed.Common.Ats;

@@ -3,6 +3,7 @@ using System.Linq;
 
 using Ace;
 using Ace.Ats;
+using Ace.Communication;
 
 using LANBENEX.Managed.Common;
 using LANBENEX.Managed.Ats.Response;

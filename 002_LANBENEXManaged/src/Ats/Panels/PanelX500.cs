@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Ace;
 using Ace.Ats;
+using Ace.Communication;
 using LANBENEX.Managed.Ats.Response;
 using LANBENEX.Managed.Ats.Server;
 using LANBENEX.Managed.Common;
@@ -150,7 +151,7 @@ namespace LANBENEX.Managed.Ats.Panels
             mess.SetProperty("userID", 0, userId);
 
             // This needs to be as Ace Communication requires all mandatory properties to be set
-            if (mess.GetPropertyStatus("userPin2", 0) != PropertyStatus.NotNull)
+            if (mess.GetPropertyStatus("userPin2", 0) != PropertyStatus.Ok)
             {
                 mess.SetProperty("userPin2", 0, string.Empty);
             }

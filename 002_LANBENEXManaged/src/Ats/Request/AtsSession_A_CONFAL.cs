@@ -24,7 +24,7 @@ namespace LANBENEX.Managed.Ats.Request
         #region Overrides
         protected override void FillCreateSessionRequest(IMessage request)
         {
-            if (request.GetPropertyStatus(string.Format("area.{0}", areaId)) != PropertyStatus.PresentWithValue)
+            if (request.GetPropertyStatus(string.Format("area.{0}", areaId)) != PropertyStatus.Ok)
             { request.SetProperty(string.Format("area.{0}", areaId), true); }
         }
         #endregion

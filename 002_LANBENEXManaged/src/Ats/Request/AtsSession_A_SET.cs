@@ -25,7 +25,7 @@ namespace LANBENEX.Managed.Ats.Request
         /// </summary>
         override protected void FillCreateSessionRequest(IMessage request)
         {
-            if (request.GetPropertyStatus("area." + areaId, 0) != PropertyStatus.WAS_SET)
+            if (request.GetPropertyStatus("area." + areaId, 0) != PropertyStatus.Ok)
             {
                 request.SetProperty("area." + areaId, 0, true);
             }

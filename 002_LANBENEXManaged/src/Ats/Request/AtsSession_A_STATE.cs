@@ -20,7 +20,7 @@ namespace LANBENEX.Managed.Ats.Request
         {
             // The area flag is written only when it was not already set, so a value set earlier is
             // kept.
-            if (request.GetPropertyStatus("area." + areaId, 0) != PropertyStatus.WAS_SET)
+            if (request.GetPropertyStatus("area." + areaId, 0) != PropertyStatus.Ok)
             {
                 request.SetProperty("area." + areaId, 0, true);
             }

@@ -26,7 +26,7 @@ namespace LANBENEX.Managed.Ats.Request
         {
             // Sets the area flag only when it has no value yet, so a value already on the request
             // is kept.
-            if (request.GetPropertyStatus(string.Format("area.{0}", areaId)) != PropertyStatus.PresentWithValue)
+            if (request.GetPropertyStatus(string.Format("area.{0}", areaId)) != PropertyStatus.Ok)
             { request.SetProperty(string.Format("area.{0}", areaId), true); }
         }
         #endregion

@@ -25,7 +25,7 @@ namespace LANBENEX.Managed.Ats.Request
         protected override void FillCreateSessionRequest(IMessage request)
         {
             // Leaves an area flag that already has a value untouched and only adds a missing one.
-            if (request.GetPropertyStatus(string.Format("area.{0}", areaId)) != PropertyStatus.PresentWithValue)
+            if (request.GetPropertyStatus(string.Format("area.{0}", areaId)) != PropertyStatus.Ok)
             { request.SetProperty(string.Format("area.{0}", areaId), true); }
         }
         #endregion

@@ -27,7 +27,7 @@ namespace LANBENEX.Managed.Ats.Request
             // If area is 0 we have a panel level operation, we don't need to create a session area
             if (areaId > 0)
             {
-                if (request.GetPropertyStatus(string.Format("area.{0}", areaId)) != PropertyStatus.PresentWithValue)
+                if (request.GetPropertyStatus(string.Format("area.{0}", areaId)) != PropertyStatus.Ok)
                 { request.SetProperty(string.Format("area.{0}", areaId), true); }
             }
         }

@@ -22,7 +22,7 @@ namespace LANBENEX.Managed.Ats.Request
         protected override void FillCreateSessionRequest(IMessage request)
         {
             // Sets the area flag only when it has no value yet.
-            if (request.GetPropertyStatus(string.Format("area.{0}", areaId)) != PropertyStatus.PresentWithValue)
+            if (request.GetPropertyStatus(string.Format("area.{0}", areaId)) != PropertyStatus.Ok)
             { request.SetProperty(string.Format("area.{0}", areaId), true); }
         }
         #endregion

@@ -21,7 +21,7 @@ namespace LANBENEX.Managed.Ats.Response
       /// Passes aux straight through as the third argument, which callers use to request a target
       /// type.
       /// </summary>
-      protected object GetProperty(string id, object aux)
+      protected object GetProperty(string id, Type aux)
       {
          return response.GetProperty(id, 0, aux);
       }
