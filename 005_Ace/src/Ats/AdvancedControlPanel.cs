@@ -252,7 +252,7 @@ namespace Ace.Ats
             // Events are delivered in order, off the channel's thread, so a listener may send.
             lock (mutex)
             {
-                events = events.ContinueWith(_ => Deliver(message));
+                events = events.ContinueWith(_ => Deliver(message), TaskScheduler.Default);
             }
         }
 

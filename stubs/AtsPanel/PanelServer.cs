@@ -1,0 +1,119 @@
+// Stands in for the ATS alarm panel (a device): listens on 127.0.0.1 and serves several client
+// connections at once. Tests start it in-process; Program starts it from the command line.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Ace;
+using Ace.Messages;
+
+namespace Stubs.AtsPanel
+{
+    public sealed class PanelServer : IDisposable
+    {
+        public const int FaultUnknownRequest = 1;
+        public const int FaultAccessDenied = 2;
+        public const int FaultBadRequest = 3;
+
+        private readonly TcpListener listener;
+        private readonly List<PanelConnection> connections = new List<PanelConnection>();
+        private int uniqueId;
+        private volatile bool stopped;
+
+        /// <summary>
+        /// Listens at once; port 0 takes a free port, which Port then tells.
+        /// </summary>
+        public PanelServer(PanelModel model, int port)
+        {
+            Model = model;
+            Factory = MessageDriverLoader.LoadDriver(new MemoryStream(Encoding.UTF8.GetBytes("<driver />"))).CreateFactory();
+            listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            _ = Accept();
+        }
+
+        public PanelModel Model { get; }
+        public int Port { get; }
+
+        /// <summary>
+        /// False makes the panel read requests and answer none, like a panel that has gone quiet.
+        /// </summary>
+        public bool Answering { get; set; } = true;
+
+        internal IMessageFactory Factory { get; }
+
+        /// <summary>
+        /// Pushes a msg.MONITOR event to every connection that monitors.
+        /// </summary>
+        public void Notify(int eventId, int eventSource, int sourceId, int? area = null)
+        {
+            IMessage message = Factory.CreateMessage("msg.MONITOR");
+            message.SetProperty("timeStamp", DateTime.Now);
+            message.SetProperty("unique_id", Interlocked.Increment(ref uniqueId));
+            message.SetProperty("logType", 0);
+            message.SetProperty("event_ID", eventId);
+            message.SetProperty("event_source", eventSource);
+            message.SetProperty("source_ID", sourceId);
+            if (area != null)
+            {
+                message.SetProperty("Area", area.Value);
+            }
+
+            foreach (PanelConnection connection in Connections())
+            {
+                connection.Push(message);
+            }
+        }
+
+        public void Dispose()
+        {
+            stopped = true;
+            listener.Stop();
+            foreach (PanelConnection connection in Connections())
+            {
+                connection.Dispose();
+            }
+        }
+
+        internal void Remove(PanelConnection connection)
+        {
+            lock (connections)
+            {
+                connections.Remove(connection);
+            }
+        }
+
+        private PanelConnection[] Connections()
+        {
+            lock (connections)
+            {
+                return connections.ToArray();
+            }
+        }
+
+        private async Task Accept()
+        {
+            try
+            {
+                while (true)
+                {
+                    var connection = new PanelConnection(this, await listener.AcceptSocketAsync());
+                    lock (connections)
+                    {
+                        connections.Add(connection);
+                    }
+                    connection.Start();
+                }
+            }
+            catch (Exception) when (stopped)
+            {
+                // Dispose stopped the listener.
+            }
+        }
+    }
+}
