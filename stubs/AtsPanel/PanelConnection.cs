@@ -115,7 +115,7 @@ namespace Stubs.AtsPanel
                 case "device.disconnect": user = null; monitoring = false; return Reply("return.void");
                 case "start.MONITOR": monitoring = true; return Reply("return.void");
                 case "stop.MONITOR": monitoring = false; return Reply("return.void");
-                default: return Fault(PanelServer.FaultUnknownRequest);
+                default: return AnswerPanel(request);
             }
         }
 

@@ -21,7 +21,6 @@ namespace Stubs.AtsPanel
 
         private readonly TcpListener listener;
         private readonly List<PanelConnection> connections = new List<PanelConnection>();
-        private int uniqueId;
         private volatile bool stopped;
 
         /// <summary>
@@ -48,25 +47,32 @@ namespace Stubs.AtsPanel
         internal IMessageFactory Factory { get; }
 
         /// <summary>
-        /// Pushes a msg.MONITOR event to every connection that monitors.
+        /// Logs the event and pushes it as msg.MONITOR to every connection that monitors.
         /// </summary>
-        public void Notify(int eventId, int eventSource, int sourceId, int? area = null)
+        public void Notify(int eventId, int eventSource, int sourceId, int? area = null, string text = "")
         {
-            IMessage message = Factory.CreateMessage("msg.MONITOR");
-            message.SetProperty("timeStamp", DateTime.Now);
-            message.SetProperty("unique_id", Interlocked.Increment(ref uniqueId));
-            message.SetProperty("logType", 0);
-            message.SetProperty("event_ID", eventId);
-            message.SetProperty("event_source", eventSource);
-            message.SetProperty("source_ID", sourceId);
-            if (area != null)
+            PanelLogRecord record;
+            lock (Model)
             {
-                message.SetProperty("Area", area.Value);
+                record = Model.AddLog(eventId, eventSource, sourceId, area, text);
             }
+            IMessage message = Factory.CreateMessage("msg.MONITOR");
+            record.Write(message);
 
             foreach (PanelConnection connection in Connections())
             {
                 connection.Push(message);
+            }
+        }
+
+        /// <summary>
+        /// Closes every client connection, as a panel that drops its line; the listener stays.
+        /// </summary>
+        public void DropConnections()
+        {
+            foreach (PanelConnection connection in Connections())
+            {
+                connection.Dispose();
             }
         }
 
