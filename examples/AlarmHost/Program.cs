@@ -43,7 +43,7 @@ unsafe
         Print("GetConfiguration", ExportClass.GetConfiguration(id, out DeviceConfiguration configuration), configuration?.ToJsonString());
         Print("GetStates", ExportClass.GetStates(id, out DeviceState state), state?.ToJsonString());
         Print($"ExecuteCommand {args[4]} {args[5]} {args[6]}", ExportClass.ExecuteCommand(id, 1, args[4], args[5], args[6]), null);
-        var log = Path.GetFullPath("AlarmHost.log.csv");
+        var log = Path.Combine(Path.GetTempPath(), "AlarmHost.log.csv");
         Print("DownloadLog " + log, ExportClass.DownloadLog(id, log), null);
         Print("AddUser", ExportClass.AddUser(id, File.ReadAllText(args[7]), out int userId), "userId=" + userId);
         Print("GetUsers", ExportClass.GetUsers(id, out UserList users), users?.ToJsonString());
