@@ -106,6 +106,9 @@ namespace Program.Tests.LANBENEXManaged
         public void CreatedCentreMonitorsAndPassesPanelEventsToTheHost()
         {
             Create();
+            // The controller connection is answered in order: monitoring has started once this
+            // returns.
+            States();
 
             // Event sources 2 and 4: APPOBJ_AREA, an object, and APPOBJ_DGP, which is not one.
             server.Notify(0, 2, 1, 1, "area event");
@@ -221,7 +224,7 @@ namespace Program.Tests.LANBENEXManaged
         public void EntryPointsAnswerAnUnknownCentreAndANonNumericId()
         {
             Assert.Equal((int)AtsResultTypeMethod.MissingCenter, ExportClass.ExecuteCommand(id, ControllerUser, "Zone", "1", "Inhibit").resultCode);
-            Assert.StartsWith("error ExecuteCommand: ", Expect("error "));
+            Expect("error ExecuteCommand: ");
             Assert.Equal((int)AtsResultTypeMethod.MissingCenter, ExportClass.GetStates(id, out _).resultCode);
             Assert.Equal((int)AtsResultTypeMethod.ArgumentError, ExportClass.ExecuteCommand(id, ControllerUser, "Zone", "one", "Inhibit").resultCode);
         }
