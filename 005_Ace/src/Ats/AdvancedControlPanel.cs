@@ -117,7 +117,7 @@ namespace Ace.Ats
                 this.channel = channel;
                 this.ownsChannel = ownsChannel;
                 this.online = true;
-                this.messageChannel = new MessageChannel(channel, FactoryFor, OnReceived, OnFailed);
+                this.messageChannel = new MessageChannel(channel, FactoryFor, OnReceived, EndWaitingSends);
             }
         }
 
@@ -128,14 +128,12 @@ namespace Ace.Ats
         {
             MessageChannel closing;
             Timer timer;
-            SendOperation[] waiting;
             lock (mutex)
             {
                 closing = messageChannel;
                 messageChannel = null;
                 timer = pingTimer;
                 pingTimer = null;
-                waiting = operations.Values.ToArray();
             }
 
             timer?.Dispose();
@@ -144,10 +142,7 @@ namespace Ace.Ats
             {
                 (channel as IDisposable)?.Dispose();
             }
-            foreach (SendOperation operation in waiting)
-            {
-                operation.Complete(null, new ObjectDisposedException(GetType().Name));
-            }
+            EndWaitingSends(new ObjectDisposedException(GetType().Name));
         }
 
         public void Dispose()
@@ -272,7 +267,10 @@ namespace Ace.Ats
             }
         }
 
-        private void OnFailed(Exception exception)
+        /// <summary>
+        /// Ends every send still waiting with the error: a channel failure or Close.
+        /// </summary>
+        private void EndWaitingSends(Exception exception)
         {
             SendOperation[] waiting;
             lock (mutex)
