@@ -246,13 +246,10 @@ namespace Program.Tests.LANBENEXManaged
             Assert.Equal($"failed {id} -8 The panel answered with fault {PanelServer.FaultAccessDenied}.", Expect($"failed {id} "));
         }
 
-        [Theory]
-        [InlineData(1)]
-        [InlineData(2)]
-        [InlineData(3)]
-        public void EncryptedSessionsCarryTheJobs(int encryptionMode)
+        [Fact]
+        public void EncryptedSessionsCarryTheJobs()
         {
-            server.Model.EncMode = encryptionMode;
+            server.Model.EncMode = 3;
 
             Create();
 

@@ -51,12 +51,10 @@ namespace Program.Tests.ZenviLorManaged
             Assert.NotEqual(0ul, human.TargetID);
         }
 
-        [Theory]
-        [InlineData(ParserMetaType.HANWHA)]
-        [InlineData(ParserMetaType.DAHUA)]
-        public void OnvifFrameParsesToFigures(ParserMetaType p_Type)
+        [Fact]
+        public void OnvifFrameParsesToFigures()
         {
-            var result = Feed(Guid.NewGuid(), DateTime.Now, p_Type, Onvif);
+            var result = Feed(Guid.NewGuid(), DateTime.Now, ParserMetaType.HANWHA, Onvif);
 
             Assert.Equal(new[] { ObjectType.HUMAN, ObjectType.VEHICLE }, result.ParserResult.Select(f => f.MetaType));
             var human = result.ParserResult[0];

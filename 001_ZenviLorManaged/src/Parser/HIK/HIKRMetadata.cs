@@ -239,8 +239,8 @@ namespace ZenviLorManaged.Parser.HIK
         }
 
         /// <summary>
-        /// Maps text to targetType: any value other than human or vehicle becomes unknown, and the
-        /// getter returns the enum name of the stored number.
+        /// Maps text to targetType: any value other than human, vehicle or nonMotor becomes unknown,
+        /// and the getter returns the enum name of the stored number.
         /// </summary>
         public string recognition {
             get
