@@ -31,10 +31,9 @@ namespace DaltaDor.RCData
             Items = new List<RCDataItem>();
         }
         /// <summary>
-        /// Loads straight from a file. Items is only assigned if LoadFromBytes reaches an add call,
-        /// so a missing, empty or unreadable file leaves Items null.
+        /// Loads straight from a file. A missing, empty or unreadable file leaves Items empty.
         /// </summary>
-        public RCData(string fileName)
+        public RCData(string fileName) : this()
         {
             LoadFromFile(fileName);
         }
@@ -786,13 +785,13 @@ namespace DaltaDor.RCData
         }
 
         /// <summary>
-        /// Builds the output in one buffer of size + 1 bytes; the extra byte is the final zero
-        /// terminator. A failing item is logged and the loop moves on to the next item with `index`
-        /// wherever that item stopped.
+        /// Builds the output in one buffer of GetSize() bytes, which counts the final zero
+        /// terminator and the zero prefix of each raw item. A failing item is logged and the loop
+        /// moves on to the next item with `index` wherever that item stopped.
         /// </summary>
         public byte[] WriteToBytes()
         {
-            byte[] serializedArray = new byte[size + 1];
+            byte[] serializedArray = new byte[GetSize()];
             int index = 0;
 
             byte boolTrue = 1;

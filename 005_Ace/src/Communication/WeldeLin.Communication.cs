@@ -531,11 +531,10 @@ namespace Ace.Communication
                 if (escapePromptDelay > 0)
                 {
                     // Guard time before the escape. With a 1000 ms delay and a last data write 300
-                    // ms ago, this sleeps 700 ms. An elapsed value of zero or less, as after a
-                    // TickCount wrap, skips the sleep.
+                    // ms ago, this sleeps 700 ms; a write in the same tick sleeps the whole delay.
                     Int32 elapsed = Environment.TickCount - lastDataLinkWriteTimestamp;
 
-                    if (elapsed > 0 && elapsed < escapePromptDelay)
+                    if (elapsed >= 0 && elapsed < escapePromptDelay)
                     {
                         Thread.Sleep(escapePromptDelay - elapsed);
                     }
@@ -1052,8 +1051,6 @@ namespace Ace.Communication
             // Only the first address the DNS lookup returns is used.
             IPAddress address = Dns.GetHostAddresses(hostName)[0];
 
-            destination = new IPEndPoint(address, destinationPort);
-
             lock (mutex)
             {
                 if (listener != null)
@@ -1061,6 +1058,7 @@ namespace Ace.Communication
                     throw new InvalidOperationException(Errors.ChannelAlreadyOpen());
                 }
 
+                destination = new IPEndPoint(address, destinationPort);
                 listener = SharedUdpListener.Add(receivePort, this);
             }
         }

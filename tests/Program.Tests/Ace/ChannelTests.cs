@@ -85,6 +85,28 @@ namespace Program.Tests.Ace
         }
 
         [Fact]
+        public void ARefusedUdpOpenLeavesTheOpenChannelAsItWas()
+        {
+            int localPort = FreeUdpPort();
+
+            using (var peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            using (var channel = new UdpCommunicationChannel())
+            {
+                peer.Client.ReceiveTimeout = Timeout;
+                int peerPort = ((IPEndPoint)peer.Client.LocalEndPoint).Port;
+                channel.Open("127.0.0.1", peerPort, localPort);
+                Assert.Throws<InvalidOperationException>(() => channel.Open("127.0.0.2", peerPort, localPort));
+
+                channel.Write(Bytes("still"), 0, 5);
+                IPEndPoint from = null;
+                Assert.Equal("still", Encoding.Latin1.GetString(peer.Receive(ref from)));
+                channel.Close();
+            }
+
+            new UdpClient(localPort).Dispose();
+        }
+
+        [Fact]
         public void SerialPortChannelExchangesBytesOverALine()
         {
             var collector = new Collector();
@@ -155,6 +177,37 @@ namespace Program.Tests.Ace
                 far.Write("\r\nOK\r\n");
                 Assert.True(hangUp.Result);
                 Assert.Throws<InvalidOperationException>(() => modem.Write(Bytes("x"), 0, 1));
+            }
+        }
+
+        [Fact]
+        public void ModemHangUpRightAfterDataHoldsTheGuardTimeBeforeTheEscape()
+        {
+            var lines = new BlockingCollection<bool>();
+
+            using (var line = new SocatPair())
+            using (var modem = new ModemChannel())
+            using (SerialPort far = line.OpenFarEnd())
+            {
+                modem.OnLine += (sender, e) => lines.Add(e.DataMode);
+                modem.EscapePromptDelay = 300;
+                modem.Open(line.Near, 9600);
+                Dial(modem, far, lines);
+
+                var watch = Stopwatch.StartNew();
+                Task<long> escapedAfter = Task.Run(() =>
+                {
+                    ReadUntil(far, "+++");
+                    long elapsed = watch.ElapsedMilliseconds;
+                    far.Write("\r\nOK\r\n");
+                    ReadUntil(far, "ATH0\r");
+                    far.Write("\r\nOK\r\n");
+                    return elapsed;
+                });
+                modem.Write(Bytes("data"), 0, 4);
+                Assert.True(modem.WriteCommand("ATH0\r", Timeout));
+
+                Assert.InRange(escapedAfter.Result, 280, Timeout);
             }
         }
 

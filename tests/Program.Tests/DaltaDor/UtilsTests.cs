@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using DaltaDor.LogWriter;
+using DaltaDor.RCData;
 using DaltaDor.Utils;
 using Xunit;
 
@@ -87,6 +88,26 @@ namespace Program.Tests.DaltaDor
             Assert.Equal(40, loaded.AIBenchamarkMilliSec);
             File.WriteAllText(Path.Combine(path, "MetaDebug.json"), "{ broken");
             Assert.Null(DebugFunctions.Load(path));
+        }
+
+        [Fact]
+        public void RCDataWithARawItemSavedToAFileLoadsBackWithEveryItem()
+        {
+            var path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            var record = new RCData();
+            record.WriteString("Name", "cam");
+            record.WriteRawData("Raw", new byte[] { 1, 2, 3 });
+            record.WriteInteger("Count", 7);
+            Assert.Equal(record.SaveToBytes(), record.WriteToBytes());
+            record.SaveToFile(path);
+
+            var loaded = new RCData(path);
+            File.Delete(path);
+
+            Assert.Equal(3, loaded.GetCount());
+            Assert.Equal("cam", loaded.ReadString("Name", null));
+            Assert.Equal(new byte[] { 1, 2, 3 }, loaded.ReadRawData("Raw"));
+            Assert.Equal(7, loaded.ReadInteger("Count", 0));
         }
     }
 }
