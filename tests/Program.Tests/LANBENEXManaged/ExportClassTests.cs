@@ -170,6 +170,21 @@ namespace Program.Tests.LANBENEXManaged
         }
 
         [Fact]
+        public void AZoneCommandIsLetThroughTheAreasOfTheUsersGroup()
+        {
+            // User 3's group holds area 2 alone: zone 4 lies in area 2, zone 1 in area 1.
+            server.Model.UserGroups.Single(g => g.Index == 2).Areas = new List<int> { 2 };
+            Create();
+
+            Assert.Equal(0, ExportClass.ExecuteCommand(id, 3, "Zone", "4", "Inhibit").resultCode);
+            Assert.Equal(-5, ExportClass.ExecuteCommand(id, 3, "Zone", "1", "Inhibit").resultCode);
+
+            var zones = States().States[ExternalAlarmObjectType.Zone];
+            Assert.Contains("ZNEV_INHIBIT", zones["4"]);
+            Assert.DoesNotContain("ZNEV_INHIBIT", zones["1"]);
+        }
+
+        [Fact]
         public void DownloadLogWritesEachRecordOnceAsCsv()
         {
             Create();

@@ -605,9 +605,9 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
         /// <summary>
         /// Finds an area that contains the zone and is reachable through one of the user's groups.
         /// Requires deviceConfigurationBackup, atsUsers and atsUserGroups to be loaded. Candidate
-        /// areas are the numbers 1 up to the size of each group's area list, not the entries of
-        /// that list. Area ids are compared as strings. For example, with zone 5 in areas "2" and
-        /// "3" and a group whose list has 4 entries, the result is 2.
+        /// areas are the entries of each group's area list, in order. Area ids are compared as
+        /// strings. For example, with zone 5 in areas "2" and "3" and a group whose list is
+        /// [3, 4], the result is 3.
         /// </summary>
         private bool TryGetFirstAreaIdForZone(int userId, int zoneId, out int firstAreaId)
         {
@@ -635,7 +635,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
                 // skipped.
                 if (atsUserGroups.TryGetValue(item.ToString(), out AtsUserGroup atsUserGroup))
                 {
-                    for (int i = 1; i <= atsUserGroup.UserGroupAreaList.Count; i++)
+                    foreach (int i in atsUserGroup.UserGroupAreaList)
                     {
                         if (assignedAreaList.Contains(i.ToString()) && !checkedAreas.Contains(i))
                         {
