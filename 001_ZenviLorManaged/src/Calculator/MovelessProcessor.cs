@@ -69,10 +69,12 @@ namespace ZenviLorManaged.Calculator
             int movelessTimeMs =(int)((p_Detector.ViolationTimeSec+p_Detector.MovelessTime)*1000);
             if (p_Meta.MovelessTime - (movelessTimeMs)> 0)
             {
-                //Restore moveless time!
-                p_Meta.CenterTimeStamp = p_Meta.CenterTimeStamp.AddMilliseconds(-p_Meta.MovelessTime);
+                // The event takes the time at which the object stopped, on a copy: the element
+                // stays the life's own, with its own time.
+                var stoppedMeta = p_Meta.CreateFrom(p_Meta.Center, p_Meta.CenterTimeStamp.AddMilliseconds(-p_Meta.MovelessTime));
+                stoppedMeta.MovelessTime = p_Meta.MovelessTime;
 
-                foreach (var result in CreateResult(p_Detector, new List<Meta.MetaElement> { p_Meta }, p_Mlp, false, p_LiveProcessor, p_CanRestore))
+                foreach (var result in CreateResult(p_Detector, new List<Meta.MetaElement> { stoppedMeta }, p_Mlp, false, p_LiveProcessor, p_CanRestore))
                 {
                     p_Result.Add(result);
                 }

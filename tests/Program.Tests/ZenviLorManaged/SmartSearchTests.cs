@@ -94,6 +94,29 @@ namespace Program.Tests.ZenviLorManaged
             Assert.Equal((walker, EventType.Signal), (evt.ResultList[0].TargetID, evt.ResultList[0].EventType));
         }
 
+        /// <summary>
+        /// A person stands still for 9 s under a live Moveless detector: the stored search with the
+        /// same detector finds the event at the time the live one gave.
+        /// </summary>
+        [Fact]
+        public void LiveMovelessEventLeavesTheStoredLifeItsTimes()
+        {
+            var camera = Guid.NewGuid();
+            var start = DateTime.Now;
+            var mask = new List<SPoint> { new SPoint(3000, 1500), new SPoint(6800, 1500), new SPoint(6800, 5000), new SPoint(3000, 5000) };
+            var moveless = Detector(camera, new MovelessLiveDetector { Mask = mask, MovelessTime = 2 });
+            Assert.True(AddLiveDetector(moveless));
+
+            var still = FeedTrack(camera, 1, "human", start, Enumerable.Repeat((300, 200), 91).ToArray());
+            var live = WaitLiveEvent(moveless.DetectorID).ResultList[0];
+            Assert.True(DllWrapper.StopMetaStorage() && DllWrapper.StartMetaStorage());
+            var stored = ExecuteQuery(Detector(camera, new MovelessDetector { Mask = mask, MovelessTime = 2 }), start.AddSeconds(-1), start.AddSeconds(10)).ResultList;
+
+            Assert.Equal(still, live.TargetID);
+            Assert.Equal(still, Assert.Single(stored).TargetID);
+            Assert.InRange((stored[0].Timestamp - live.Timestamp).TotalMilliseconds, -100, 100);
+        }
+
         [Fact]
         public void GetLiveDetectorsListsWhatWasAddedModifiedAndRemoved()
         {
