@@ -21,8 +21,8 @@ namespace DaltaDor.RCData
         /// </summary>
         private int size = 0;
         /// <summary>
-        /// Counts raw items added through WriteRawData. Each one is written with one extra zero
-        /// byte before its data, which GetSize adds back.
+        /// Counts raw items, added through WriteRawData or read through WriteRawDataFromStream. Each
+        /// one is written with one extra zero byte before its data, which GetSize adds back.
         /// </summary>
         private int rawOptionsSize = 0;
         public List<RCDataItem> Items { get; private set; }
@@ -124,8 +124,8 @@ namespace DaltaDor.RCData
             size += rcitem.RcItem.size + (Name.Length + 6);
         }
         /// <summary>
-        /// Only this method counts toward rawOptionsSize, matching the extra zero byte written
-        /// before raw data.
+        /// Counts toward rawOptionsSize, as WriteRawDataFromStream does, matching the extra zero
+        /// byte written before raw data.
         /// </summary>
         public void WriteRawData(String Name, byte[] Value)
         {
@@ -147,6 +147,7 @@ namespace DaltaDor.RCData
             rcitem.RcName = Name;
             Items.Add(rcitem);
             size += rcitem.RcItem.size + (Name.Length + 6);
+            rawOptionsSize++;
         }
         public void WriteUTCTime(String Name, long Value)
         {

@@ -108,6 +108,7 @@ namespace Program.Tests.DaltaDor
             Assert.Equal("cam", loaded.ReadString("Name", null));
             Assert.Equal(new byte[] { 1, 2, 3 }, loaded.ReadRawData("Raw"));
             Assert.Equal(7, loaded.ReadInteger("Count", 0));
+            Assert.Equal(record.SaveToBytes(), loaded.WriteToBytes());
         }
     }
 }
