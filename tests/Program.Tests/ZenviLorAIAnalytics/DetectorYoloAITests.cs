@@ -101,6 +101,13 @@ namespace Program.Tests.ZenviLorAIAnalytics
 
             Assert.Equal("UNDETECTED", Assert.IsType<DescriptorUnknown>(Assert.Single(undetected)).UnknownType);
             Assert.Equal("NoImage", Assert.IsType<DescriptorUnknown>(Assert.Single(noImage)).UnknownType);
+
+            // A model that could not be loaded leaves the analyzer without one: an image then
+            // gives a result, not an exception.
+            Assert.ThrowsAny<Exception>(() => detector.LoadModel(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".onnx")));
+            Assert.Equal("UNDETECTED", Assert.IsType<DescriptorUnknown>(Assert.Single(Run(detector, Pixels(Picture)))).UnknownType);
+            using var bitmap = new Bitmap(Size, Size, PixelFormat.Format24bppRgb);
+            Assert.Equal("NoImage", Assert.IsType<DescriptorUnknown>(Assert.Single(detector.RunAnalyzer(bitmap))).UnknownType);
         }
 
         [Fact]

@@ -47,8 +47,8 @@ namespace ZenviLorAIAnalytics.Yolo
                 }
                 else
                 {
-                    // With no model, m_YoloObjectDetector and m_YoloUtil stay null, so any
-                    // RunAnalyzer call made before LoadModel cannot proceed.
+                    // With no model, m_YoloObjectDetector and m_YoloUtil stay null, so a
+                    // RunAnalyzer call made before LoadModel detects nothing.
                     Logger.WriteLog(LogLevel.WARN, $"Onnx model is not exist : {path}");
                 }
             }
@@ -116,13 +116,13 @@ namespace ZenviLorAIAnalytics.Yolo
             {
                 // The ROI is copied into the shared staging buffer, so the returned image depends
                 // on that region until it is overwritten.
-                var l_imageSharpImg = m_YoloUtil.ConvertBitmapToImageSharpImage(p_Image, p_Roi);
+                var l_imageSharpImg = m_YoloUtil?.ConvertBitmapToImageSharpImage(p_Image, p_Roi);
                 return RunAnalyzer(l_imageSharpImg);
             }
 
             public List<DescriptorBase> RunAnalyzer(Size p_ImageSize, nint p_ImagePtr, Rectangle p_Roi, int p_Stride)
             {
-                var l_imageSharpImg = m_YoloUtil.ConvertBitmapToImageSharpImage(p_ImageSize, p_ImagePtr, p_Roi, p_Stride);
+                var l_imageSharpImg = m_YoloUtil?.ConvertBitmapToImageSharpImage(p_ImageSize, p_ImagePtr, p_Roi, p_Stride);
                 return RunAnalyzer(l_imageSharpImg);
             }
 
@@ -185,8 +185,9 @@ namespace ZenviLorAIAnalytics.Yolo
                             // caller's frame buffer.
                             var clone = new Bitmap(image);
                             using (var gr = Graphics.FromImage(clone))
+                            using (var pen = new Pen(Brushes.White, 2))
                             {
-                                gr.DrawRectangle(new Pen(Brushes.White, 2), result.ObjectBound);
+                                gr.DrawRectangle(pen, result.ObjectBound);
                             }
 
                             // The file name joins target id, confidence or unknown type, and a
@@ -214,8 +215,9 @@ namespace ZenviLorAIAnalytics.Yolo
                 if (p_Image != null)
                 {
                     // Detection runs on the whole image given; p_Image.Width and Height are then
-                    // the reference for the centre distance.
-                    var result = m_YoloObjectDetector.Detect(p_Image);
+                    // the reference for the centre distance. Without a model the result is null,
+                    // which GetDescriptors reports as "UNDETECTED".
+                    var result = m_YoloObjectDetector?.Detect(p_Image);
                     resultDescriptors = GetDescriptors(result, p_Image.Width, p_Image.Height);
                 }
                 else

@@ -87,7 +87,7 @@ namespace ZenviLorAIAnalytics.Yolo
             var encoder = new BmpEncoder { BitsPerPixel = BmpBitsPerPixel.Pixel24 };
             if (img != null)
             {
-                img.Save(filename);
+                img.Save(filename, encoder);
             }
         }
         #endregion
