@@ -379,8 +379,13 @@ namespace Ace.Communication
                 // after the field has been cleared.
                 var tstream = (Stream) ar.AsyncState;
                 var read = tstream.EndRead(ar);
-                if (read > 0)
-                    DataReceived(rbuffer, 0, read);
+                // Zero bytes means the relay or the device closed the connection, so the channel
+                // closes and no further read is started.
+                if (read == 0) {
+                    Close();
+                    return;
+                }
+                DataReceived(rbuffer, 0, read);
                 BeginRead();
             }
             catch (Exception ex)

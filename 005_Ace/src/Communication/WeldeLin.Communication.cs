@@ -178,7 +178,7 @@ namespace Ace.Communication
 
         private readonly ResponseMatcher responseMatcher = new ResponseMatcher();
         private readonly ReceiveBuffer receiveBuffer = new ReceiveBuffer();
-        private readonly object internalMutex = new object();
+        private new readonly object internalMutex = new object();
         private readonly object writeMutex = new object();
 
         private EventHandler<ModemLineEventArgs> lineEvent;
@@ -283,9 +283,12 @@ namespace Ace.Communication
                 throw new ArgumentException(Errors.InvalidArgument());
             }
 
-            lock (internalMutex)
+            // The locks are taken in the order that Write (writeMutex, then the port's mutex) and
+            // Close or Dispose (the port's mutex, then this one's) take them.
+            lock (writeMutex)
             {
-                lock (writeMutex)
+                lock (base.internalMutex)
+                lock (internalMutex)
                 {
                     if (inDataMode)
                     {
@@ -303,11 +306,18 @@ namespace Ace.Communication
                     base.Write(commandBytes, 0, commandBytes.Length);
                     // The flag is set while internalMutex is still held. The reader thread cannot
                     // pulse until Wait releases the lock, so the reply cannot slip in before the
-                    // wait starts.
+                    // wait starts. It is cleared when the wait ends, so later lines are not stored.
                     escaping = true;
-                    // This returns true only if a non-echo response line was pulsed within the
-                    // timeout, and false if the timeout ran out.
-                    return Monitor.Wait(internalMutex, timeout);
+                    try
+                    {
+                        // This returns true only if a non-echo response line was pulsed within the
+                        // timeout, and false if the timeout ran out.
+                        return Monitor.Wait(internalMutex, timeout);
+                    }
+                    finally
+                    {
+                        escaping = false;
+                    }
                 }
             }
         }
@@ -671,7 +681,7 @@ namespace Ace.Communication
     {
         internal static readonly Encoding Iso88591Encoding = Encoding.GetEncoding(28591, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback);
 
-        private readonly object internalMutex = new object();
+        private protected readonly object internalMutex = new object();
         private readonly ICommunicationChannelListener parser;
         private Boolean disposed;
         private SerialPort serialPort;
@@ -948,7 +958,16 @@ namespace Ace.Communication
         {
             // These constructors create IPv4 sockets only.
             socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            socket.Connect(address, port);
+            try
+            {
+                socket.Connect(address, port);
+            }
+            catch
+            {
+                // A connect that fails leaves no channel to dispose, so the socket is released here.
+                socket.Dispose();
+                throw;
+            }
 
             Listen();
         }
@@ -956,7 +975,16 @@ namespace Ace.Communication
         public TcpCommunicationChannel(string host, int port)
         {
             socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            socket.Connect(host, port);
+            try
+            {
+                socket.Connect(host, port);
+            }
+            catch
+            {
+                // A connect that fails leaves no channel to dispose, so the socket is released here.
+                socket.Dispose();
+                throw;
+            }
 
             Listen();
         }

@@ -75,7 +75,8 @@ namespace Ace.UHS
         public X509Certificate Certificate { get { return certificate; } }
 
         /// <summary>Tests whether the specified SSL certificate is equal to the one provided for
-        /// <see cref="UhsCloud"/> instance, or a node in the certificate chain is equal.</summary>
+        /// <see cref="UhsCloud"/> instance, or a node in the certificate chain is equal, in a chain
+        /// whose only errors are an untrusted or missing root.</summary>
         public bool ValidateServerCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
             // The switch compares the exact flag value. A combination such as a name mismatch
@@ -87,6 +88,11 @@ namespace Ace.UHS
                     return true;
                 case SslPolicyErrors.RemoteCertificateChainErrors:
                     if (this.certificate != null) {
+                        // The pin stands in for a trusted root only: any other chain error, such
+                        // as an invalid signature or an expired certificate, rejects the chain.
+                        foreach (var status in chain.ChainStatus)
+                            if ((status.Status & ~(X509ChainStatusFlags.UntrustedRoot | X509ChainStatusFlags.PartialChain)) != 0)
+                                return false;
                         // GetCertHashString and Thumbprint both give the uppercase hex SHA-1 hash,
                         // so plain string equality matches the same certificate.
                         var expectection = this.certificate.GetCertHashString();

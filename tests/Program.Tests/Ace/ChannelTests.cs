@@ -4,12 +4,17 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Ace.Communication;
+using Ace.UHS;
 using Xunit;
 
 namespace Program.Tests.Ace
@@ -208,6 +213,106 @@ namespace Program.Tests.Ace
                 Assert.True(modem.WriteCommand("ATH0\r", Timeout));
 
                 Assert.InRange(escapedAfter.Result, 280, Timeout);
+            }
+        }
+
+        [Fact]
+        public void ModemCommandDuringACloseInDataModeWaitsForTheClose()
+        {
+            var lines = new BlockingCollection<bool>();
+
+            using (var line = new SocatPair())
+            using (SerialPort far = line.OpenFarEnd())
+            {
+                var modem = new ModemChannel();
+                modem.OnLine += (sender, e) => lines.Add(e.DataMode);
+                modem.EscapePromptDelay = 0;
+                modem.Open(line.Near, 9600);
+                Dial(modem, far, lines);
+
+                // The close escapes and waits for an OK that never comes; a command arrives meanwhile.
+                Task close = Task.Run(() => modem.Close());
+                ReadUntil(far, "+++");
+                Task<bool> command = Task.Run(() => modem.WriteCommand("AT\r", Timeout));
+
+                Assert.True(close.Wait(Timeout));
+                Assert.IsType<InvalidOperationException>(Assert.Throws<AggregateException>(() => command.Wait(Timeout)).InnerException);
+                modem.Dispose();
+            }
+        }
+
+        [Fact]
+        public void UhsChannelClosesWhenTheRelayClosesTheConnection()
+        {
+            var relay = new TcpListener(IPAddress.Loopback, 0);
+            relay.Start();
+            var cloud = new UhsCloud("https://127.0.0.1/", ((IPEndPoint)relay.LocalEndpoint).Port, "test", "1");
+            object relayData = default(UhsCommunicationChannel.RelayData);
+            typeof(UhsCommunicationChannel.RelayData).GetMethod("SetRelayServer", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(relayData, new object[] { "127.0.0.1" });
+            typeof(UhsCommunicationChannel.RelayData).GetMethod("SetWebKey", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(relayData, new object[] { "key" });
+
+            Task<int> served = Task.Run(() =>
+            {
+                using (Socket peer = relay.AcceptSocket())
+                {
+                    peer.ReceiveTimeout = Timeout;
+                    var buffer = new byte[4096];
+                    var command = new StringBuilder();
+                    while (!command.ToString().EndsWith("} }"))
+                    {
+                        command.Append(Encoding.Latin1.GetString(buffer, 0, peer.Receive(buffer)));
+                    }
+                    // The relay answers the connect command, then closes its side.
+                    peer.Send(Bytes("{}"));
+                    peer.Shutdown(SocketShutdown.Send);
+                    return peer.Receive(buffer);
+                }
+            });
+
+            using (var channel = new UhsCommunicationChannel(cloud))
+            {
+                channel.OpenRelay("00A1", (UhsCommunicationChannel.RelayData)relayData, 7700, false);
+                Assert.Equal(0, served.Result);
+            }
+
+            relay.Stop();
+        }
+
+        [Fact]
+        public void UhsCloudTakesThePinOnlyForAChainWithNoOtherError()
+        {
+            using (RSA caKey = RSA.Create(2048))
+            using (RSA leafKey = RSA.Create(2048))
+            using (RSA otherKey = RSA.Create(2048))
+            {
+                var caName = new X500DistinguishedName("CN=Pinned CA");
+                var caRequest = new CertificateRequest(caName, caKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+                using (X509Certificate2 ca = caRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30)))
+                {
+                    var cloud = new UhsCloud("https://127.0.0.1/", 7700, "test", "1", ca);
+                    var leafRequest = new CertificateRequest("CN=relay", leafKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                    var from = DateTimeOffset.UtcNow.AddHours(-1);
+                    var until = DateTimeOffset.UtcNow.AddDays(1);
+
+                    using (X509Certificate2 signed = leafRequest.Create(ca, from, until, new byte[] { 1 }))
+                    using (X509Certificate2 forged = leafRequest.Create(caName, X509SignatureGenerator.CreateForRSA(otherKey, RSASignaturePadding.Pkcs1), from, until, new byte[] { 2 }))
+                    {
+                        Assert.True(Validate(cloud, ca, signed));
+                        Assert.False(Validate(cloud, ca, forged));
+                    }
+                }
+            }
+        }
+
+        private static bool Validate(UhsCloud cloud, X509Certificate2 ca, X509Certificate2 leaf)
+        {
+            using (var chain = new X509Chain())
+            {
+                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                chain.ChainPolicy.ExtraStore.Add(ca);
+                Assert.False(chain.Build(leaf));
+                return cloud.ValidateServerCertificate(null, leaf, chain, SslPolicyErrors.RemoteCertificateChainErrors);
             }
         }
 
