@@ -44,7 +44,7 @@ namespace DaltaDor.RCData
         }
         /// <summary>
         /// Builds a List of the given element type. Class elements are read from nested containers;
-        /// value-type elements are taken directly from each item's value.
+        /// string and value-type elements are taken directly from each item's value.
         /// </summary>
         static IList GetList(RCData p_ListData, Type p_ItemType)
         {
@@ -52,7 +52,7 @@ namespace DaltaDor.RCData
 
             foreach (RCDataItem item in p_ListData.Items)
             {
-                if (p_ItemType.IsClass)
+                if (p_ItemType.IsClass && p_ItemType != typeof(string))
                 {
                     object subClassRC = DeserializeRCObject(item.RcItem.asRCData, p_ItemType);
                     res.Add(subClassRC);
@@ -146,8 +146,9 @@ namespace DaltaDor.RCData
                 }
                 if (RCDataDescriptor.IsRCDataObject(field.PropertyType))
                 {
-                    // A null nested object throws here, and the whole serialization fails.
-                    res.WriteRCData(rcname, ((RCDataSerializer)field.GetValue(obj)).SerializeData());
+                    // A null nested object is left out, as a null list element is.
+                    if (field.GetValue(obj) != null)
+                        res.WriteRCData(rcname, ((RCDataSerializer)field.GetValue(obj)).SerializeData());
                     continue;
                 }
                 if (field.PropertyType.IsGenericType && field.PropertyType.GetGenericTypeDefinition() == typeof(List<>))
@@ -185,8 +186,9 @@ namespace DaltaDor.RCData
         }
 
         /// <summary>
-        /// Null elements are skipped. Class elements must derive from RCDataSerializer, since they
-        /// are cast with `as` and then called. A null list yields an empty container.
+        /// Null elements are skipped. RCDataSerializer elements and nested lists become nested
+        /// containers; other elements, such as strings, are added by value. A null list yields an
+        /// empty container.
         /// </summary>
         public static RCData SerializeDataList(ICollection p_List)
         {
@@ -196,10 +198,14 @@ namespace DaltaDor.RCData
                 {
                     if(item != null)
                     {
-                        if (item.GetType().IsClass)
+                        if (item is RCDataSerializer)
                         {
                             RCData c = (item as RCDataSerializer).SerializeData();
                             res.AddRCObject(c);
+                        }
+                        else if (item is ICollection)
+                        {
+                            res.AddRCObject(SerializeDataList(item as ICollection));
                         }
                         else
                         {

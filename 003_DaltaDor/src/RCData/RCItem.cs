@@ -117,8 +117,8 @@ namespace DaltaDor.RCData
         }
 
         /// <summary>
-        /// The byte form uses the same 'G' flag as the Guid form, so asObject returns asGUID and
-        /// not these bytes.
+        /// The byte form uses the same 'G' flag as the Guid form and sets asGUID to the same value,
+        /// so asObject and ReadGUID return these bytes' Guid.
         /// </summary>
         public void SetAsGUID(byte[] Value)
         {
@@ -126,6 +126,7 @@ namespace DaltaDor.RCData
             size = 16;
             typeflag = 'G';
             asGUIDBytes = Value;
+            asGUID = new Guid(Value);
         }
 
         public void SetAsBoolean(bool Value)
@@ -153,8 +154,8 @@ namespace DaltaDor.RCData
         }
 
         /// <summary>
-        /// A read failure leaves asRawData unchanged while size still claims lenght; a short stream
-        /// gives fewer bytes than size says.
+        /// Size is the count of bytes read, which a short stream makes less than lenght. A read
+        /// failure clears the value and reaches the caller.
         /// </summary>
         public void SetAsRawDataFromStream(BinaryReader stream, int lenght)
         {
@@ -164,9 +165,13 @@ namespace DaltaDor.RCData
             try
             {
                 asRawData = stream.ReadBytes(lenght);
+                size = asRawData.Length;
             }
             catch (Exception)
             {
+                asRawData = null;
+                size = 0;
+                throw;
             }
         }
 
