@@ -133,8 +133,8 @@ namespace DaltaDor.RCData
 
 
         /// <summary>
-        /// Only the first RCDataIgnoreAttr declared directly on the type is kept; inherited ones
-        /// are not looked at.
+        /// The names of every RCDataIgnoreAttr declared directly on the type are kept together;
+        /// inherited ones are not looked at.
         /// </summary>
         private void CollectIgnoreProperty(System.Type p_baseType)
         {
@@ -143,7 +143,7 @@ namespace DaltaDor.RCData
                 var arrAttrs = System.Attribute.GetCustomAttributes(p_baseType, typeof(RCDataIgnoreAttr), false);
                 if (arrAttrs != null && arrAttrs.Length != 0)
                 {
-                    m_IgnoreAttributes.Add(p_baseType, (RCDataIgnoreAttr)arrAttrs[0]);
+                    m_IgnoreAttributes.Add(p_baseType, new RCDataIgnoreAttr(arrAttrs.SelectMany(a => ((RCDataIgnoreAttr)a).IgnoreList).ToArray()));
                 }
                 else
                 {
@@ -232,8 +232,7 @@ namespace DaltaDor.RCData
         {
             if (m_TypeAttributes.ContainsKey(p_BaseType))
             {
-                // A base type registered with a null list makes Where throw here.
-                var foundClass = m_TypeAttributes[p_BaseType].Where(a => a.ID == p_TypeStr).FirstOrDefault();
+                var foundClass = m_TypeAttributes[p_BaseType]?.Where(a => a.ID == p_TypeStr).FirstOrDefault();
                 if (foundClass != null)
                 {
                     return foundClass.MyType;
