@@ -38,14 +38,15 @@ namespace DaltaDor.RCData
             LoadFromFile(fileName);
         }
         /// <summary>
-        /// Releases nested item contents before clearing the list. After this, `size` still holds
-        /// the old total.
+        /// Releases nested item contents before clearing the list and its byte counts.
         /// </summary>
         public void Release()
         {
             for (int i = 0; i < Items.Count; i++)
                 Items[i].RcItem.Release();
             Items.Clear();
+            size = 0;
+            rawOptionsSize = 0;
         }
         public int GetCount()
         {
@@ -788,7 +789,7 @@ namespace DaltaDor.RCData
         /// <summary>
         /// Builds the output in one buffer of GetSize() bytes, which counts the final zero
         /// terminator and the zero prefix of each raw item. A failing item is logged and the loop
-        /// moves on to the next item with `index` wherever that item stopped.
+        /// moves on to the next item from where the failing one began.
         /// </summary>
         public byte[] WriteToBytes()
         {
@@ -804,6 +805,7 @@ namespace DaltaDor.RCData
                 string rcname = rcitem.RcName;
 
                 RCItem rcvalue = rcitem.RcItem;
+                int start = index;
                 try //foreach encodable item
                 {    //@, B, F, G, I, Q, S, T, W, X
 
@@ -877,6 +879,7 @@ namespace DaltaDor.RCData
                 }
                 catch (Exception ex)
                 {
+                    index = start;
                     LogWriter.Logger.WriteLog(ex, "Error in WriteToBytes()");
                 }
             }
@@ -890,8 +893,8 @@ namespace DaltaDor.RCData
 
         /// <summary>
         /// Stream-based writer using the same record layout as WriteToBytes, with the output
-        /// growing as needed. Item errors are ignored silently, and the partially written record
-        /// stays in the output.
+        /// growing as needed. A failing item is logged and its partially written record is cut
+        /// from the output.
         /// </summary>
         public byte[] SaveToBytes()
         {
@@ -903,6 +906,7 @@ namespace DaltaDor.RCData
                 string rcname = rcitem.RcName;
 
                 RCItem rcvalue = rcitem.RcItem;
+                long start = mem1.Position;
                 try //foreach encodable item
                 {    //@, B, F, G, I, Q, S, T, W, X
 
@@ -961,8 +965,10 @@ namespace DaltaDor.RCData
                         stream.Write(rcvalue.asRawData, 0, rcvalue.size);
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    mem1.SetLength(start);
+                    LogWriter.Logger.WriteLog(ex, "Error in SaveToBytes()");
                 }
             }
 
