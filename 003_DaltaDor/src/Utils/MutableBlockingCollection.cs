@@ -76,6 +76,7 @@ namespace DaltaDor.Utils
       lock (items)
       {
         items.Remove(item);
+        Monitor.PulseAll(items);
       }
     }
 
@@ -84,6 +85,7 @@ namespace DaltaDor.Utils
       lock (items)
       {
         items.Clear();
+        Monitor.PulseAll(items);
       }
     }
 

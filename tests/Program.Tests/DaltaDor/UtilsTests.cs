@@ -56,6 +56,28 @@ namespace Program.Tests.DaltaDor
         }
 
         [Fact]
+        public void MutableBlockingCollectionWakesABlockedAdderWhenItemsAreRemoved()
+        {
+            var queue = new MutableBlockingCollection<string>(2);
+            queue.Add("a");
+            queue.Add("b");
+            var adder = new Thread(() => queue.Add("c")) { IsBackground = true };
+            adder.Start();
+            Thread.Sleep(300);
+            queue.Remove("a");
+            Assert.Equal("b", queue.Take(10));
+            Assert.True(adder.Join(2000));
+
+            queue.Add("d");
+            adder = new Thread(() => queue.Add("e")) { IsBackground = true };
+            adder.Start();
+            Thread.Sleep(300);
+            queue.RemoveAll();
+            Assert.True(adder.Join(2000));
+            Assert.Equal(1, queue.Count());
+        }
+
+        [Fact]
         public void LongTimeTaskSchedulerRunsATaskOrItsTimeout()
         {
             var scheduler = new LongTimeTaskScheduler("test");
