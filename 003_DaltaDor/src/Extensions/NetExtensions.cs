@@ -74,18 +74,21 @@ namespace DaltaDor.Extensions
         }
 
         /// <summary>
-        /// The region is first clipped to the image; a region fully outside gives an empty
-        /// rectangle.
+        /// The region is first clipped to the image; a region fully outside gives null.
         /// </summary>
         unsafe public static Bitmap CropImage(this Bitmap p_ImageSource, Rectangle p_ROI)
         {
             p_ROI = Rectangle.Intersect(new Rectangle(0, 0, p_ImageSource.Width, p_ImageSource.Height), p_ROI);
-            // The output is always 24bpp, while bytes per pixel come from the source format, so
-            // rows only line up when the source is also 24bpp.
+            if (p_ROI.Width == 0 || p_ROI.Height == 0)
+            {
+                return null;
+            }
+            // The output is always 24bpp, and the source is locked in that format too, so rows
+            // line up whatever the source format.
             Bitmap _OutputImage = new Bitmap(p_ROI.Width, p_ROI.Height, PixelFormat.Format24bppRgb);
-            int _BytesPerPixel = Image.GetPixelFormatSize(p_ImageSource.PixelFormat) / 8;
+            int _BytesPerPixel = Image.GetPixelFormatSize(_OutputImage.PixelFormat) / 8;
 
-            BitmapData _SourceData = p_ImageSource.LockBits(new Rectangle(0, 0, p_ImageSource.Width, p_ImageSource.Height), ImageLockMode.ReadOnly, p_ImageSource.PixelFormat);
+            BitmapData _SourceData = p_ImageSource.LockBits(new Rectangle(0, 0, p_ImageSource.Width, p_ImageSource.Height), ImageLockMode.ReadOnly, _OutputImage.PixelFormat);
             BitmapData _DestData = _OutputImage.LockBits(new Rectangle(0, 0, _OutputImage.Width, _OutputImage.Height), ImageLockMode.ReadWrite, _OutputImage.PixelFormat);
             // Start address of the region: row offset by stride plus column offset in bytes, e.g.
             // X=4 at 3 bytes per pixel adds 12.

@@ -19,6 +19,10 @@ namespace Program.Tests.DaltaDor
             using var crop = source.CropImage(new Rectangle(3, 1, 10, 10));
             Assert.Equal(new Size(3, 3), crop.Size);
             Assert.Equal(Color.FromArgb(255, 10, 20, 30), crop.GetPixel(1, 1));
+            using var argbSource = new Bitmap(6, 4, PixelFormat.Format32bppArgb);
+            argbSource.SetPixel(4, 2, Color.FromArgb(255, 10, 20, 30));
+            using var argbCrop = argbSource.CropImage(new Rectangle(3, 1, 3, 3));
+            Assert.Equal(Color.FromArgb(255, 10, 20, 30), argbCrop.GetPixel(1, 1));
 
             using var argb = new Bitmap(3, 3, PixelFormat.Format32bppArgb);
             argb.SetImage(0x12345678);
