@@ -164,7 +164,7 @@ namespace DaltaDor.Meta.Descriptor.ObjectProperty
 
                     foreach (BaseProperty ioutProp in iOutProperty.Properties)
                     {
-                        SetPropertyValue(ioutProp.Name, p_InputProperty.Properties.Where(ip => ip.Name == ioutProp.Name).FirstOrDefault(), iOutProperty.Properties);
+                        SetPropertyValue(ioutProp.Name, p_InputProperty.Properties?.Where(ip => ip.Name == ioutProp.Name).FirstOrDefault(), iOutProperty.Properties);
                     }
                 }
             }
