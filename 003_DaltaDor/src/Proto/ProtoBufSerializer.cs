@@ -259,9 +259,9 @@ namespace DaltaDor.Proto
                 catch (Exception ex)
                 {
                     Logger.WriteLog(LogLevel.ERROR, ex.Message + Environment.NewLine + $"Data is corrupted from : Position {currentPos} - File : {p_DataPath}");
-                    // The return value is true only when damage was found and no repair was asked
-                    // for.
-                    if (p_RepairIfNeed)
+                    // The return value is true when damage was found and no repair was asked for,
+                    // or when the file could not be opened to repair it.
+                    if (p_RepairIfNeed && filestream != null)
                     {
                         filestream.Position = 0;
                         filestream.SetLength(Math.Max(currentPos, 0));

@@ -51,6 +51,8 @@ namespace Program.Tests.DaltaDor
 
             Assert.Equal(7, loaded.Number);
             Assert.Equal(whole, new FileInfo(path).Length);
+            using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                Assert.Null(ProtoBufSerializer.LoadProtoBuf<Sample>(path));
         }
     }
 }
