@@ -410,11 +410,11 @@ namespace DaltaDor.LogWriter
                 // in either case.
                 if (m_LoggerWorkerThread.Join(1500))
                 {
-                    WriteLog(LogLevel.INFO, "Logger stopped in time !");
+                    WriteLog(LogLevel.INFO, "Logger stopped in time !", true);
                 }
                 else
                 {
-                    WriteLog(LogLevel.WARN, "Logger did not stopped in time !");
+                    WriteLog(LogLevel.WARN, "Logger did not stopped in time !", true);
                 }
                 m_LoggerWorkerThread = null;
             }
@@ -428,7 +428,7 @@ namespace DaltaDor.LogWriter
         static void FlushLogToStorage()
         {
             string Logtext = null;
-            while (m_DoRun)
+            while (m_DoRun || MyLogs.Count() > 0)
             {
                 try
                 {
@@ -454,12 +454,13 @@ namespace DaltaDor.LogWriter
                     else
                     {
                         WriteLog(ex, "Logger : FlushLogToStorage - ERROR");
+                        Logtext = null;
                     }
 
                 }
                 WriteLogFile(Logtext);
             }
-            WriteLog(LogLevel.INFO, "Logger stopped"); ;
+            WriteLog(LogLevel.INFO, "Logger stopped", true); ;
         }
 
         static void WriteLogFile(string Logtext)

@@ -90,7 +90,9 @@ namespace DaltaDor.LogWriter
                 m_LogFileName = value;
                 CheckAndCreateDirectoryFromFile(m_LogFileName);
                 // The file is opened in append mode with read/write sharing, so the file can be
-                // read while it is being written. Each assignment opens a new writer.
+                // read while it is being written. Each assignment closes the previous writer and
+                // opens a new one.
+                m_FileStreamWriter?.Close();
                 FileStream fs = new FileStream(m_LogFileName, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                 m_FileStreamWriter = new StreamWriter(fs);
                 m_FileStreamWriter.AutoFlush = true;
@@ -191,6 +193,7 @@ namespace DaltaDor.LogWriter
             {
                 m_FileStreamWriter.Flush();
                 m_FileStreamWriter.Close();
+                m_FileStreamWriter = null;
             }
             if (MessageReceived != null)
             {
@@ -207,7 +210,7 @@ namespace DaltaDor.LogWriter
 
             // When the file grows past MaxLogSize, a new timestamped file is opened through the
             // LogFileName setter.
-            if (m_FileStreamWriter.BaseStream.Length > Logger.MaxLogSize)
+            if (m_FileStreamWriter != null && m_FileStreamWriter.BaseStream.Length > Logger.MaxLogSize)
             {
                 m_FileStreamWriter.Close();
                 string LogFileName = Path.Combine(Logger.LogPath, DateTime.Now.ToString("LOG_yyyyMMdd_HHmmss") + ".txt");

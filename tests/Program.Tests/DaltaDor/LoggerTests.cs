@@ -21,6 +21,31 @@ namespace Program.Tests.DaltaDor
                 .Select(f => { using var r = new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)); return r.ReadToEnd(); }));
             Assert.Contains("[ WARN      ] - | logger test line", text);
             Assert.Contains("[ CONSOLE   ] - | console text", consoleLine);
+
+            var unnamed = new StdOutManager { EnableFileOut = true, EnableEvents = true };
+            unnamed.ConsoleOut.AutoFlush = true;
+            unnamed.MessageReceived += p => consoleLine = p;
+            unnamed.ConsoleOut.Write("no file yet");
+            Assert.Contains("| no file yet", consoleLine);
+        }
+
+        [Fact]
+        public void StopLoggerWritesTheEntriesStillQueued()
+        {
+            Logger.StartLogger(true);
+            var draining = new System.Threading.ManualResetEventSlim();
+            Logger.StdMgr.MessageReceived += p => { if (p.Contains("queued entry")) draining.Set(); };
+            var last = "queued entry " + System.Guid.NewGuid();
+            for (int i = 0; i < 1000; i++)
+                Logger.WriteLog(LogLevel.INFO, "queued entry " + i);
+            Logger.WriteLog(LogLevel.INFO, last);
+
+            Assert.True(draining.Wait(5000));
+            Logger.StopLogger();
+
+            var text = string.Concat(Directory.GetFiles(Logger.LogPath, "LOG_*.txt")
+                .Select(f => { using var r = new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)); return r.ReadToEnd(); }));
+            Assert.Contains(last, text);
         }
 
         [Fact]
