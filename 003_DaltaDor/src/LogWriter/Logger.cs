@@ -442,11 +442,12 @@ namespace DaltaDor.LogWriter
 
                     if (MyLogs.IsClosing)
                     {
-                        // When the queue is closing, queued entries are written until Take returns
-                        // null, then the loop ends.
+                        // When the queue is closing, queued entries are written until none is left,
+                        // then the loop ends; Take is not left to wait, as a wake-up while closing
+                        // throws.
                         do
                         {
-                            Logtext = MyLogs.Take(100);
+                            Logtext = MyLogs.Count() > 0 ? MyLogs.Take(100) : null;
                             WriteLogFile(Logtext);
                         } while (Logtext != null);
                         break;

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading;
 using DaltaDor.LogWriter;
 using Xunit;
 
@@ -33,7 +34,7 @@ namespace Program.Tests.DaltaDor
         public void StopLoggerWritesTheEntriesStillQueued()
         {
             Logger.StartLogger(true);
-            var draining = new System.Threading.ManualResetEventSlim();
+            var draining = new ManualResetEventSlim();
             Logger.StdMgr.MessageReceived += p => { if (p.Contains("queued entry")) draining.Set(); };
             var last = "queued entry " + System.Guid.NewGuid();
             for (int i = 0; i < 1000; i++)
@@ -46,6 +47,14 @@ namespace Program.Tests.DaltaDor
             var text = string.Concat(Directory.GetFiles(Logger.LogPath, "LOG_*.txt")
                 .Select(f => { using var r = new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)); return r.ReadToEnd(); }));
             Assert.Contains(last, text);
+
+            // An entry written while the stopping logger drains must not end the process.
+            Logger.StartLogger(true);
+            Thread.Sleep(300);
+            var writer = new Thread(() => { for (int i = 0; i < 20; i++) { Logger.WriteLog(LogLevel.INFO, "late entry " + i); Thread.Sleep(20); } });
+            writer.Start();
+            Logger.StopLogger();
+            writer.Join();
         }
 
         [Fact]
