@@ -14,16 +14,16 @@ namespace DaltaDor.Utils
     private const string swsScaleDll = "swscale-5.dll";
     private const string swsAVUtilDll = "avutil-56.dll";
 
-    [DllImport(swsScaleDll)]
+    [DllImport(swsScaleDll, CallingConvention = CallingConvention.Cdecl)]
     private static extern void sws_freeContext(IntPtr size);
 
-    [DllImport(swsScaleDll)]
+    [DllImport(swsScaleDll, CallingConvention = CallingConvention.Cdecl)]
     private static extern IntPtr sws_getContext(int srcW, int srcH, int srcFormat,
                                                     int dstW, int dstH, int dstFormat,
                                                     int flags, IntPtr srcFilter,
                                                     IntPtr dstFilter, IntPtr param);
 
-    [DllImport(swsScaleDll)]
+    [DllImport(swsScaleDll, CallingConvention = CallingConvention.Cdecl)]
     unsafe private static extern int sws_scale(IntPtr context, byte*[] srcSlice,
                                                      int[] srcStride, int srcSliceY, int srcSliceH,
                                                      byte*[] dst, int[] dstStride);
