@@ -72,17 +72,17 @@ namespace DaltaDor.Meta.Descriptor.ObjectProperty
                 {
                     this.Length.Merge(iClothingProp.Length);
                 }
-                else
+                else if (iClothingProp.Length != null)
                 {
-                    this.Length = iClothingProp.Length;
+                    (this.Properties ??= new List<BaseProperty>()).Add(iClothingProp.Length);
                 }
                 if (this.Colors != null)
                 {
                     this.Colors.Merge(iClothingProp.Colors);
                 }
-                else
+                else if (iClothingProp.Colors != null)
                 {
-                    this.Colors = iClothingProp.Colors;
+                    (this.Properties ??= new List<BaseProperty>()).Add(iClothingProp.Colors);
                 }
             }
         }
