@@ -80,7 +80,7 @@ namespace ZenviLorManaged.Calculator
                     if (od.Mask == null || od.Mask.Count == 0) //// object already in the mask. Perform 
                     {                                          //// calculation without mask specific.
                         // With no mask, the whole life is one section.
-                        CheckSectionDirectionAndViolationTime(ml.LifeCycle, od, obj_direction, res, meta_ptr, p_IsLiveProcessor, false);
+                        CheckSectionDirectionAndViolationTime(new List<MetaElement>(ml.LifeCycle), od, obj_direction, res, meta_ptr, p_IsLiveProcessor, false);
                     }
                 }
             }

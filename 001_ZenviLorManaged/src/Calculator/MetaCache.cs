@@ -219,8 +219,8 @@ namespace ZenviLorManaged.Calculator
         }
 
         /// <summary>
-        /// Disposes cached pointers and streams, but the dictionaries keep their entries, so later
-        /// lookups find disposed objects.
+        /// Disposes cached pointers and streams and empties the cache, so later lookups load from
+        /// disk again.
         /// </summary>
         public void ClearCache()
         {
@@ -257,7 +257,8 @@ namespace ZenviLorManaged.Calculator
                         }
                     }
                 }
-                
+                CacheLifePointers.Clear();
+                CacheMetaDatas.Clear();
             }
         }
     }

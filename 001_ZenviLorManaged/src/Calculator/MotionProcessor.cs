@@ -73,7 +73,7 @@ namespace ZenviLorManaged.Calculator
                     }
                     else if (motion.Mask == null || motion.Mask.Count == 0)
                     {
-                        TestViolationTimeAndResult(life.LifeCycle, motion, detectorResult, mectLifePointer, p_LiveProcessor, false);
+                        TestViolationTimeAndResult(new List<Meta.MetaElement>(life.LifeCycle), motion, detectorResult, mectLifePointer, p_LiveProcessor, false);
                     }
                 }
             }

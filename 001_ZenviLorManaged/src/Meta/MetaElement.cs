@@ -229,7 +229,7 @@ namespace ZenviLorManaged.Meta
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Center?.GetHashCode() ?? 0;
         }
 
         /// <summary>

@@ -156,20 +156,23 @@ namespace ZenviLorManaged.Meta
                     }
                     else if (MetaGeometry.CalculateAbsTimeSec(actualMeta.LifeCycle[actualMeta.LifeCycle.Count - 1].CenterTimeStamp, actualMeta.LongStorageTime) >= m_LongLifeInterval) // Ha a hosszú storage tárolási intervallum eltelt
                     {
-                        MetaLife normalizedMeta = StorageActualLife(actualMeta, p_IsInstantFlush, out int indx); // Mentésre kerül a LongLifeStorage-tól
-                        // StorageActualLife returns the index of the first sample at or after the
-                        // previous LongStorageTime; the kept prefix runs through that sample, so
-                        // the index is moved one past it.
-                        indx++;
+                        lock (actualMeta)
+                        {
+                            MetaLife normalizedMeta = StorageActualLife(actualMeta, p_IsInstantFlush, out int indx); // Mentésre kerül a LongLifeStorage-tól
+                            // StorageActualLife returns the index of the first sample at or after the
+                            // previous LongStorageTime; the kept prefix runs through that sample, so
+                            // the index is moved one past it.
+                            indx++;
 
-                        // Replaces the raw samples after that point with the simplified ones; the
-                        // first normalized sample duplicates the kept boundary sample and is
-                        // removed so it is not stored twice.
-                        actualMeta.LifeCycle.RemoveRange(indx, actualMeta.LifeCycle.Count - indx);
-                        normalizedMeta.LifeCycle.RemoveAt(0);
-                        actualMeta.LifeCycle.InsertRange(indx, normalizedMeta.LifeCycle);
+                            // Replaces the raw samples after that point with the simplified ones; the
+                            // first normalized sample duplicates the kept boundary sample and is
+                            // removed so it is not stored twice.
+                            actualMeta.LifeCycle.RemoveRange(indx, actualMeta.LifeCycle.Count - indx);
+                            normalizedMeta.LifeCycle.RemoveAt(0);
+                            actualMeta.LifeCycle.InsertRange(indx, normalizedMeta.LifeCycle);
 
-                        actualMeta.SetLongLifeIndex(); //Az utolsó elem után a tárolt indexet állítja fel
+                            actualMeta.SetLongLifeIndex(); //Az utolsó elem után a tárolt indexet állítja fel
+                        }
                     }
                 }
             }
@@ -214,7 +217,7 @@ namespace ZenviLorManaged.Meta
         /// </summary>
         private void UpdateDescriptorPropertyDetection(MetaLife p_ActualLife, bool p_InstantFlush)
         {
-            if (p_ActualLife.Descriptor != null && p_ActualLife.Descriptor.Properties.HasElement())
+            if (p_ActualLife.Descriptor != null && p_ActualLife.Descriptor.Properties.HasElement() && DescriptorBases != null)
             {
                 DescriptorBase cameraDescriptor = DescriptorBases.Where(d => d.GetType() == p_ActualLife.Descriptor.GetType()).FirstOrDefault();
                 if (cameraDescriptor != null)
@@ -504,17 +507,17 @@ namespace ZenviLorManaged.Meta
                 {
                     var sourceProps = p_SourceDescriptor.Properties;
                     var mergeProps = p_MergeDescriptor.Properties;
+                    if (sourceProps == null)
+                    {
+                        p_SourceDescriptor.Properties = sourceProps = new List<BaseProperty>();
+                    }
+
                     foreach (var iProp in sourceProps)
                     {
                         if (iProp is IMergeableProperty)
                         {
                             (iProp as IMergeableProperty).Merge(mergeProps.Find(p => p.Name == iProp.Name) as IMergeableProperty);
                         }
-                    }
-
-                    if (sourceProps == null)
-                    {
-                        sourceProps = new List<BaseProperty>();
                     }
 
                     foreach (var iProp in mergeProps)

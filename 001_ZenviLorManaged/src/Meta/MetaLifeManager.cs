@@ -172,8 +172,8 @@ namespace ZenviLorManaged.Meta
                         var keys = Collectors.Keys;
 
                         ParallelOptions options = new ParallelOptions();
-                        // On a single-core machine this evaluates to 0.
-                        options.MaxDegreeOfParallelism = Environment.ProcessorCount/2;
+                        // At least one, also on a single-core machine.
+                        options.MaxDegreeOfParallelism = Math.Max(1, Environment.ProcessorCount/2);
 
                         Parallel.ForEach(keys, options, iGuid =>
                         {

@@ -90,6 +90,15 @@ namespace Program.Tests.ZenviLorManaged
         }
 
         [Fact]
+        public void MetaElementsAtOneCentreAreOneKey()
+        {
+            var set = new HashSet<MetaElement> { new MetaElement { Center = new SPoint(100, 200), TargetID = 1 } };
+
+            Assert.False(set.Add(new MetaElement { Center = new SPoint(100, 200), TargetID = 2 }));
+            Assert.True(set.Add(new MetaElement { Center = new SPoint(100, 201), TargetID = 1 }));
+        }
+
+        [Fact]
         public void DescriptorFiltersMatchByTypeAndAllowedValues()
         {
             var women = new DescriptorHuman { Properties = { new GenderProperty(new List<Gender> { Gender.FEMALE }) { Name = PropertyNames.Gender } } };

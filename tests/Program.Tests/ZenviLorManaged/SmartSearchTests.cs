@@ -11,6 +11,7 @@ using ZenviLorManaged.Calculator;
 using ZenviLorManaged.Meta;
 using ZenviLorManaged.Parser;
 using ZenviLorManaged.Parser.Hanwha;
+using ZenviLorManaged.Parser.HIK;
 using ZenviLorManaged.Wrapper;
 using static Program.Tests.ZenviLorManaged.SmartSearchHost;
 
@@ -49,6 +50,10 @@ namespace Program.Tests.ZenviLorManaged
             var human = result.ParserResult[0];
             Assert.Equal((8189, 4094, 655, 1310), (human.Center.X, human.Center.Y, human.Width, human.Height));
             Assert.NotEqual(0ul, human.TargetID);
+
+            // A region of five points gives the box around all of them.
+            var pentagon = TalrerioMetaParser.ParseXML(Hik((6, "human", 500, 250)).Replace("</RegionList>", "<Region><x>500</x><y>300</y></Region></RegionList>")).ParserResult.Single();
+            Assert.Equal((655, 1474), (pentagon.Width, pentagon.Height));
         }
 
         [Fact]

@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DaltaDor.Meta.Descriptor;
+using DaltaDor.Meta.Descriptor.HANWHA;
 using DaltaDor.RCData;
 using Xunit;
 using ZenviLorManaged.Calculator;
 using ZenviLorManaged.Meta;
+using ZenviLorManaged.Parser;
 using ZenviLorManaged.Wrapper;
 using static Program.Tests.ZenviLorManaged.SmartSearchHost;
 
@@ -75,6 +77,58 @@ namespace Program.Tests.ZenviLorManaged
             Assert.Equal(new[] { Walker }, Targets(Detector(new DirectionDetector { Mask = Box(0, 4000, 16379, 12000), ToleranceMinusAngle = 30, TolerancePlusAngle = 30 }, 1)));
             Assert.Equal(new[] { Walker }, Targets(Detector(new MotionDetector { Mask = Box(9828, 4914, 13104, 11466) }, 0)));
             Assert.Equal(new[] { Still }, Targets(Detector(new MovelessDetector { MovelessTime = 1 }, 0)));
+        }
+
+        /// <summary>
+        /// A camera whose folder holds no Descriptors.rcs stores a person's life that carries
+        /// descriptor properties.
+        /// </summary>
+        [Fact]
+        public void CollectorWithoutDescriptorFileStoresALifeWithProperties()
+        {
+            var camera = Guid.NewGuid();
+            var start = DateTime.Now;
+            var collector = new MetaLifeCollector(m_Host.BasePath, camera, 60);
+            var person = HANWHADescriptorCommon.CreateHumanDescriptor(true);
+            person.ParentID = "1";
+            for (int i = 0; i < 3; i++)
+            {
+                var step = new MetaElement { MetaID = "1", TargetID = 9, Center = new SPoint(1000 + 500 * i, 8000), Width = 600, Height = 1300, CenterTimeStamp = start.AddMilliseconds(100 * i) };
+                collector.AddTargets(new MetaParserResult { CameraID = camera, ParserResult = new List<MetaElement> { step }, Descriptors = new List<DescriptorBase> { person } });
+            }
+
+            collector.InstantFlushOldTargets();
+
+            Assert.True(File.Exists(Path.Combine(m_Host.BasePath, camera.ToString(), start.ToString("yyyy.MM.dd"), "mlp.dat")));
+        }
+
+        [Fact]
+        public void ClearedCacheLoadsTheDayAgain()
+        {
+            var request = new Request(new Query { DateFrom = Start.AddSeconds(-1), DateTo = Start.AddSeconds(8) }, Detector(new MotionDetector(), 0));
+            var cache = new MetaCache(m_Host.BasePath, Camera);
+            var first = request.Detector.GetCalculator().Run(request, cache).Select(r => r.TargetID).Distinct().ToList();
+            cache.ClearCache();
+
+            Assert.Equal(new[] { Walker, Still }.OrderBy(t => t), first.OrderBy(t => t));
+            Assert.Equal(first, request.Detector.GetCalculator().Run(request, cache).Select(r => r.TargetID).Distinct());
+        }
+
+        /// <summary>
+        /// Without a mask the whole life is the checked section; the life keeps its steps.
+        /// </summary>
+        [Fact]
+        public void DetectorsWithoutMaskLeaveTheLifeItsSteps()
+        {
+            var start = DateTime.Now;
+            foreach (var detector in new BaseDetector[] { new MotionDetector(), new DirectionDetector { ToleranceMinusAngle = 30, TolerancePlusAngle = 30 } })
+            {
+                var life = new MetaLife(Line((100, 500), (900, 500), 11).Select((p, i) => new MetaElement { Center = new SPoint(p.X * 16, p.Y * 16), CenterTimeStamp = start.AddMilliseconds(100 * i), TargetID = 7 }).ToList(), Camera);
+                life.ReOrderByTimeStamp();
+
+                Assert.NotEmpty(detector.GetCalculator().Calculate(detector, new List<MetaLife> { life }, new MetaCache("", Camera), false));
+                Assert.Equal(11, life.LifeCycle.Count);
+            }
         }
 
         /// <summary>

@@ -368,28 +368,24 @@ namespace ZenviLorManaged.Parser.HIK
         }
 
         /// <summary>
-        /// Create new rectangle from four points
+        /// Create new rectangle around the corner points
         /// </summary>
-        /// <param name="p_Corners">List of four points</param>
+        /// <param name="p_Corners">List of four or more points</param>
         public static RectangleF CreateRectangleFromPoints(List<Point> p_Corners)
         {
-            if (p_Corners.Count != 4)
+            if (p_Corners.Count < 4)
             {
-                // Error: Exactly 4 points are required
+                // Error: At least 4 points are required
                 return RectangleF.Empty;
             }
-            var p1 = (PointF)p_Corners[0];
-            var p2 = (PointF)p_Corners[1];
-            var p3 = (PointF)p_Corners[2];
-            var p4 = (PointF)p_Corners[3];
 
             // Für x: Minimum (x1) und Maximum (x2)
-            var x1 = Math.Min(Math.Min(p1.X, p2.X), Math.Min(p3.X, p4.X));
-            var x2 = Math.Max(Math.Max(p1.X, p2.X), Math.Max(p3.X, p4.X));
+            var x1 = p_Corners.Min(p => p.X);
+            var x2 = p_Corners.Max(p => p.X);
 
             // Für y: Minimum (y1) und Maximum (y2)
-            var y1 = Math.Min(Math.Min(p1.Y, p2.Y), Math.Min(p3.Y, p4.Y));
-            var y2 = Math.Max(Math.Max(p1.Y, p2.Y), Math.Max(p3.Y, p4.Y));
+            var y1 = p_Corners.Min(p => p.Y);
+            var y2 = p_Corners.Max(p => p.Y);
 
             return new RectangleF(x1, y1, x2 - x1, y2 - y1);
         }
