@@ -115,12 +115,12 @@ namespace ZenviLorManaged.Meta
                                 else
                                 {
                                     // The crossing lies on the incoming segment but its time is
-                                    // taken from the outgoing speed, measured from Center, as a
-                                    // fallback estimate.
+                                    // taken from the outgoing speed, measured back from Center, as
+                                    // a fallback estimate.
                                     deltaT = CalculateDeltaT(metaFirst.Center, metaFirst.CenterTimeStamp, metaFirst.NextPoint, metaFirst.NextTimeStamp, temp);
                                     if (!double.IsInfinity(deltaT) && !double.IsNaN(deltaT))
                                     {
-                                        metaClone.CenterTimeStamp = metaFirst.CenterTimeStamp.AddSeconds(deltaT);
+                                        metaClone.CenterTimeStamp = metaFirst.CenterTimeStamp.AddSeconds(-deltaT);
                                     }
                                     else
                                     {

@@ -33,8 +33,8 @@ namespace ZenviLorManaged.Utils
                     }
                 }
                 // p_Points[i - 1] is safe here because prevSection > 0 can only hold after at
-                // least one iteration.
-                if(prevSection > 0 && curPoint.MovelessTime == 0 && i < p_Points.Count - 1)  // Status changed from Standing to Moving
+                // least one iteration; a standing run of one point already has it as its begin.
+                if(prevSection > 0 && curPoint.MovelessTime == 0 && returnPoints.LastOrDefault() != p_Points[i - 1])  // Status changed from Standing to Moving
                 {
                     returnPoints.Add(p_Points[i - 1]);  // Add Standing Status end point
                 }
