@@ -91,6 +91,7 @@ namespace Stubs.AtsPanel
                 {
                     reply = Fault(PanelServer.FaultBadRequest);
                 }
+                reply = server.Answer?.Invoke(request, reply) ?? reply;
                 nextKey = keyAfterReply;
                 keyAfterReply = null;
             }

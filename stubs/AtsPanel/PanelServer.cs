@@ -44,7 +44,13 @@ namespace Stubs.AtsPanel
         /// </summary>
         public bool Answering { get; set; } = true;
 
-        internal IMessageFactory Factory { get; }
+        /// <summary>
+        /// When set, gets each request with the panel's reply and returns the reply to send, so a
+        /// test can make the panel refuse or answer otherwise.
+        /// </summary>
+        public Func<IMessage, IMessage, IMessage> Answer { get; set; }
+
+        public IMessageFactory Factory { get; }
 
         /// <summary>
         /// Logs the event and pushes it as msg.MONITOR to every connection that monitors.

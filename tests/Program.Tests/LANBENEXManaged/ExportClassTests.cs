@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
+using Ace;
 using LANBENEX.Managed.Ats;
 using LANBENEX.Managed.Common;
 using LANBENEX.Managed.Common.Ats;
@@ -100,6 +101,16 @@ namespace Program.Tests.LANBENEXManaged
         {
             Assert.Equal(0, ExportClass.GetStates(id, out DeviceState state).resultCode);
             return state;
+        }
+
+        /// <summary>
+        /// A fault, as the panel answers a request it refuses.
+        /// </summary>
+        private IMessage Refusal()
+        {
+            IMessage fault = server.Factory.CreateMessage("fault");
+            fault.SetProperty("faultCode", PanelServer.FaultAccessDenied);
+            return fault;
         }
 
         [Fact]
@@ -257,6 +268,19 @@ namespace Program.Tests.LANBENEXManaged
         public void AWrongPinFailsTheConnect()
         {
             ExportClass.CreateAlarmCenter(id, new AtsConnectionOptions { Host = "127.0.0.1", Port = server.Port, InstallerPin = "9999", ControllerPin = "1234", Timeout = 3000, Retries = 1 });
+
+            Assert.Equal($"failed {id} -8 The panel answered with fault {PanelServer.FaultAccessDenied}.", Expect($"failed {id} "));
+        }
+
+        [Theory]
+        [InlineData(0, "device.getDescription")]
+        [InlineData(1, "begin.changeSessionKey")]
+        public void ARefusedDiscoveryOrKeyChangeFailsTheConnect(int encMode, string refused)
+        {
+            server.Model.EncMode = encMode;
+            server.Answer = (request, reply) => request.Info.Id == refused ? Refusal() : reply;
+
+            ExportClass.CreateAlarmCenter(id, new AtsConnectionOptions { Host = "127.0.0.1", Port = server.Port, InstallerPin = "1278", ControllerPin = "1234", Timeout = 3000, Retries = 1 });
 
             Assert.Equal($"failed {id} -8 The panel answered with fault {PanelServer.FaultAccessDenied}.", Expect($"failed {id} "));
         }

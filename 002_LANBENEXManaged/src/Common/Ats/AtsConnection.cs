@@ -129,7 +129,7 @@ namespace LANBENEX.Managed.Common.Ats
 		}
 		/// <summary>
 		/// Search order: the file relative to the current directory, then next to the process's
-		/// main module name, then the embedded resource. A file on disk therefore overrides the
+		/// main module file, then the embedded resource. A file on disk therefore overrides the
 		/// embedded driver.
 		/// </summary>
 		private static IMessageDriver LoadMessageDriver(bool x500)
@@ -137,7 +137,7 @@ namespace LANBENEX.Managed.Common.Ats
 			var driverName = x500 ? "ats.x500.drv" : "ats.advanced.drv";
 
 			return LoadMessageDriverFrom(Path.GetFullPath(driverName))
-				?? LoadMessageDriverFrom(Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.ModuleName), driverName))
+				?? LoadMessageDriverFrom(Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), driverName))
 				?? LoadBuildInDriver(x500);
 		}
 		/// <summary>
@@ -199,34 +199,34 @@ namespace LANBENEX.Managed.Common.Ats
 				}
 				try
 				{
-					// If any step throws, the remaining fields are left as they are and the
-					// exception is swallowed. IsConnected can then stay true.
+					// A broken link can make the stop or the logout throw; the exception is
+					// swallowed and the panel and channel are released all the same.
 					StopMonitoring();
 					DoLogoutSteps(atsPanel);
-					atsPanel?.Close();
-					atsPanel = null;
-					messageFactory = null;
-					messageDriver = null;
-					eventListener = null;
-					connectionStateListener = null;
-					(communicationChannel as IDisposable)?.Dispose();
-					communicationChannel = null;
 				}
 				catch (Exception)
 				{
-					return;
 				}
+				atsPanel?.Close();
+				atsPanel = null;
+				messageFactory = null;
+				messageDriver = null;
+				eventListener = null;
+				connectionStateListener = null;
+				(communicationChannel as IDisposable)?.Dispose();
+				communicationChannel = null;
 			}
 		}
 		/// <summary>
-		/// Returns null when the panel rejects the description request. On success it tunes the
-		/// message factory and records the serial number, so later messages match this panel.
+		/// Returns null, with the request's result in errorMessage, when the panel rejects the
+		/// description request. On success it tunes the message factory and records the serial
+		/// number, so later messages match this panel.
 		/// </summary>
-		private Ats_device_Description RunDiscovery(int timeout, int retries)
+		private Ats_device_Description RunDiscovery(int timeout, int retries, out AtsResult errorMessage)
 		{
 			var ats_Device_getDescription = new Ats_device_getDescription(atsPanel, timeout, retries);
 			Ats_device_Description discovery;
-			var errorMessage = ats_Device_getDescription.Execute(out IMessage responseMessage);
+			errorMessage = ats_Device_getDescription.Execute(out IMessage responseMessage);
 			if (errorMessage.resultCode == 0)
 			{
 				discovery = new Ats_device_Description(responseMessage);
@@ -263,16 +263,22 @@ namespace LANBENEX.Managed.Common.Ats
 		{
 			AtsResult resultCode = new AtsResult();
 
-			discoveryResult = RunDiscovery(atsConnectionOptions.Timeout, atsConnectionOptions.Retries);
-			// The null-conditional guards only the log line. A failed discovery still reaches the
-			// FWID_EncMode read below.
+			discoveryResult = RunDiscovery(atsConnectionOptions.Timeout, atsConnectionOptions.Retries, out resultCode);
+			if (discoveryResult == null)
+			{
+				return resultCode;
+			}
 			Main.DoInfo(discoveryResult?.ToJsonString());
 
 			// An encryption mode of 0 means the session stays in plain text and no key exchange is
 			// done.
 			if (discoveryResult.FWID_EncMode != 0)
 			{
-				SetEncryption(atsConnectionOptions.Password, discoveryResult.FWID_EncMode);
+				resultCode = SetEncryption(atsConnectionOptions.Password, discoveryResult.FWID_EncMode);
+				if (resultCode.resultCode != 0)
+				{
+					return resultCode;
+				}
 			}
 
 			string pin;
@@ -1066,9 +1072,10 @@ namespace LANBENEX.Managed.Common.Ats
 		}
 		/// <summary>
 		/// The password-derived master key is installed first so that the key-change request is
-		/// already encrypted. The session key exchanged afterwards replaces it.
+		/// already encrypted. The session key exchanged afterwards replaces it. A refused key
+		/// change returns its result and leaves the master key in place.
 		/// </summary>
-		private void SetEncryption(string password, int encryptionMode)
+		private AtsResult SetEncryption(string password, int encryptionMode)
 		{
 			atsPanel.SetEncryptionKey(new AtsMasterKeyProvider(password).GetKeyData(encryptionMode));
 			byte[] array = new byte[Utils.GetEncryptionKeySize(encryptionMode)];
@@ -1077,8 +1084,13 @@ namespace LANBENEX.Managed.Common.Ats
 			Utils.FillRandomBytes(array);
 			var ats_Begin_ChangeSessionKey = new Ats_begin_changeSessionKey(atsPanel, array);
 			var errorMessage = ats_Begin_ChangeSessionKey.Execute(out IMessage responseMessage);
+			if (errorMessage.resultCode != 0)
+			{
+				return errorMessage;
+			}
 
 			DoConfirmEncryption(responseMessage, encryptionMode, array);
+			return errorMessage;
 		}
 		/// <summary>
 		/// Called by the start-monitor request. The flag tells StopMonitoring whether a stop
