@@ -286,6 +286,16 @@ namespace Program.Tests.LANBENEXManaged
         }
 
         [Fact]
+        public void TheLoginFollowsTheProtocolOfTheFirmware()
+        {
+            // Protocol 3005, older than the connection method, which such a panel refuses.
+            server.Model.FirmwareVersion = "3.5.0";
+            server.Answer = (request, reply) => request.Info.Id == "device.getConnect" && request.GetPropertyStatus("connMethod") != PropertyStatus.Missing ? Refusal() : reply;
+
+            Create();
+        }
+
+        [Fact]
         public void EncryptedSessionsCarryTheJobs()
         {
             server.Model.EncMode = 3;

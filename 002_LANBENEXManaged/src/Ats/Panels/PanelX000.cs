@@ -60,9 +60,7 @@ namespace LANBENEX.Managed.Ats.Panels
 
         override internal void EnablePingSettings(int period, int timeout, int retries)
         {
-            // The period comes from the argument, but timeout and retries come from the Timeout
-            // and Retries properties.
-            panel.PingSettings = new PingSettings(period, Timeout, Retries);
+            panel.PingSettings = new PingSettings(period, timeout, retries);
         }
 
         override internal IAsyncResult BeginSend(IMessage message, AsyncCallback callback, object state)

@@ -97,12 +97,9 @@ namespace LANBENEX.Managed.Ats.Panels
 
             try
             {
-                // The result of the split is discarded, so the firmware string only matters
-                // through the exceptions this line can throw, such as on a null version.
-                info.FWID_FirmwareVersion.Replace('_', '.').Split('.');
-
-                // Evaluates to 1000 * 4 + 8 = 4008.
-                int protocol = 1000 * int.Parse("4") + int.Parse("8");
+                // The protocol is 1000 * major + minor of the firmware version; "4.8.0" gives 4008.
+                string[] version = info.FWID_FirmwareVersion.Replace('_', '.').Split('.');
+                int protocol = 1000 * int.Parse(version[0]) + int.Parse(version[1]);
                 try
                 {
                     factory.SetProperty("protocol", 0, protocol);
@@ -112,9 +109,9 @@ namespace LANBENEX.Managed.Ats.Panels
                     // the protocol is not supported => find closest and smaller than current protocol
                     var protocol2 = factory.Driver.Properties["protocol"].Attributes["values"]
                         .Split(',', ':').Select(x => int.Parse(x)).Where(x => x <= protocol).Max();
-                    // Falls back to the largest listed value not above 4008; with values
-                    // "3000,4000:5000" that is 4000. Max throws if none qualifies, and the outer
-                    // catch logs it.
+                    // Falls back to the largest listed value not above the firmware's; with
+                    // values "3000:4008" and firmware "5.1" (5001) that is 4008. Max throws if
+                    // none qualifies, and the outer catch logs it.
                     factory.SetProperty("protocol", 0, protocol2);
                 }
             }
