@@ -196,6 +196,16 @@ namespace Program.Tests.LANBENEXManaged
         }
 
         [Fact]
+        public void ConfirmEventsGoesOnWhenTheStartNamesNoEvent()
+        {
+            server.Answer = (request, reply) => request.Info.Id == "fnCC.A_CONFAL_START" ? server.Factory.CreateMessage("return.void") : reply;
+            Create();
+
+            Assert.Equal(0, ExportClass.ExecuteCommand(id, ControllerUser, "Area", "2", "ConfirmEvents").resultCode);
+            Assert.Contains("AREV_ALARMACK", States().States[ExternalAlarmObjectType.Area]["2"]);
+        }
+
+        [Fact]
         public void DownloadLogWritesEachRecordOnceAsCsv()
         {
             Create();

@@ -57,9 +57,12 @@ namespace LANBENEX.Managed.Ats.Request
             IMessage responseMessage;
             bool rt = SendRequest(startConfirmRequest, out responseMessage);
 
-            // This reads the response even when rt is false. A missing or non-short property fails
-            // here, before rt is returned.
-            eventUniqueID = (short)responseMessage.GetProperty("eventUniqueID", typeof(short));
+            // This reads the response even when rt is false. A reply without an eventUniqueID
+            // keeps the id at -1.
+            if (responseMessage?.GetProperty("eventUniqueID", typeof(short)) is short id)
+            {
+                eventUniqueID = id;
+            }
             return rt;
         }
         /// <summary>

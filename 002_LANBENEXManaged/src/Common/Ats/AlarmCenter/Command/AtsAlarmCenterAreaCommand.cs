@@ -13,11 +13,13 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter.Command
 
         /// <summary>
         /// Runs one area command on the given panel and returns its result. The result code is
-        /// changed only for an unknown command (-4) or a thrown exception.
+        /// changed for an unknown command (-4), a command the panel does not carry out (-1) or a
+        /// thrown exception.
         /// </summary>
         internal static AtsResult Execute(AtsPanel atsPanel, int areaId, ExternalAlarmCommand command)
         {
             AtsResult result = new AtsResult();
+            bool done = true;
 
             try
             {
@@ -28,43 +30,43 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter.Command
                     switch (command)
                     {
                         case ExternalAlarmCommand.Set:
-                            AreaSet(atsPanel, areaId);
+                            done = AreaSet(atsPanel, areaId);
                             break;
 
                         case ExternalAlarmCommand.ForcedSet:
-                            AreaForcedSet(atsPanel, areaId);
+                            done = AreaForcedSet(atsPanel, areaId);
                             break;
 
                         case ExternalAlarmCommand.PartSet1:
-                            AtsAreaPartSet(atsPanel, areaId);
+                            done = AtsAreaPartSet(atsPanel, areaId);
                             break;
 
                         case ExternalAlarmCommand.PartSet2:
-                            AtsAreaPartSet2(atsPanel, areaId);
+                            done = AtsAreaPartSet2(atsPanel, areaId);
                             break;
 
                         case ExternalAlarmCommand.Unset:
-                            AreaUnSet(atsPanel, areaId);
+                            done = AreaUnSet(atsPanel, areaId);
                             break;
 
                         case ExternalAlarmCommand.WalkTest:
-                            AreaWalkTest(atsPanel, areaId);
+                            done = AreaWalkTest(atsPanel, areaId);
                             break;
 
                         case ExternalAlarmCommand.ConfirmEvents:
-                            AreaConfirmEvents(atsPanel, areaId);
+                            done = AreaConfirmEvents(atsPanel, areaId);
                             break;
 
                         case ExternalAlarmCommand.WalkTestWithReporting:
-                            AreaWalkTestWithReporting(atsPanel, areaId);
+                            done = AreaWalkTestWithReporting(atsPanel, areaId);
                             break;
 
                         case ExternalAlarmCommand.SetAreasWithZones:
-                            AreaSetAreaWithZones(atsPanel, areaId);
+                            done = AreaSetAreaWithZones(atsPanel, areaId);
                             break;
 
                         case ExternalAlarmCommand.Reset:
-                            AreaReset(atsPanel, areaId);
+                            done = AreaReset(atsPanel, areaId);
                             break;
 
                         default:
@@ -73,6 +75,10 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter.Command
                             result.resultCode = -4;
                             break;
                     }
+                }
+                if (!done)
+                {
+                    result.resultCode = AtsResult.CommandFailed;
                 }
             }
             catch (Exception e)
