@@ -306,6 +306,29 @@ namespace Program.Tests.LANBENEXManaged
         }
 
         [Fact]
+        public void NameBatchesReachingPastTheLastObjectKeepEveryName()
+        {
+            // Every batch of names is a full 16, as far past the last object as that goes.
+            server.Answer = (request, reply) =>
+            {
+                if (request.Info.Id.Contains("Names"))
+                {
+                    reply.SetProperty("name", 16, "");
+                }
+                return reply;
+            };
+            Create();
+
+            Assert.Equal(0, ExportClass.GetConfiguration(id, out DeviceConfiguration configuration).resultCode);
+
+            foreach (var (type, count) in new[] { (ExternalAlarmObjectType.Zone, 4), (ExternalAlarmObjectType.Area, 2), (ExternalAlarmObjectType.Output, 2), (ExternalAlarmObjectType.CentralStation, 1), (ExternalAlarmObjectType.Expander, 1), (ExternalAlarmObjectType.Keypad, 1), (ExternalAlarmObjectType.Trigger, 1) })
+            {
+                Assert.Equal((type, count), (type, configuration.Objects.GetValueOrDefault(type)?.Count ?? 0));
+            }
+            Assert.Equal("Store", configuration.Objects[ExternalAlarmObjectType.Zone]["4"].Name);
+        }
+
+        [Fact]
         public void EncryptedSessionsCarryTheJobs()
         {
             server.Model.EncMode = 3;

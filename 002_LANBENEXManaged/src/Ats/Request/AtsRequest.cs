@@ -238,8 +238,8 @@ namespace LANBENEX.Managed.Ats.Request {
 
     /// <summary>
     /// Reads names in batches. Each reply starts at its own "index" and holds response.Count names;
-    /// only positions set in validItems are kept. Keys are 1-based panel indexes, so bit 0 maps to
-    /// key 1.
+    /// only positions set in validItems are kept, and names past its end are dropped. Keys are
+    /// 1-based panel indexes, so bit 0 maps to key 1.
     /// </summary>
     protected override Ace.IMessage DoExecute(Ace.IMessage request) {
       var length = validItems.Length;
@@ -253,7 +253,7 @@ namespace LANBENEX.Managed.Ats.Request {
           for (int index = 0; index < response.Count; ++index) {
             var realIndex = index + 1;
             var itemIndex = startIndex + index;
-            if (validItems[itemIndex - 1]) {
+            if (itemIndex <= length && validItems[itemIndex - 1]) {
               var name = (string) response.GetProperty("name", realIndex);
               names.Add(itemIndex, name);
             }
@@ -304,7 +304,7 @@ namespace LANBENEX.Managed.Ats.Request {
           for (int index = 0; index < response.Count; ++index) {
             var realIndex = index + 1;
             var itemIndex = startIndex + index;
-            if (validItems[itemIndex - 1]) {
+            if (itemIndex <= length && validItems[itemIndex - 1]) {
               var name = (string) response.GetProperty("name", realIndex);
               names.Add(itemIndex, name);
             }
@@ -370,9 +370,8 @@ namespace LANBENEX.Managed.Ats.Request {
     /// valid; validItems only filters what gets stored.
     /// </summary>
     protected override Ace.IMessage DoExecute(Ace.IMessage request) {
-      // The loop stops while ix1 is still below validItems.Length, so with Length 17 it asks for
-      // index 1 and then 17 is not requested.
-      for (int ix1 = 1; ix1 < validItems.Length; ix1 += 16) {
+      // With Length 17 it asks for index 1 and then 17.
+      for (int ix1 = 1; ix1 <= validItems.Length; ix1 += 16) {
         request.SetProperty("index", 0, ix1);
         var message = atsPanel.Send(request);
         var startIndex = (int) message.GetProperty("index", 0, typeof(int));
@@ -416,7 +415,7 @@ namespace LANBENEX.Managed.Ats.Request {
     /// panel indexes.
     /// </summary>
     protected override Ace.IMessage DoExecute(Ace.IMessage request) {
-      for (int ix1 = 1; ix1 < validItems.Length; ix1 += 16) {
+      for (int ix1 = 1; ix1 <= validItems.Length; ix1 += 16) {
         request.SetProperty("index", 0, ix1);
         var message = atsPanel.Send(request);
         var startIndex = (int) message.GetProperty("index", 0, typeof(int));
@@ -467,7 +466,7 @@ namespace LANBENEX.Managed.Ats.Request {
           for (int index = 0; index < response.Count; ++index) {
             var realIndex = index + 1;
             var itemIndex = startIndex + index;
-            if (validItems[itemIndex - 1]) {
+            if (itemIndex <= length && validItems[itemIndex - 1]) {
               var name = (string) response.GetProperty("name", realIndex);
               names.Add(itemIndex, name);
             }

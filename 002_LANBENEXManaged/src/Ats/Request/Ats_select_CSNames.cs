@@ -53,9 +53,9 @@ namespace LANBENEX.Managed.Ats.Request
                         int instanceIndex = y + 1;
                         int csObjectId = index + y;
 
-                        // Needs index + y to be no more than validItems.Length, or the indexer
-                        // throws. A name already added for an id also throws.
-                        if (validItems[csObjectId - 1])
+                        // Ids past validItems.Length are dropped. A name already added for an id
+                        // throws.
+                        if (csObjectId <= len && validItems[csObjectId - 1])
                         {
                             string name = (string)response.GetProperty("name", instanceIndex);
                             this.names.Add(csObjectId, name);

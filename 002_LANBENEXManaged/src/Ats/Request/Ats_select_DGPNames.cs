@@ -50,9 +50,9 @@ namespace LANBENEX.Managed.Ats.Request
                         int instanceIndex = y + 1;
                         int dgpObjectId = index + y;
 
-                        // Ids past the end of the BitArray throw. A duplicate id throws inside
-                        // Add.
-                        if (validItems[dgpObjectId - 1])
+                        // Ids past the end of the BitArray are dropped. A duplicate id throws
+                        // inside Add.
+                        if (dgpObjectId <= len && validItems[dgpObjectId - 1])
                         {
                             string name = (string)response.GetProperty("name", instanceIndex);
                             this.names.Add(dgpObjectId, name);

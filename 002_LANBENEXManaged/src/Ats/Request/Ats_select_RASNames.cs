@@ -51,9 +51,9 @@ namespace LANBENEX.Managed.Ats.Request
                         int instanceIndex = y + 1;
                         int rasObjectId = index + y;
 
-                        // Needs every returned id to fall inside validItems. A repeated id throws
-                        // inside Add.
-                        if (validItems[rasObjectId - 1])
+                        // Ids past the end of validItems are dropped. A repeated id throws inside
+                        // Add.
+                        if (rasObjectId <= len && validItems[rasObjectId - 1])
                         {
                             string name = (string)response.GetProperty("name", instanceIndex);
                             this.names.Add(rasObjectId, name);

@@ -49,8 +49,8 @@ namespace LANBENEX.Managed.Ats.Request
                         int instanceIndex = y + 1;
                         int triggerObjectId = index + y;
 
-                        // Throws if index + y goes past validItems.Length or if the id repeats.
-                        if (validItems[triggerObjectId - 1])
+                        // Drops ids past validItems.Length; throws if the id repeats.
+                        if (triggerObjectId <= len && validItems[triggerObjectId - 1])
                         {
                             string name = (string)response.GetProperty("name", instanceIndex);
                             this.names.Add(triggerObjectId, name);
