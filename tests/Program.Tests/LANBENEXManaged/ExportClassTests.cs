@@ -196,6 +196,17 @@ namespace Program.Tests.LANBENEXManaged
         }
 
         [Fact]
+        public void OutputAndCentralStationCommandsNeedAZoneTheUsersGroupReaches()
+        {
+            // User 3's group reaches no area, so no zone.
+            server.Model.UserGroups.Single(g => g.Index == 2).Areas = new List<int>();
+            Create();
+
+            Assert.Equal(-5, ExportClass.ExecuteCommand(id, 3, "Output", "2", "ForciblyActivate").resultCode);
+            Assert.Equal(-5, ExportClass.ExecuteCommand(id, 3, "CentralStation", "1", "TestCall").resultCode);
+        }
+
+        [Fact]
         public void ConfirmEventsGoesOnWhenTheStartNamesNoEvent()
         {
             server.Answer = (request, reply) => request.Info.Id == "fnCC.A_CONFAL_START" ? server.Factory.CreateMessage("return.void") : reply;

@@ -870,8 +870,8 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
 
         /// <summary>
         /// An output or central station command borrows the area of the first zone from 1 to 64
-        /// that the user can reach. If no zone qualifies, nothing is executed and the successful
-        /// result from GetAtsConnection is returned.
+        /// that the user can reach. If no zone qualifies, nothing is executed and -5 is returned,
+        /// as for a zone command.
         /// </summary>
         private AtsResult ExecuteOutputCommand(int userId, int outputId, ExternalAlarmCommand command)
         {
@@ -889,6 +889,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
                             return AtsAlarmCenterOutputCommand.Execute(atsConnection.AtsPanel, areaId, outputId, command);
                         }
                     }
+                    atsResult.resultCode = -5;
                 }
                 finally
                 {
@@ -912,6 +913,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
                             return AtsAlarmCenterCentralStationCommand.Execute(atsConnection.AtsPanel, areaId, centralStationId, command);
                         }
                     }
+                    atsResult.resultCode = -5;
                 }
                 finally
                 {
