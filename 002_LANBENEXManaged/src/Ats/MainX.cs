@@ -20,13 +20,13 @@ namespace LANBENEX.Managed.Ats
         }
 
         /// <summary>
-        /// Pins a copy of the characters for the length of the call only. The host must copy the
-        /// text before returning, since the pointer is invalid afterwards.
+        /// Pins the text, with its terminating null, for the length of the call only. The host must
+        /// copy the text before returning, since the pointer is invalid afterwards.
         /// </summary>
         internal static unsafe void DoInfo(string message)
         {
             Log(String.Format("INFO: {0}", message));
-            fixed (char* pInfo = message.ToCharArray())
+            fixed (char* pInfo = message)
             {
                 LANBENEXPinvokeMethods.OnInfoCallback?.Invoke(pInfo);
             }
@@ -35,7 +35,7 @@ namespace LANBENEX.Managed.Ats
         internal static unsafe void DoWarn(string message)
         {
             Log(String.Format("WARN: {0}", message));
-            fixed (char* pWarn = message.ToCharArray())
+            fixed (char* pWarn = message)
             {
                 LANBENEXPinvokeMethods.OnWarnCallback?.Invoke(pWarn);
             }

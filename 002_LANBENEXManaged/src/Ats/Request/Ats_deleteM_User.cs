@@ -22,9 +22,8 @@ namespace LANBENEX.Managed.Ats.Request
         {
             IMessage request = atsPanel.CreateMessage(command);
             request.SetProperty("block", 0, block);
-            // Only odd indexes are sent (1, 3, 5 …), and each field is named after its list index,
-            // so a list of 6 sends objectBitmask.1, .3 and .5. Index 0 is never sent.
-            for (int i = 1; i < this.objectBitmaskN.Count; i+=2)
+            // Each field is named after its list index, so a list of 6 sends objectBitmask.0 to .5.
+            for (int i = 0; i < this.objectBitmaskN.Count; i++)
             {
                 bool objectBitmask = this.objectBitmaskN[i];
                 request.SetProperty("objectBitmask." + i, 0, objectBitmask);

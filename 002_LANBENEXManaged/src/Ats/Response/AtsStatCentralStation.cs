@@ -18,14 +18,14 @@ namespace LANBENEX.Managed.Ats.Response
         {
             this.objectID = GetIntProperty("objectID");
             // Keys must be unique because Dictionary.Add throws on a duplicate.
-            this.data.Add("CSEV_FTC", GetBoolProperty("CSEV_FTC"));
-            this.data.Add("CSEV_HBF", GetBoolProperty("CSEV_HBF"));
-            this.data.Add("CSEV_BUSY", GetBoolProperty("CSEV_BUSY"));
-            this.data.Add("CSEV_ALI", GetBoolProperty("CSEV_ALI"));
-            this.data.Add("CSEV_ALI_FLG1", GetBoolProperty("CSEV_ALI_FLG1"));
-            this.data.Add("CSEV_ALI_FLG2", GetBoolProperty("CSEV_ALI_FLG2"));
-            this.data.Add("CSEV_ALI_FLG3", GetBoolProperty("CSEV_ALI_FLG3"));
-            this.data.Add("CSEV_ALI_FLG4", GetBoolProperty("CSEV_ALI_FLG4"));
+            this.data.Add("CSEV_FTC", GetBoolPropertyNullable("CSEV_FTC"));
+            this.data.Add("CSEV_HBF", GetBoolPropertyNullable("CSEV_HBF"));
+            this.data.Add("CSEV_BUSY", GetBoolPropertyNullable("CSEV_BUSY"));
+            this.data.Add("CSEV_ALI", GetBoolPropertyNullable("CSEV_ALI"));
+            this.data.Add("CSEV_ALI_FLG1", GetBoolPropertyNullable("CSEV_ALI_FLG1"));
+            this.data.Add("CSEV_ALI_FLG2", GetBoolPropertyNullable("CSEV_ALI_FLG2"));
+            this.data.Add("CSEV_ALI_FLG3", GetBoolPropertyNullable("CSEV_ALI_FLG3"));
+            this.data.Add("CSEV_ALI_FLG4", GetBoolPropertyNullable("CSEV_ALI_FLG4"));
         }
 
         public int ObjectID => this.objectID;

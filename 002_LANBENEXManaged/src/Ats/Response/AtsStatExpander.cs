@@ -21,19 +21,19 @@ namespace LANBENEX.Managed.Ats.Response
             this.objectID = GetIntProperty("objectID");
             // Key names repeat the property names exactly, and Dictionary.Add throws
             // ArgumentException if a name is added twice.
-            this.data.Add("DGPEV_OFFLINE", GetBoolProperty("DGPEV_OFFLINE"));
-            this.data.Add("DGPEV_MAINSFAIL", GetBoolProperty("DGPEV_MAINSFAIL"));
-            this.data.Add("DGPEV_BATTFAIL", GetBoolProperty("DGPEV_BATTFAIL"));
-            this.data.Add("DGPEV_TAMPER", GetBoolProperty("DGPEV_TAMPER"));
-            this.data.Add("DGPEV_FUSEFAULT", GetBoolProperty("DGPEV_FUSEFAULT"));
-            this.data.Add("DGPEV_SIRENFAULT", GetBoolProperty("DGPEV_SIRENFAULT"));
-            this.data.Add("DGPEV_RCVFAULT", GetBoolProperty("DGPEV_RCVFAULT"));
-            this.data.Add("DGPEV_ISOLATE", GetBoolProperty("DGPEV_ISOLATE"));
-            this.data.Add("DGPEV_BATTLOW", GetBoolProperty("DGPEV_BATTLOW"));
-            this.data.Add("DGPEV_BTESTACTV", GetBoolProperty("DGPEV_BTESTACTV"));
-            this.data.Add("DGPEV_BTESTFAIL", GetBoolProperty("DGPEV_BTESTFAIL"));
-            this.data.Add("DGPEV_PU_FAIL", GetBoolProperty("DGPEV_PU_FAIL"));
-            this.data.Add("DGPEV_SYNC_IN_PROG", GetBoolProperty("DGPEV_SYNC_IN_PROG"));
+            this.data.Add("DGPEV_OFFLINE", GetBoolPropertyNullable("DGPEV_OFFLINE"));
+            this.data.Add("DGPEV_MAINSFAIL", GetBoolPropertyNullable("DGPEV_MAINSFAIL"));
+            this.data.Add("DGPEV_BATTFAIL", GetBoolPropertyNullable("DGPEV_BATTFAIL"));
+            this.data.Add("DGPEV_TAMPER", GetBoolPropertyNullable("DGPEV_TAMPER"));
+            this.data.Add("DGPEV_FUSEFAULT", GetBoolPropertyNullable("DGPEV_FUSEFAULT"));
+            this.data.Add("DGPEV_SIRENFAULT", GetBoolPropertyNullable("DGPEV_SIRENFAULT"));
+            this.data.Add("DGPEV_RCVFAULT", GetBoolPropertyNullable("DGPEV_RCVFAULT"));
+            this.data.Add("DGPEV_ISOLATE", GetBoolPropertyNullable("DGPEV_ISOLATE"));
+            this.data.Add("DGPEV_BATTLOW", GetBoolPropertyNullable("DGPEV_BATTLOW"));
+            this.data.Add("DGPEV_BTESTACTV", GetBoolPropertyNullable("DGPEV_BTESTACTV"));
+            this.data.Add("DGPEV_BTESTFAIL", GetBoolPropertyNullable("DGPEV_BTESTFAIL"));
+            this.data.Add("DGPEV_PU_FAIL", GetBoolPropertyNullable("DGPEV_PU_FAIL"));
+            this.data.Add("DGPEV_SYNC_IN_PROG", GetBoolPropertyNullable("DGPEV_SYNC_IN_PROG"));
         }
 
         public int ObjectID => this.objectID;

@@ -17,9 +17,9 @@ namespace LANBENEX.Managed.Ats.Response
         internal AtsStatOutput(IMessage outputStatResponse) : base(outputStatResponse, "returnSTAT.OUT")
         {
             this.objectID = GetIntProperty("objectID");
-            this.data.Add("OUTEV_ACTIVE", GetBoolProperty("OUTEV_ACTIVE"));
-            this.data.Add("OUTEV_ON", GetBoolProperty("OUTEV_ON"));
-            this.data.Add("OUTEV_FORCED", GetBoolProperty("OUTEV_FORCED"));
+            this.data.Add("OUTEV_ACTIVE", GetBoolPropertyNullable("OUTEV_ACTIVE"));
+            this.data.Add("OUTEV_ON", GetBoolPropertyNullable("OUTEV_ON"));
+            this.data.Add("OUTEV_FORCED", GetBoolPropertyNullable("OUTEV_FORCED"));
         }
 
         public int ObjectID => this.objectID;

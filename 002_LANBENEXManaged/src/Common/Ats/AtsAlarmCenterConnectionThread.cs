@@ -1,4 +1,5 @@
 using LANBENEX.Managed.Common.Ats.AlarmCenter;
+using LANBENEX.Managed.Common.Ats.AlarmCenter.Command;
 using System;
 using System.Threading;
 
@@ -70,15 +71,24 @@ namespace LANBENEX.Managed.Common.Ats
                                 // with other code that locks the same object.
                                 lock (atsAlarmCenter)
                                 {
-                                    atsAlarmCenter.Disconnect();
-                                    atsAlarmCenter.Connect(AtsAlarmCenter.ConnectionEstablishingType.Sync, out bool connected);
-
-                                    // The token is renewed only on success. After a failure it
-                                    // stays cancelled, so the next pass retries at once without
-                                    // waiting.
-                                    if (connected)
+                                    try
                                     {
-                                        CreateReconnectCancellationToken();
+                                        atsAlarmCenter.Disconnect();
+                                        atsAlarmCenter.Connect(AtsAlarmCenter.ConnectionEstablishingType.Sync, out bool connected);
+
+                                        // The token is renewed only on success. After a failure
+                                        // it stays cancelled, so the next pass retries at once
+                                        // without waiting.
+                                        if (connected)
+                                        {
+                                            CreateReconnectCancellationToken();
+                                        }
+                                    }
+                                    catch (Exception exception)
+                                    {
+                                        // Reported, and retried on the next pass like a failed
+                                        // connect.
+                                        AtsAlarmCenterCommand.HandleException(this, nameof(Execute), exception);
                                     }
                                 }
                             }
