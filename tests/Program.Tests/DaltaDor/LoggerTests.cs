@@ -8,6 +8,12 @@ namespace Program.Tests.DaltaDor
 {
     public class LoggerTests
     {
+        private static string LogFileText()
+        {
+            return string.Concat(Directory.GetFiles(Logger.LogPath, "LOG_*.txt")
+                .Select(f => { using var r = new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)); return r.ReadToEnd(); }));
+        }
+
         [Fact]
         public void WritesFramedLinesIntoTheLogFileAndConsoleOut()
         {
@@ -18,8 +24,7 @@ namespace Program.Tests.DaltaDor
             Logger.WriteLog(LogLevel.WARN, "logger test line", true);
             Logger.StdMgr.ConsoleOut.Write("console text");
 
-            var text = string.Concat(Directory.GetFiles(Logger.LogPath, "LOG_*.txt")
-                .Select(f => { using var r = new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)); return r.ReadToEnd(); }));
+            var text = LogFileText();
             Assert.Contains("[ WARN      ] - | logger test line", text);
             Assert.Contains("[ CONSOLE   ] - | console text", consoleLine);
 
@@ -44,8 +49,7 @@ namespace Program.Tests.DaltaDor
             Assert.True(draining.Wait(5000));
             Logger.StopLogger();
 
-            var text = string.Concat(Directory.GetFiles(Logger.LogPath, "LOG_*.txt")
-                .Select(f => { using var r = new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)); return r.ReadToEnd(); }));
+            var text = LogFileText();
             Assert.Contains(last, text);
 
             // An entry written while the stopping logger drains must not end the process.
