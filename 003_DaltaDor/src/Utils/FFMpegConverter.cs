@@ -15,7 +15,7 @@ namespace DaltaDor.Utils
     private const string swsAVUtilDll = "avutil-56.dll";
 
     [DllImport(swsScaleDll, CallingConvention = CallingConvention.Cdecl)]
-    private static extern void sws_freeContext(IntPtr size);
+    private static extern void sws_freeContext(IntPtr context);
 
     [DllImport(swsScaleDll, CallingConvention = CallingConvention.Cdecl)]
     private static extern IntPtr sws_getContext(int srcW, int srcH, int srcFormat,
@@ -86,11 +86,11 @@ namespace DaltaDor.Utils
             out var _ToPlanes, out var _ToStride);
 
         // A context is built and freed on every call, so nothing is shared between calls.
-        var _Constext = sws_getContext(p_InputROI.Width, p_InputROI.Height, (int)p_InputFormat,
+        var _Context = sws_getContext(p_InputROI.Width, p_InputROI.Height, (int)p_InputFormat,
                                  p_OutputROI.Width, p_OutputROI.Height, (int)p_OutputFormat,
                                  (int)p_Algorithm, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
-        sws_scale(_Constext, _FromPlanes, _FromStride, 0, p_InputROI.Height, _ToPlanes, _ToStride);
-        sws_freeContext(_Constext);
+        sws_scale(_Context, _FromPlanes, _FromStride, 0, p_InputROI.Height, _ToPlanes, _ToStride);
+        sws_freeContext(_Context);
       }
       catch (Exception _Exc)
       {
