@@ -175,7 +175,7 @@ namespace DaltaDor.Proto
         private static object LoadObject<T>(string p_Path, out FileStream p_FileStream)
         {
             p_FileStream = new FileStream(p_Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            var res = (T)Serializer.Deserialize<T>(p_FileStream);
+            var res = Serializer.Deserialize<T>(p_FileStream);
             return res;
         }
 
@@ -190,7 +190,7 @@ namespace DaltaDor.Proto
             try
             {
                 memoryStream = new MemoryStream(p_Data);
-                return (T)(object)Serializer.Deserialize<T>(memoryStream);
+                return Serializer.Deserialize<T>(memoryStream);
             }
             catch (Exception ex)
             {
@@ -220,7 +220,7 @@ namespace DaltaDor.Proto
 
                     // The length limit stops protobuf-net from merging the next appended message
                     // into this one.
-                    return (T)(object)Serializer.Deserialize<T>(p_Data, default(T), null, p_PositionTo - p_PositionFrom);
+                    return Serializer.Deserialize<T>(p_Data, default(T), null, p_PositionTo - p_PositionFrom);
                 }
             }
             catch (Exception ex)

@@ -70,7 +70,7 @@ namespace DaltaDor.RCData
                 PropertyInfo[] propInfoArr = p_TypeToSerial.GetProperties();
                 foreach (var iPropInfo in propInfoArr)
                 {
-                    var pCustomAttributes = iPropInfo.GetCustomAttribute<RCDataNameAttr>(true) as RCDataNameAttr;
+                    var pCustomAttributes = iPropInfo.GetCustomAttribute<RCDataNameAttr>(true);
                     // The name check keeps only the first of several properties with one name,
                     // such as a derived property hiding a base one.
                     if (pCustomAttributes != null && !propInfoList.Exists(p => p.Name == iPropInfo.Name))

@@ -21,7 +21,7 @@ namespace DaltaDor.Meta.Descriptor.ObjectProperty
 
         [RCDataNameAttr("Values")]
         public override List<int> LANBENEXValues {
-            get  => this.Value == null ? new List<int>() : this.Value?.Select(p => (int)p.Value).ToList();
+            get  => this.Value == null ? new List<int>() : this.Value?.Select(p => p.Value).ToList();
             // The setter ignores what it is given, so incoming "Values" data never changes the
             // list.
             set { }
