@@ -15,7 +15,7 @@ namespace DaltaDor.Meta.Descriptor.AI
         /// </summary>
         public static DescriptorBase CreateHumanDescriptor(bool p_WithoutAllowing = false)
         {
-            DescriptorHuman TempPropertyList = new DescriptorHuman
+            return new DescriptorHuman
             {
                 ObjectType = ObjectType.HUMAN,
                 Properties =
@@ -27,8 +27,6 @@ namespace DaltaDor.Meta.Descriptor.AI
                     }
                 }
             };
-
-            return TempPropertyList;
         }
 
         /// <summary>
@@ -36,7 +34,7 @@ namespace DaltaDor.Meta.Descriptor.AI
         /// </summary>
         public static DescriptorBase CreateVehicleDescriptor(bool p_WithoutAllowing = false)
         {
-            DescriptorVehicle TempPropertyList = new DescriptorVehicle
+            return new DescriptorVehicle
             {
                 ObjectType = ObjectType.VEHICLE,
                 Properties =
@@ -48,8 +46,6 @@ namespace DaltaDor.Meta.Descriptor.AI
                     }
                 }
             };
-
-            return TempPropertyList;
         }
 
         /// <summary>
@@ -58,12 +54,10 @@ namespace DaltaDor.Meta.Descriptor.AI
         /// </summary>
         public static DescriptorBase CreateUnkownDescriptor(bool p_WithoutAllowing = false)
         {
-            DescriptorUnknown TempPropertyList = new DescriptorUnknown
+            return new DescriptorUnknown
             {
                 ObjectType = ObjectType.UNKNOWN,                
             };
-
-            return TempPropertyList;
         }
 
         /// <summary>

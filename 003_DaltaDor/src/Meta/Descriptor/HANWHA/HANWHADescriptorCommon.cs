@@ -92,7 +92,9 @@ namespace DaltaDor.Meta.Descriptor.HANWHA
             // The human descriptor holds gender, age, lower clothing, upper clothing and
             // accessories, in that order. With p_WithoutAllowing set, every property receives null
             // instead of its Default list, and the single-value properties still start at UNKNOWN.
-            DescriptorHuman TempPropertyList = new DescriptorHuman
+            // Each call builds new property objects, but the allowed-value lists are the shared
+            // static Default instances, not copies.
+            return new DescriptorHuman
             {
                 ObjectType = ObjectType.HUMAN,
                 Properties =
@@ -121,10 +123,6 @@ namespace DaltaDor.Meta.Descriptor.HANWHA
                     }
                 }
             };
-
-            // Each call builds new property objects, but the allowed-value lists are the shared
-            // static Default instances, not copies.
-            return TempPropertyList;
         }
 
         /// <summary>
@@ -135,7 +133,7 @@ namespace DaltaDor.Meta.Descriptor.HANWHA
         {
             // The vehicle descriptor holds a colour list and a vehicle category. Only the category
             // is marked for the live function.
-            DescriptorVehicle TempPropertyList = new DescriptorVehicle
+            return new DescriptorVehicle
             {
                 ObjectType = ObjectType.VEHICLE,
                 Properties =
@@ -153,8 +151,6 @@ namespace DaltaDor.Meta.Descriptor.HANWHA
                     }
                 }
             };
-
-            return TempPropertyList;
         }
 
         /// <summary>
@@ -164,12 +160,10 @@ namespace DaltaDor.Meta.Descriptor.HANWHA
         public static DescriptorBase CreateUnkownDescriptor(bool p_WithoutAllowing = false)
         {
             // The unknown descriptor has no properties, so p_WithoutAllowing has no effect here.
-            DescriptorUnknown TempPropertyList = new DescriptorUnknown
+            return new DescriptorUnknown
             {
                 ObjectType = ObjectType.UNKNOWN
             };
-
-            return TempPropertyList;
         }
     }
 }
