@@ -175,8 +175,7 @@ namespace DaltaDor.Proto
         private static object LoadObject<T>(string p_Path, out FileStream p_FileStream)
         {
             p_FileStream = new FileStream(p_Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            var res = Serializer.Deserialize<T>(p_FileStream);
-            return res;
+            return Serializer.Deserialize<T>(p_FileStream);
         }
 
         public static string GetProto<T>()

@@ -25,8 +25,7 @@ namespace DaltaDor.RCData
 
         private static long miliSecondsSince1601(DateTime date)
         {
-            long miliseconds = date.Ticks / 10000 - MILISECONDS_FROM_1_TO_1601;
-            return miliseconds;
+            return date.Ticks / 10000 - MILISECONDS_FROM_1_TO_1601;
         }
 
         /// <summary>

@@ -55,8 +55,7 @@ namespace DaltaDor.Meta.Descriptor
         public virtual string GetInfo()
         {
             var property = string.Join(Environment.NewLine, Properties);
-            var retValue = $"{ObjectType}({Likehood}%) " + Environment.NewLine + property;
-            return retValue;
+            return $"{ObjectType}({Likehood}%) " + Environment.NewLine + property;
         }
 
         #region Serialization functions

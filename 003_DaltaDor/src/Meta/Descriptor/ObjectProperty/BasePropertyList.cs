@@ -80,8 +80,7 @@ namespace DaltaDor.Meta.Descriptor.ObjectProperty
             }
 
             var propertyValue = p_Filter.Select(p => p.PropertyEnum).ToList();
-            var result = propertyValue.Intersect(iDetectionList).Count() > 0;
-            return result;
+            return propertyValue.Intersect(iDetectionList).Count() > 0;
         }
 
     }
