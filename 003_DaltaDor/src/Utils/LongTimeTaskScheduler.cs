@@ -71,7 +71,7 @@ namespace DaltaDor.Utils
 
     private void ProcessTask()
     {
-      List<Task> m_TaskList = new List<Task>();
+      List<Task> _TaskList = new List<Task>();
       LogWriter.Logger.WriteLog(LogWriter.LogLevel.WARN, Name + " LongTimeTaskScheduler is starting !");
       Stopwatch _NoTask = Stopwatch.StartNew();
       while (m_DoRun)
@@ -103,20 +103,20 @@ namespace DaltaDor.Utils
           }
           else
           {
-            if (m_TaskList.Count > 0)
+            if (_TaskList.Count > 0)
             {
               // Remove finished tasks
-              m_TaskList.RemoveAll(t =>
+              _TaskList.RemoveAll(t =>
               {
                 return t.Status != TaskStatus.Created &&
                        t.Status != TaskStatus.WaitingToRun &&
                        t.Status != TaskStatus.Running;
               });
             }
-            if (m_TaskList.Count < MaxiumRuningTaskCount)
+            if (_TaskList.Count < MaxiumRuningTaskCount)
             {
               _Descriptor.LongTimeProcess.Start();
-              m_TaskList.Add(_Descriptor.LongTimeProcess);
+              _TaskList.Add(_Descriptor.LongTimeProcess);
             }
             else
             {
