@@ -45,8 +45,8 @@ namespace DaltaDor.RCData
             foreach (var iNameAssembly in assembliesToRegisterSplitted)
             {
                 var assembly = Assembly.LoadFrom(Path.Combine(currentAssemblyDirectoryName, iNameAssembly));
-                var IDefinedTypes = assembly.DefinedTypes;
-                foreach (var iDynType in IDefinedTypes)
+                var definedTypes = assembly.DefinedTypes;
+                foreach (var iDynType in definedTypes)
                 {
                     if (IsRCDataObject(iDynType))
                     {
@@ -70,13 +70,13 @@ namespace DaltaDor.RCData
                 PropertyInfo[] propInfoArr = p_TypeToSerial.GetProperties();
                 foreach (var iPropInfo in propInfoArr)
                 {
-                    var pCustomAttributes = iPropInfo.GetCustomAttribute<RCDataNameAttr>(true);
+                    var nameAttribute = iPropInfo.GetCustomAttribute<RCDataNameAttr>(true);
                     // The name check keeps only the first of several properties with one name,
                     // such as a derived property hiding a base one.
-                    if (pCustomAttributes != null && !propInfoList.Exists(p => p.Name == iPropInfo.Name))
+                    if (nameAttribute != null && !propInfoList.Exists(p => p.Name == iPropInfo.Name))
                     {
                         propInfoList.Add(iPropInfo);
-                        AttrPerPropInfo.Add(iPropInfo, pCustomAttributes);
+                        AttrPerPropInfo.Add(iPropInfo, nameAttribute);
                     }
                 }
                 m_RCProperties.Add(p_TypeToSerial, propInfoList);
