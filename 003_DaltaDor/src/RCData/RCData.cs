@@ -898,15 +898,15 @@ namespace DaltaDor.RCData
         /// </summary>
         public byte[] SaveToBytes()
         {
-            MemoryStream mem1 = new MemoryStream(10240);
-            BinaryWriter stream = new BinaryWriter(mem1);
+            MemoryStream memoryStream = new MemoryStream(10240);
+            BinaryWriter stream = new BinaryWriter(memoryStream);
             for (int i = 0; i < Items.Count; ++i)
             {
                 RCDataItem rcitem = Items[i];
                 string rcname = rcitem.RcName;
 
                 RCItem rcvalue = rcitem.RcItem;
-                long start = mem1.Position;
+                long start = memoryStream.Position;
                 try //foreach encodable item
                 {    //@, B, F, G, I, Q, S, T, W, X
 
@@ -967,7 +967,7 @@ namespace DaltaDor.RCData
                 }
                 catch (Exception ex)
                 {
-                    mem1.SetLength(start);
+                    memoryStream.SetLength(start);
                     LogWriter.Logger.WriteLog(ex, "Error in SaveToBytes()");
                 }
             }
@@ -981,7 +981,7 @@ namespace DaltaDor.RCData
             {
                 // swallow if write fails at this point ...
             }
-            return mem1.ToArray();
+            return memoryStream.ToArray();
         }
 
         /// <summary>

@@ -180,9 +180,9 @@ namespace DaltaDor.RCData
         byte[] SerializeDataByte()
         {
             RCData res = SerializeData();
-            var mem1 =  res.WriteToBytes();
+            var bytes =  res.WriteToBytes();
             res.Items.Clear();
-            return mem1;
+            return bytes;
         }
 
         /// <summary>
