@@ -154,17 +154,17 @@ namespace DaltaDor.RCData
         }
 
         /// <summary>
-        /// Size is the count of bytes read, which a short stream makes less than lenght. A read
+        /// Size is the count of bytes read, which a short stream makes less than length. A read
         /// failure clears the value and reaches the caller.
         /// </summary>
-        public void SetAsRawDataFromStream(BinaryReader stream, int lenght)
+        public void SetAsRawDataFromStream(BinaryReader stream, int length)
         {
             type = RCItemType.rcRaw;
-            size = lenght;
+            size = length;
             typeflag = 'X';
             try
             {
-                asRawData = stream.ReadBytes(lenght);
+                asRawData = stream.ReadBytes(length);
                 size = asRawData.Length;
             }
             catch (Exception)
