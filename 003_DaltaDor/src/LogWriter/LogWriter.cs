@@ -6,8 +6,8 @@ namespace DaltaDor.LogWriter
     public enum LogLevel
     {
         /// <summary>
-        /// 아무것도 기록이 되면 안됨 applies to UNKNOWN; levels run from CONSOLE up to EXCEPTION in declared
-        /// order.
+        /// Nothing is to be logged at this level; the levels run from CONSOLE up to EXCEPTION in
+        /// declared order.
         /// </summary>
         UNKNOWN, // 아무것도 기록이 되면 안됨
         CONSOLE,
