@@ -37,9 +37,9 @@ namespace DaltaDor.Meta.Descriptor.ObjectProperty
         /// <summary>
         /// Throws InvalidCastException unless the target is an AccessoryProperty.
         /// </summary>
-        public void Merge(object p_MergeTo)
+        public void Merge(object p_MergeFrom)
         {
-            MergeProperty((AccessoryProperty)p_MergeTo);
+            MergeProperty((AccessoryProperty)p_MergeFrom);
         }
 
         public override Type GetPropertyType()

@@ -27,9 +27,9 @@ namespace DaltaDor.Meta.Descriptor.ObjectProperty
         /// Entries with a new value are appended; entries with an existing value keep whichever
         /// likelihood is higher.
         /// </summary>
-        public void Merge(object p_MergeTo)
+        public void Merge(object p_MergeFrom)
         {
-            MergePropertyList((p_MergeTo as AccessoryPropertyList)?.Value);
+            MergePropertyList((p_MergeFrom as AccessoryPropertyList)?.Value);
         }
 
         public override Type GetPropertyType()

@@ -23,12 +23,12 @@ namespace DaltaDor.Meta.Descriptor.ObjectProperty
         public AgeProperty(List<Age> P_Properties, Age p_Value = Age.UNKNOWN) : base(P_Properties?.Select(p => (int)p).ToList(), (int)p_Value) { }
 
         /// <summary>
-        /// The cast throws if p_MergeTo is another property type; a null argument leaves this value
+        /// The cast throws if p_MergeFrom is another property type; a null argument leaves this value
         /// unchanged.
         /// </summary>
-        public void Merge(object p_MergeTo)
+        public void Merge(object p_MergeFrom)
         {
-            this.MergeProperty((AgeProperty)p_MergeTo);
+            this.MergeProperty((AgeProperty)p_MergeFrom);
         }
 
         public override Type GetPropertyType()

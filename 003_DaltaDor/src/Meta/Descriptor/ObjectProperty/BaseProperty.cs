@@ -119,12 +119,12 @@ namespace DaltaDor.Meta.Descriptor.ObjectProperty
         /// 0, so a tie goes to the incoming one. Example: this is 40, incoming is 40 with Value 2,
         /// and Value becomes 2.
         /// </summary>
-        public void MergeProperty(BaseProperty p_MergeInto)
+        public void MergeProperty(BaseProperty p_MergeFrom)
         {
-            if (p_MergeInto != null && p_MergeInto.Likehood >= this.Likehood && p_MergeInto.Value > 0)
+            if (p_MergeFrom != null && p_MergeFrom.Likehood >= this.Likehood && p_MergeFrom.Value > 0)
             {
-                this.Value = p_MergeInto.Value;
-                this.Likehood = p_MergeInto.Likehood;
+                this.Value = p_MergeFrom.Value;
+                this.Likehood = p_MergeFrom.Likehood;
             }
         }
 

@@ -44,11 +44,11 @@ namespace DaltaDor.Meta.Descriptor.ObjectProperty
         /// Requires Value to be non-null. Items are matched by their int value, an unseen value is
         /// appended by reference, and a duplicate runs MergeProperty.
         /// </summary>
-        public void MergePropertyList(List<BaseProperty> p_MergeInto)
+        public void MergePropertyList(List<BaseProperty> p_MergeFrom)
         {
-            if(p_MergeInto != null)
+            if(p_MergeFrom != null)
             {
-                foreach (BaseProperty iProp in p_MergeInto)
+                foreach (BaseProperty iProp in p_MergeFrom)
                 {
                     if(!this.Value.Exists(p => p.Value == iProp.Value))
                     {

@@ -64,9 +64,9 @@ namespace DaltaDor.Meta.Descriptor.ObjectProperty
         /// A part missing here is taken from the other property, and a part present on both sides
         /// is merged.
         /// </summary>
-        public void Merge(object p_MergeTo)
+        public void Merge(object p_MergeFrom)
         {
-            if (p_MergeTo is ClothingProperty iClothingProp)
+            if (p_MergeFrom is ClothingProperty iClothingProp)
             {
                 if (this.Length != null)
                 {

@@ -24,11 +24,11 @@ namespace DaltaDor.Meta.Descriptor.ObjectProperty
             }
         }
         /// <summary>
-        /// The cast throws if p_MergeTo is another type; null leaves this value unchanged.
+        /// The cast throws if p_MergeFrom is another type; null leaves this value unchanged.
         /// </summary>
-        public void Merge(object p_MergeTo)
+        public void Merge(object p_MergeFrom)
         {
-            this.MergeProperty((ColorProperty)p_MergeTo);
+            this.MergeProperty((ColorProperty)p_MergeFrom);
         }
         public override Type GetPropertyType()
         {

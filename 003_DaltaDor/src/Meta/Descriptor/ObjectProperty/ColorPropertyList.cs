@@ -23,9 +23,9 @@ namespace DaltaDor.Meta.Descriptor.ObjectProperty
         /// <summary>
         /// Anything that is not a ColorPropertyList is treated as null, and nothing is merged.
         /// </summary>
-        public void Merge(object p_MergeTo)
+        public void Merge(object p_MergeFrom)
         {
-            MergePropertyList((p_MergeTo as ColorPropertyList)?.Value);
+            MergePropertyList((p_MergeFrom as ColorPropertyList)?.Value);
         }
         public override Type GetPropertyType()
         {

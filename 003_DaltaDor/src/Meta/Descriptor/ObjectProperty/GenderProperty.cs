@@ -26,9 +26,9 @@ namespace DaltaDor.Meta.Descriptor.ObjectProperty
         /// <summary>
         /// Throws on a wrong type; a null argument or a lower likelihood keeps the current gender.
         /// </summary>
-        public void Merge(object p_MergeTo)
+        public void Merge(object p_MergeFrom)
         {
-            this.MergeProperty((GenderProperty)p_MergeTo);
+            this.MergeProperty((GenderProperty)p_MergeFrom);
         }
 
         public override Type GetPropertyType()

@@ -1,10 +1,11 @@
 namespace DaltaDor.Meta.Descriptor.ObjectProperty
 {
     /// <summary>
-    /// Implemented by properties that can fold their value into another object given as p_MergeTo.
+    /// Implemented by properties that can fold the value of another object, given as p_MergeFrom,
+    /// into their own.
     /// </summary>
     public interface IMergeableProperty
     {
-        void Merge(object p_MergeTo);
+        void Merge(object p_MergeFrom);
     }
 }

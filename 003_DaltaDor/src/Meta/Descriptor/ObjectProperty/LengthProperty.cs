@@ -26,9 +26,9 @@ namespace DaltaDor.Meta.Descriptor.ObjectProperty
         /// <summary>
         /// Throws on a wrong type; a null argument or a lower likelihood keeps the current length.
         /// </summary>
-        public void Merge(object p_MergeTo)
+        public void Merge(object p_MergeFrom)
         {
-            this.MergeProperty((LengthProperty)p_MergeTo);
+            this.MergeProperty((LengthProperty)p_MergeFrom);
         }
 
         public override Type GetPropertyType()

@@ -27,9 +27,9 @@ namespace DaltaDor.Meta.Descriptor.ObjectProperty
         /// Throws on a wrong type; a null argument or a lower likelihood keeps the current
         /// category.
         /// </summary>
-        public void Merge(object p_MergeTo)
+        public void Merge(object p_MergeFrom)
         {
-            this.MergeProperty((VehicleCategoryProperty)p_MergeTo);
+            this.MergeProperty((VehicleCategoryProperty)p_MergeFrom);
         }
         public override Type GetPropertyType()
         {
