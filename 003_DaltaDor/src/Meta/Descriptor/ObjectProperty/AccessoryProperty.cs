@@ -24,8 +24,8 @@ namespace DaltaDor.Meta.Descriptor.ObjectProperty
         /// A null list passes null to the base as the allowed values; each enum is stored as its
         /// int value.
         /// </summary>
-        public AccessoryProperty(List<AccessoryType> P_Properties, AccessoryType p_Value = AccessoryType.UNKNOWN)
-            : base(P_Properties?.Select(p => (int)p).ToList(), (int)p_Value)
+        public AccessoryProperty(List<AccessoryType> p_AllowedProperties, AccessoryType p_Value = AccessoryType.UNKNOWN)
+            : base(p_AllowedProperties?.Select(p => (int)p).ToList(), (int)p_Value)
         {
         }
 

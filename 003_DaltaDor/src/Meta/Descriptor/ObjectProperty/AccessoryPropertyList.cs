@@ -21,7 +21,7 @@ namespace DaltaDor.Meta.Descriptor.ObjectProperty
             }
         }
         public AccessoryPropertyList() { }
-        public AccessoryPropertyList(List<AccessoryType> P_Properties, List<AccessoryProperty> p_Value = null) : base(P_Properties?.Select(p => (int)p)?.ToList(), p_Value?.Cast<BaseProperty>().ToList()) { }
+        public AccessoryPropertyList(List<AccessoryType> p_AllowedProperties, List<AccessoryProperty> p_Value = null) : base(p_AllowedProperties?.Select(p => (int)p)?.ToList(), p_Value?.Cast<BaseProperty>().ToList()) { }
 
         /// <summary>
         /// Entries with a new value are appended; entries with an existing value keep whichever

@@ -20,7 +20,7 @@ namespace DaltaDor.Meta.Descriptor.ObjectProperty
         }
 
         public AgeProperty() { }
-        public AgeProperty(List<Age> P_Properties, Age p_Value = Age.UNKNOWN) : base(P_Properties?.Select(p => (int)p).ToList(), (int)p_Value) { }
+        public AgeProperty(List<Age> p_AllowedProperties, Age p_Value = Age.UNKNOWN) : base(p_AllowedProperties?.Select(p => (int)p).ToList(), (int)p_Value) { }
 
         /// <summary>
         /// The cast throws if p_MergeFrom is another property type; a null argument leaves this value

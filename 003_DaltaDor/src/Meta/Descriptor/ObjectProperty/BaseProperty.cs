@@ -94,13 +94,13 @@ namespace DaltaDor.Meta.Descriptor.ObjectProperty
         /// Every allowed option starts with a DetectionCount of 0 and is tagged with the subtype's
         /// enum type.
         /// </summary>
-        public BaseProperty(List<int> P_PropertiesEnums, int p_Value = 0)
+        public BaseProperty(List<int> p_AllowedPropertyEnums, int p_Value = 0)
         {
             this.Value = p_Value;
             this.AllowedProperties = new List<PropertyDetection>();
-            if (P_PropertiesEnums != null)
+            if (p_AllowedPropertyEnums != null)
             {
-                foreach (int iProp in P_PropertiesEnums)
+                foreach (int iProp in p_AllowedPropertyEnums)
                 {
                     this.AllowedProperties.Add(new PropertyDetection() { PropertyEnum = iProp, DetectionCount = 0 });
                 }

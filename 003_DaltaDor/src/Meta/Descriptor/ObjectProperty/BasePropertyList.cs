@@ -30,7 +30,7 @@ namespace DaltaDor.Meta.Descriptor.ObjectProperty
         {
         }
 
-        public BasePropertyList(List<int> P_PropertiesEnums, List<BaseProperty> p_Value = null) : base(P_PropertiesEnums)
+        public BasePropertyList(List<int> p_AllowedPropertyEnums, List<BaseProperty> p_Value = null) : base(p_AllowedPropertyEnums)
         {
             this.Value = p_Value ?? new List<BaseProperty>();
         }

@@ -14,7 +14,7 @@ namespace DaltaDor.Meta.Descriptor.ObjectProperty
         public ColorProperty()
         {
         }
-        public ColorProperty(List<ObjectColor> P_Properties, ObjectColor p_Value = ObjectColor.UNKNOWN) : base(P_Properties?.Select(p => (int)p).ToList(), (int)p_Value) { }
+        public ColorProperty(List<ObjectColor> p_AllowedProperties, ObjectColor p_Value = ObjectColor.UNKNOWN) : base(p_AllowedProperties?.Select(p => (int)p).ToList(), (int)p_Value) { }
 
 
         public override object EnumValue

@@ -18,7 +18,7 @@ namespace DaltaDor.Meta.Descriptor.ObjectProperty
         public override object EnumValue => this.Value?.Select(p => (p as ColorProperty).EnumValue)?.ToList();
 
         public ColorPropertyList() { }
-        public ColorPropertyList(List<ObjectColor> P_Properties, List<ColorProperty> p_Value = null) : base(P_Properties?.Select(p => (int)p)?.ToList(), p_Value?.Cast<BaseProperty>().ToList()){ }
+        public ColorPropertyList(List<ObjectColor> p_AllowedProperties, List<ColorProperty> p_Value = null) : base(p_AllowedProperties?.Select(p => (int)p)?.ToList(), p_Value?.Cast<BaseProperty>().ToList()){ }
 
         /// <summary>
         /// Anything that is not a ColorPropertyList is treated as null, and nothing is merged.

@@ -14,7 +14,7 @@ namespace DaltaDor.Meta.Descriptor.ObjectProperty
         public GenderProperty()
         {
         }
-        public GenderProperty(List<Gender> P_Properties, Gender p_Value = Gender.UNKNOWN) : base(P_Properties?.Select(p => (int)p)?.ToList(), (int)p_Value) { }
+        public GenderProperty(List<Gender> p_AllowedProperties, Gender p_Value = Gender.UNKNOWN) : base(p_AllowedProperties?.Select(p => (int)p)?.ToList(), (int)p_Value) { }
 
         public override object EnumValue
         {

@@ -14,7 +14,7 @@ namespace DaltaDor.Meta.Descriptor.ObjectProperty
         public LengthProperty()
         {
         }
-        public LengthProperty(List<Length> P_Properties, Length p_Value = Length.UNKNOWN) : base(P_Properties?.Select(p => (int)p).ToList(), (int)p_Value) { }
+        public LengthProperty(List<Length> p_AllowedProperties, Length p_Value = Length.UNKNOWN) : base(p_AllowedProperties?.Select(p => (int)p).ToList(), (int)p_Value) { }
 
         public override object EnumValue
         {

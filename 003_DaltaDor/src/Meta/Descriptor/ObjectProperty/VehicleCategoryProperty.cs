@@ -14,7 +14,7 @@ namespace DaltaDor.Meta.Descriptor.ObjectProperty
         public VehicleCategoryProperty()
         {
         }
-        public VehicleCategoryProperty(List<VehicleCategory> P_Properties,  VehicleCategory p_Value = VehicleCategory.UNKNOWN) : base(P_Properties?.Select(p => (int)p).ToList(), (int)p_Value) { }
+        public VehicleCategoryProperty(List<VehicleCategory> p_AllowedProperties,  VehicleCategory p_Value = VehicleCategory.UNKNOWN) : base(p_AllowedProperties?.Select(p => (int)p).ToList(), (int)p_Value) { }
 
         public override object EnumValue
         {
