@@ -24,13 +24,13 @@ namespace DaltaDor.Utils
     /// </summary>
     public void Save(string p_Path)
     {
-      var logstring = JsonSerializer.Serialize(this);
+      var _Json = JsonSerializer.Serialize(this);
       if (!Directory.Exists(p_Path))
       {
         Directory.CreateDirectory(p_Path);
       }
       var _FilePath = Path.Combine(p_Path, DebugFileName);
-      File.WriteAllText(_FilePath, logstring);
+      File.WriteAllText(_FilePath, _Json);
     }
 
     /// <summary>
