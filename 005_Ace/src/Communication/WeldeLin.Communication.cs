@@ -29,8 +29,8 @@ namespace Ace.Communication
         private readonly string channelName;
         private readonly EventWaitHandle channelNotice;
         private readonly IComDataPort channel;
-        private readonly object outgoingMutex = new object();
-        private readonly Queue outgoingBuffers = Queue.Synchronized(new Queue());
+        private readonly object incomingMutex = new object();
+        private readonly Queue incomingBuffers = Queue.Synchronized(new Queue());
 
         private AtsCommunicationChannel(IComDataPort channel)
         {
@@ -88,7 +88,7 @@ namespace Ace.Communication
             }
         }
 
-        private static void IncommingMessageHandler(object wrappedChannel)
+        private static void IncomingMessageHandler(object wrappedChannel)
         {
             AtsCommunicationChannel thiz = wrappedChannel as AtsCommunicationChannel;
 
@@ -101,17 +101,17 @@ namespace Ace.Communication
             {
                 // The mutex makes dequeue-and-deliver happen one buffer at a time. Failures from
                 // listeners are forwarded, not thrown on the pool thread.
-                object outgoingMutex = thiz.outgoingMutex;
-                Monitor.Enter(outgoingMutex);
+                object incomingMutex = thiz.incomingMutex;
+                Monitor.Enter(incomingMutex);
 
                 try
                 {
-                    byte[] buffer = (byte[])thiz.outgoingBuffers.Dequeue();
+                    byte[] buffer = (byte[])thiz.incomingBuffers.Dequeue();
                     thiz.DataReceived(buffer, 0, buffer.Length);
                 }
                 finally
                 {
-                    Monitor.Exit(outgoingMutex);
+                    Monitor.Exit(incomingMutex);
                 }
             }
             catch (Exception ex)
@@ -147,8 +147,8 @@ namespace Ace.Communication
             }
 
             Array.Resize<byte>(ref buffer, result);
-            outgoingBuffers.Enqueue(buffer);
-            ThreadPool.QueueUserWorkItem(IncommingMessageHandler, this);
+            incomingBuffers.Enqueue(buffer);
+            ThreadPool.QueueUserWorkItem(IncomingMessageHandler, this);
         }
 
         private void Destroy()
