@@ -185,7 +185,7 @@ namespace Ace.Communication
         private EventHandler<ModemEchoEventArgs> echoEvent;
 
         private Int32 escapePromptDelay = 1000;
-        private Boolean escaping;
+        private Boolean awaitingResponse;
         private Byte[] echoedBuffer;
         private Boolean inDataMode;
         private Int32 lastDataLinkWriteTimestamp;
@@ -307,7 +307,7 @@ namespace Ace.Communication
                     // The flag is set while internalMutex is still held. The reader thread cannot
                     // pulse until Wait releases the lock, so the reply cannot slip in before the
                     // wait starts. It is cleared when the wait ends, so later lines are not stored.
-                    escaping = true;
+                    awaitingResponse = true;
                     try
                     {
                         // This returns true only if a non-echo response line was pulsed within the
@@ -316,7 +316,7 @@ namespace Ace.Communication
                     }
                     finally
                     {
-                        escaping = false;
+                        awaitingResponse = false;
                     }
                 }
             }
@@ -462,13 +462,13 @@ namespace Ace.Communication
 
             // A line that begins with "AT" or "at" is the modem echoing the command back, not its
             // answer, so it does not wake a waiting command.
-            Boolean captured = response.Length >= 2 && ((response[0] == (Byte)'A' && response[1] == (Byte)'T') || (response[0] == (Byte)'a' && response[1] == (Byte)'t'));
+            Boolean isCommandEcho = response.Length >= 2 && ((response[0] == (Byte)'A' && response[1] == (Byte)'T') || (response[0] == (Byte)'a' && response[1] == (Byte)'t'));
 
             lock (internalMutex)
             {
                 // Only lines that arrive while a command or escape is waiting are handed over.
                 // Otherwise they are dropped without being stored.
-                if (escaping && !captured)
+                if (awaitingResponse && !isCommandEcho)
                 {
                     echoedBuffer = response;
                     Monitor.Pulse(internalMutex);
@@ -517,11 +517,11 @@ namespace Ace.Communication
 
             // Ending the call in the callback collects any exception the handler threw and
             // forwards it.
-            AsyncCallback escapedCallback = new AsyncCallback(raiser.OnEndInvoke);
+            AsyncCallback callback = new AsyncCallback(raiser.OnEndInvoke);
 
             try
             {
-                Task.Run(() => raiser.handler(this, result)).ContinueWith(task => escapedCallback(task));
+                Task.Run(() => raiser.handler(this, result)).ContinueWith(task => callback(task));
             }
             catch (Exception ex)
             {
@@ -562,7 +562,7 @@ namespace Ace.Communication
                     // left before the deadline.
                     Int32 end = start + 3000;
 
-                    escaping = true;
+                    awaitingResponse = true;
 
                     while (Monitor.Wait(internalMutex, end - start))
                     {
@@ -583,7 +583,7 @@ namespace Ace.Communication
                 {
                     // Echo capture is switched off on every exit, so later responses are not
                     // stored in echoedBuffer.
-                    escaping = false;
+                    awaitingResponse = false;
                 }
             }
         }
