@@ -295,7 +295,7 @@ namespace Ace.Communication
                         // In data mode the only command allowed is a five-byte hang-up such as
                         // "ATH0\r" (H at index 2, 0 at index 3). Anything else would be sent as
                         // payload, so it is rejected before escaping.
-                        if (commandBytes.Length != 5 || commandBytes[2] != (Byte)'H' || commandBytes[3] != (Byte)'0')
+                        if (commandBytes.Length != 5 || commandBytes[2] != 'H' || commandBytes[3] != '0')
                         {
                             throw new InvalidOperationException(Errors.InvalidChannelInDataMode());
                         }
@@ -462,7 +462,7 @@ namespace Ace.Communication
 
             // A line that begins with "AT" or "at" is the modem echoing the command back, not its
             // answer, so it does not wake a waiting command.
-            Boolean isCommandEcho = response.Length >= 2 && ((response[0] == (Byte)'A' && response[1] == (Byte)'T') || (response[0] == (Byte)'a' && response[1] == (Byte)'t'));
+            Boolean isCommandEcho = response.Length >= 2 && ((response[0] == 'A' && response[1] == 'T') || (response[0] == 'a' && response[1] == 't'));
 
             lock (internalMutex)
             {
@@ -480,9 +480,9 @@ namespace Ace.Communication
             // Only "CONNECT" on its own, or followed by a space (as in "CONNECT 9600"), enters
             // data mode, and only for lines shorter than 255 bytes. A word that merely starts with
             // CONNECT does not count.
-            if (response.Length >= 7 && response.Length < 255 && response[0] == (Byte)'C' && response[1] == (Byte)'O' && response[2] == (Byte)'N' && response[3] == (Byte)'N' && response[4] == (Byte)'E' && response[5] == (Byte)'C' && response[6] == (Byte)'T')
+            if (response.Length >= 7 && response.Length < 255 && response[0] == 'C' && response[1] == 'O' && response[2] == 'N' && response[3] == 'N' && response[4] == 'E' && response[5] == 'C' && response[6] == 'T')
             {
-                if (response.Length == 7 || response[7] == (Byte)' ')
+                if (response.Length == 7 || response[7] == ' ')
                 {
                     inDataMode = true;
                     // Timing starts at connect, so an escape sent right after connecting still
@@ -571,7 +571,7 @@ namespace Ace.Communication
 
                         // Only an exact "OK" line ends the wait early. Other lines are dropped,
                         // and the loop keeps waiting.
-                        if (echo.Length == 2 && echo[0] == (Byte)'O' && echo[1] == (Byte)'K')
+                        if (echo.Length == 2 && echo[0] == 'O' && echo[1] == 'K')
                         {
                             break;
                         }
