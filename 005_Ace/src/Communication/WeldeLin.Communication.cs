@@ -263,7 +263,7 @@ namespace Ace.Communication
             {
                 // The valid range is 0 to MaximumEscapePromptDelay (4000 ms). A value of 0 turns
                 // off the guard-time sleep before "+++".
-                if (value < 0 || value > MaximumEscapePromptDelay)
+                if (value < MinimumEscapePrompDelay || value > MaximumEscapePromptDelay)
                 {
                     throw new ArgumentException(Errors.InvalidArgument(), StringTable.Get(1026248638));
                 }
