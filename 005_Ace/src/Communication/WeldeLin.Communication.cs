@@ -909,14 +909,14 @@ namespace Ace.Communication
             }
         }
 
-        private static object DispatcherCallback(Type instanceType, object value)
+        private static object ConvertToEnum(Type enumType, object value)
         {
             // This converts a value to the enum type: a string is parsed case-insensitively by
             // name, anything else is converted as a number. A value that is already of the target
             // type is returned as is.
-            if (value?.GetType() != instanceType)
+            if (value?.GetType() != enumType)
             {
-                return value is String ? Enum.Parse(instanceType, (String)value, true) : Enum.ToObject(instanceType, value);
+                return value is String ? Enum.Parse(enumType, (String)value, true) : Enum.ToObject(enumType, value);
             }
 
             return value;
