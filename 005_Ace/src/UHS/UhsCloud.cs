@@ -95,11 +95,11 @@ namespace Ace.UHS
                                 return false;
                         // GetCertHashString and Thumbprint both give the uppercase hex SHA-1 hash,
                         // so plain string equality matches the same certificate.
-                        var expectection = this.certificate.GetCertHashString();
+                        var expected = this.certificate.GetCertHashString();
                         var chainEnum = chain.ChainElements.GetEnumerator();
                         while (chainEnum.MoveNext()) {
                             // Any element of the chain may match, from the leaf to the root.
-                            if (chainEnum.Current.Certificate.Thumbprint == expectection)
+                            if (chainEnum.Current.Certificate.Thumbprint == expected)
                                 return true;
                         }
                     } 
