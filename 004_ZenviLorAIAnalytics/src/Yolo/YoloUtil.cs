@@ -114,7 +114,7 @@ namespace ZenviLorAIAnalytics.Yolo
                 {
                     DisposeUtil();
                     // Three bytes per pixel, with one megapixel taken as 1,000,000 pixels.
-                    m_DetectImage = new byte[p_BufferImageMegaPixelSize * 1000 * 1000 * 3];
+                    m_DetectImage = new byte[p_BufferImageMegaPixelSize * 1000 * 1000 * GlobalType.RGB_BYTE_SIZE];
                     // Pinning keeps the array at a fixed address so raw pointers into it stay
                     // valid across garbage collections.
                     m_DetectImageHandle = GCHandle.Alloc(m_DetectImage, GCHandleType.Pinned);
@@ -175,7 +175,7 @@ namespace ZenviLorAIAnalytics.Yolo
                     Logger.WriteLog(LogLevel.INFO, "YoloUtils : OffsetPointer = 0 ;");
                 }
                 detectZeroPointer = m_DetectImageHandle.AddrOfPinnedObject() + m_OffsetPointer;
-                detectPointer = (nint)(detectZeroPointer);
+                detectPointer = detectZeroPointer;
                 m_OffsetPointer += (p_ROI.Height * p_ROI.Width) * pixelFormatSize;
 
                 // Copies row by row so the source stride padding is removed and the destination
