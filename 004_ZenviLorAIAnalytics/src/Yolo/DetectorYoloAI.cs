@@ -268,7 +268,7 @@ namespace ZenviLorAIAnalytics.Yolo
                         {
                             // Known accessory classes are skipped here and reported through the
                             // person's accessory property instead.
-                            var accType = YoloUtil.GetAccessoryTypes(boundingBox);
+                            var accType = YoloUtil.GetAccessoryType(boundingBox);
                             if (accType == AccessoryType.UNKNOWN)
                             {
                                 resultList.Add(new DescriptorUnknown(boundingBox.Class.Name));
@@ -341,7 +341,7 @@ namespace ZenviLorAIAnalytics.Yolo
                     var boundingBoxes = p_DetectResult.Boxes;
                     foreach (var boundingBox in boundingBoxes)
                     {
-                        var accType = (int)YoloUtil.GetAccessoryTypes(boundingBox);
+                        var accType = (int)YoloUtil.GetAccessoryType(boundingBox);
                         if (accType > 0 && !resultList.Exists(a => a.Value == accType))
                         {
                             resultList.Add(new AccessoryProperty { Value = accType, Likehood = (int)(boundingBox.Confidence * 100) });

@@ -26,7 +26,7 @@ namespace ZenviLorAIAnalytics.Yolo
         /// Maps detector class names to accessory types; names are matched exactly, including case
         /// and spaces.
         /// </summary>
-        public static AccessoryType GetAccessoryTypes(BoundingBox p_Object)
+        public static AccessoryType GetAccessoryType(BoundingBox p_Object)
         {
             switch (p_Object.Class.Name)
             {
