@@ -338,8 +338,7 @@ namespace ZenviLorAIAnalytics.Yolo
                 var resultList = new List<BaseProperty>();
                 if (p_DetectResult != null && p_DetectResult.Boxes != null && p_DetectResult.Boxes.Length > 0)
                 {
-                    var boundingBoxes = p_DetectResult.Boxes;
-                    foreach (var boundingBox in boundingBoxes)
+                    foreach (var boundingBox in p_DetectResult.Boxes)
                     {
                         var accType = (int)YoloUtil.GetAccessoryType(boundingBox);
                         if (accType > 0 && !resultList.Exists(a => a.Value == accType))
