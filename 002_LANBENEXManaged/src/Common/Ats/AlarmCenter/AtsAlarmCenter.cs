@@ -136,7 +136,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
                         // itself keeps the code from Connect.
                         AtsResultStruct atsResultStruct = new AtsResultStruct()
                         {
-                            resultCode = -8,
+                            resultCode = AtsResult.CannotConnectToConnection,
                             errorMessage = (char*)Marshal.StringToHGlobalUni(atsResult.errorMessage)
                         };
                         try
@@ -157,7 +157,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
                         // message, because there is no AtsResult from StartMonitoring to copy.
                         AtsResultStruct atsResultStruct = new AtsResultStruct()
                         {
-                            resultCode = -11,
+                            resultCode = AtsResult.CannotStartMonitoring,
                             errorMessage = (char*)Marshal.StringToHGlobalUni("Cannot start Monitoring")
                         };
                         try
@@ -687,7 +687,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
                     // Connect.
                     AtsResultStruct atsResultStruct = new AtsResultStruct()
                     {
-                        resultCode = -8,
+                        resultCode = AtsResult.CannotConnectToConnection,
                         errorMessage = (char*)Marshal.StringToHGlobalUni(atsResult.errorMessage)
                     };
                     try
@@ -748,7 +748,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
             var atsConnection = CreateConnection(ConnectionType.Controller, atsConnectionOptions.ControllerPin, null, null);
             if (atsConnection == null)
             {
-                atsResult.resultCode = -7;
+                atsResult.resultCode = AtsResult.CannotCreateConnection;
                 return atsResult;
             }
             atsResult = atsConnection.GetStates(out deviceState);
@@ -758,7 +758,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
             }
             else
             {
-                atsResult.resultCode = -10;
+                atsResult.resultCode = AtsResult.CannotGetStates;
             }
             return atsResult;
         }
@@ -774,7 +774,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
             var atsConnection = CreateConnection(ConnectionType.Installer, atsConnectionOptions.InstallerPin, null, null);
             if (atsConnection == null)
             {
-                atsResult.resultCode = -7;
+                atsResult.resultCode = AtsResult.CannotCreateConnection;
                 return atsResult;
             }
             atsResult = atsConnection.Connect(AlarmCenterId, out Ats_device_Description _);
@@ -808,13 +808,13 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
                 atsConnection = CreateConnection(ConnectionType.User, userPin, null, null);
                 if (atsConnection == null)
                 {
-                    atsResult.resultCode = -7;
+                    atsResult.resultCode = AtsResult.CannotCreateConnection;
                     return atsResult;
                 }
                 atsResult = atsConnection.Connect(AlarmCenterId, out Ats_device_Description _);
                 if (atsResult.resultCode == (int)Constants.common.ErrorType.None && atsConnection.AtsPanel == null)
                 {
-                    atsResult.resultCode = -12;
+                    atsResult.resultCode = AtsResult.PanelIsNotConnected;
                 }
             }
             return atsResult;
@@ -856,7 +856,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
                     {
                         // -5 is returned when no area links the zone to the user's groups,
                         // including when the zone is in no area at all.
-                        atsResult.resultCode = -5;
+                        atsResult.resultCode = AtsResult.ObjectNotFound;
                     }
 
                 }
@@ -889,7 +889,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
                             return AtsAlarmCenterOutputCommand.Execute(atsConnection.AtsPanel, areaId, outputId, command);
                         }
                     }
-                    atsResult.resultCode = -5;
+                    atsResult.resultCode = AtsResult.ObjectNotFound;
                 }
                 finally
                 {
@@ -913,7 +913,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
                             return AtsAlarmCenterCentralStationCommand.Execute(atsConnection.AtsPanel, areaId, centralStationId, command);
                         }
                     }
-                    atsResult.resultCode = -5;
+                    atsResult.resultCode = AtsResult.ObjectNotFound;
                 }
                 finally
                 {
@@ -940,7 +940,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
                     }
                     else
                     {
-                        atsResult.resultCode = -5;
+                        atsResult.resultCode = AtsResult.ObjectNotFound;
                     }
                 }
                 finally
@@ -967,7 +967,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
                     }
                     else
                     {
-                        atsResult.resultCode = -5;
+                        atsResult.resultCode = AtsResult.ObjectNotFound;
                     }
                 }
                 finally
@@ -1008,7 +1008,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
                 switch (externalAlarmObjectType)
                 {
                     case ExternalAlarmObjectType.UnsupportedType:
-                        atsResult.resultCode = -3;
+                        atsResult.resultCode = AtsResult.UnsupportedType;
                         break;
                     case ExternalAlarmObjectType.Area:
                         return ExecuteAreaCommand(userId, objectId, externalAlarmCommand);
@@ -1025,7 +1025,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
                     case ExternalAlarmObjectType.Trigger:
                         return ExecuteTriggerCommand(userId, objectId, externalAlarmCommand);
                     default:
-                        atsResult.resultCode = -4;
+                        atsResult.resultCode = AtsResult.CommandNotFound;
                         break;
                 }
             }
@@ -1046,7 +1046,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
             var atsConnection = CreateConnection(ConnectionType.Controller, atsConnectionOptions.ControllerPin, null, null);
             if (atsConnection == null)
             {
-                atsResult.resultCode = -7;
+                atsResult.resultCode = AtsResult.CannotCreateConnection;
                 return atsResult;
             }
             try
@@ -1069,7 +1069,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
             var atsConnection = CreateConnection(ConnectionType.Installer, atsConnectionOptions.InstallerPin, null, null);
             if (atsConnection == null)
             {
-                atsResult.resultCode = -7;
+                atsResult.resultCode = AtsResult.CannotCreateConnection;
                 return atsResult;
             }
             // The finally below disconnects even when Connect failed.
@@ -1100,7 +1100,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
             var atsConnection = CreateConnection(ConnectionType.Installer, atsConnectionOptions.InstallerPin, null, null);
             if (atsConnection == null)
             {
-                atsResult.resultCode = -7;
+                atsResult.resultCode = AtsResult.CannotCreateConnection;
                 return atsResult;
             }
             atsResult = atsConnection.Connect(AlarmCenterId, out Ats_device_Description deviceId);
@@ -1128,7 +1128,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
             var atsConnection = CreateConnection(ConnectionType.Installer, atsConnectionOptions.InstallerPin, null, null);
             if (atsConnection == null)
             {
-                atsResult.resultCode = -7;
+                atsResult.resultCode = AtsResult.CannotCreateConnection;
                 return atsResult;
             }
             atsResult = atsConnection.Connect(AlarmCenterId, out Ats_device_Description deviceId);
@@ -1161,7 +1161,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
             var atsConnection = CreateConnection(ConnectionType.Installer, atsConnectionOptions.InstallerPin, null, null);
             if (atsConnection == null)
             {
-                atsResult.resultCode = -7;
+                atsResult.resultCode = AtsResult.CannotCreateConnection;
                 return atsResult;
             }
             atsResult = atsConnection.Connect(AlarmCenterId, out Ats_device_Description _);
@@ -1182,7 +1182,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
                 // code.
                 AtsResultStruct atsResultStruct = new AtsResultStruct()
                 {
-                    resultCode = -8,
+                    resultCode = AtsResult.CannotConnectToConnection,
                     errorMessage = (char*)Marshal.StringToHGlobalUni(atsResult.errorMessage)
                 };
                 try
@@ -1209,7 +1209,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
             var atsConnection = CreateConnection(ConnectionType.Installer, atsConnectionOptions.InstallerPin, null, null);
             if (atsConnection == null)
             {
-                atsResult.resultCode = -7;
+                atsResult.resultCode = AtsResult.CannotCreateConnection;
                 return atsResult;
             }
             atsResult = atsConnection.Connect(AlarmCenterId, out Ats_device_Description _);
@@ -1229,7 +1229,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
             {
                 AtsResultStruct atsResultStruct = new AtsResultStruct()
                 {
-                    resultCode = -8,
+                    resultCode = AtsResult.CannotConnectToConnection,
                     errorMessage = (char*)Marshal.StringToHGlobalUni(atsResult.errorMessage)
                 };
                 try
@@ -1252,7 +1252,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
             var atsConnection = CreateConnection(ConnectionType.Installer, atsConnectionOptions.InstallerPin, null, null);
             if (atsConnection == null)
             {
-                atsResult.resultCode = -7;
+                atsResult.resultCode = AtsResult.CannotCreateConnection;
                 return atsResult;
             }
             atsResult = atsConnection.Connect(AlarmCenterId, out Ats_device_Description _);
@@ -1276,7 +1276,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
             {
                 AtsResultStruct atsResultStruct = new AtsResultStruct()
                 {
-                    resultCode = -8,
+                    resultCode = AtsResult.CannotConnectToConnection,
                     errorMessage = (char*)Marshal.StringToHGlobalUni(atsResult.errorMessage)
                 };
                 try

@@ -72,7 +72,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter.Command
                         default:
                             // Unknown commands are logged and reported as -4 rather than thrown.
                             Main.DoError("AtsAlarmCenterAreaCommand.Execute", string.Format("NOT IMPLEMENTED: command={0}, areaid={1}", command, areaId));
-                            result.resultCode = -4;
+                            result.resultCode = AtsResult.CommandNotFound;
                             break;
                     }
                 }

@@ -20,7 +20,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter.Command
 
             if (atsPanel == null)
             {
-                result.resultCode = -12;
+                result.resultCode = AtsResult.PanelIsNotConnected;
                 return result;
             }
 
@@ -38,7 +38,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter.Command
 
                         default:
                             Main.DoError("AtsAlarmCenterCentralStationCommand.Execute", string.Format("NOT IMPLEMENTED: command={0}, areaid={1}, centralStationId={2}", command, areaId, centralStationId));
-                            result.resultCode = -4;
+                            result.resultCode = AtsResult.CommandNotFound;
                             break;
                     }
                 }

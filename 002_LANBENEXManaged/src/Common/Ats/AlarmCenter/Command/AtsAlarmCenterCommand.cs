@@ -37,7 +37,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter.Command
                     var ne = exception as NullReferenceException;
                     if (ne != null)
                     {
-                        result.resultCode = -6;
+                        result.resultCode = AtsResult.Exception;
                         // For a null reference, the message is the exception's Source and not its
                         // Message.
                         result.errorMessage = ne.Source;
@@ -46,12 +46,12 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter.Command
                     {
                         Exception otherException = exception;
 
-                        result.resultCode = -6;
+                        result.resultCode = AtsResult.Exception;
                         result.errorMessage = otherException.Message;
                     }
                     else
                     {
-                        result.resultCode = -6;
+                        result.resultCode = AtsResult.Exception;
                         result.errorMessage = exception.Message;
                     }
                 }

@@ -48,7 +48,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter.Command
 
                         default:
                             Main.DoError("AtsAlarmCenterExpanderCommand.Execute", string.Format("NOT IMPLEMENTED: AtsAlarmCenterExpanderCommand.Execute: command={0}, areaid={1}, expanderId={2}", command, areaId, expanderId));
-                            result.resultCode = -4;
+                            result.resultCode = AtsResult.CommandNotFound;
                             break;
                     }
                 }

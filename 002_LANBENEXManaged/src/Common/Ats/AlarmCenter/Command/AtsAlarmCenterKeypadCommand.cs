@@ -36,7 +36,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter.Command
 
                         default:
                             Main.DoError("AtsAlarmCenterKeypadCommand.Execute", string.Format("NOT IMPLEMENTED: command={0}, areaid={1}, keypadId={2}", command, areaId, keypadId));
-                            result.resultCode = -4;
+                            result.resultCode = AtsResult.CommandNotFound;
                             break;
                     }
                 }

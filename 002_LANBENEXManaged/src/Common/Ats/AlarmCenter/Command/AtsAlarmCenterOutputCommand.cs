@@ -39,7 +39,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter.Command
 
                         default:
                             Main.DoError("AtsAlarmCenterOutputCommand.Execute", String.Format("NOT IMPLEMENTED: command={0}, areaid={1}, outputId={2}", command, areaId, outputId));
-                            result.resultCode = -4;
+                            result.resultCode = AtsResult.CommandNotFound;
                             break;
                     }
                 }

@@ -47,7 +47,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter.Command
                             // null-panel check, so a null panel makes lock throw before the try is
                             // entered.
                             Main.DoError("AtsAlarmCenterTriggerCommand.Execute", String.Format("NOT IMPLEMENTED: AtsAlarmCenterTriggerCommand.Execute: command={0}, areaid={1}, triggerId={2}", command, areaId, triggerId));
-                            result.resultCode = -4;
+                            result.resultCode = AtsResult.CommandNotFound;
                             break;
                     }
                 }

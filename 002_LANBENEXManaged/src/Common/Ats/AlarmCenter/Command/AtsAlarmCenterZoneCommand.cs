@@ -60,7 +60,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter.Command
 
                         default:
                             Main.DoError("AtsAlarmCenterZoneCommand.Execute", string.Format("NOT IMPLEMENTED: AtsAlarmCenterZoneCommand.Execute: command={0}, areaid={1}, zoneId={2}", command, areaId, zoneId));
-                            result.resultCode = -4;
+                            result.resultCode = AtsResult.CommandNotFound;
                             break;
                     }
                 }
