@@ -369,9 +369,9 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
                     eventDetails.AddItem("detailsSiren", response.DetailsSiren);
                 }
             }
-            // Source value 5 adds tamper details whatever the event type is. This check is on the
+            // Source APPOBJ_RAS adds tamper details whatever the event type is. This check is on the
             // source, unlike the event-type checks around it.
-            if (response.Event_source.Value == 5)
+            if (response.Event_source.Value == (int)EventSource.APPOBJ_RAS)
             {
                 if (response.DetailsTamper != null)
                 {
