@@ -47,7 +47,7 @@ namespace LANBENEX.Managed.Ats.Response
       protected bool GetBoolProperty(string name)
       {
          return IsPropertyStatusOk(name)
-            && (object) response.GetProperty(name, 0, typeof(Boolean)) != null
+            && response.GetProperty(name, 0, typeof(Boolean)) != null
             && (Boolean) response.GetProperty(name, 0, typeof(Boolean));
       }
 
@@ -58,7 +58,7 @@ namespace LANBENEX.Managed.Ats.Response
       protected bool? GetBoolPropertyNullable(string name)
       {
          return response.GetPropertyStatus(name, 0) != PropertyStatus.Ok ||
-                (object) response.GetProperty(name, 0, typeof(Boolean)) == null
+                response.GetProperty(name, 0, typeof(Boolean)) == null
             ? null
             : (bool?) response.GetProperty(name, 0, typeof(Boolean));
       }
@@ -69,7 +69,7 @@ namespace LANBENEX.Managed.Ats.Response
       protected int GetIntProperty(string name)
       {
          return response.GetPropertyStatus(name, 0) != PropertyStatus.Ok ||
-                (object) response.GetProperty(name, 0, typeof(int)) == null
+                response.GetProperty(name, 0, typeof(int)) == null
             ? -1
             : (int) response.GetProperty(name, 0, typeof(int));
       }
@@ -77,7 +77,7 @@ namespace LANBENEX.Managed.Ats.Response
       protected int? GetIntPropertyNullable(string name)
       {
          return response.GetPropertyStatus(name, 0) != PropertyStatus.Ok ||
-                (object) response.GetProperty(name, 0, typeof(int)) == null
+                response.GetProperty(name, 0, typeof(int)) == null
             ? null
             : (int?) response.GetProperty(name, 0, typeof(int));
       }

@@ -1239,10 +1239,10 @@ namespace LANBENEX.Managed.Common.Ats
 					list.Add(user.Index);
 				}
 				var newIndex = Enumerable.Range(1, int.MaxValue).Except(list).FirstOrDefault();
-				userId = (int)newIndex;
+				userId = newIndex;
 				// The index set here overrides any UserId or Index in the JSON.
 				AtsUser atsUser = JsonConvert.DeserializeObject<AtsUser>(userDataAsJson);
-				atsUser.UserId = (int)newIndex;
+				atsUser.UserId = newIndex;
 				atsUser.Index = atsUser.UserId;
 
 
@@ -1277,7 +1277,7 @@ namespace LANBENEX.Managed.Common.Ats
 			userPin = null;
 			try
 			{
-				Ats_select_getPIN ats_Select_GetPin = new Ats_select_getPIN(atsPanel, (int)userId);
+				Ats_select_getPIN ats_Select_GetPin = new Ats_select_getPIN(atsPanel, userId);
 				resultCode = ats_Select_GetPin.Execute(out IMessage responseMessage);
 				if (resultCode.resultCode == 0)
 				{
