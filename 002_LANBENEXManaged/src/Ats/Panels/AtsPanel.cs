@@ -63,14 +63,12 @@ namespace LANBENEX.Managed.Ats.Panels
         /// </summary>
         internal int GetMaximumAreaIndex()
         {
-            int maximumAreaIndex = (int)factory.GetProperty("maximum-area-index", 0, typeof(int));
-            return maximumAreaIndex;
+            return (int)factory.GetProperty("maximum-area-index", 0, typeof(int));
         }
 
         internal int GetMaximumZoneIndex()
         {
-            int maximumZoneIndex = (int)factory.GetProperty("maximum-zone-index", 0, typeof(int));
-            return maximumZoneIndex;
+            return (int)factory.GetProperty("maximum-zone-index", 0, typeof(int));
         }
 
         /// <summary>

@@ -46,9 +46,7 @@ namespace LANBENEX.Managed.Ats.Request
             request.SetProperty("next", false);
 
             IMessage response;
-            var rt =  SendRequest(request, out response);
-
-            return rt;
+            return SendRequest(request, out response);
         }
         internal bool A_WALKTST_START_WITH_REP()
         {

@@ -19,9 +19,7 @@ namespace LANBENEX.Managed.Ats.Request
         #region Overrides
         protected override IMessage DoCreateRequest()
         {
-            IMessage request = atsPanel.CreateMessage(this.command);
-
-            return request;
+            return atsPanel.CreateMessage(this.command);
         }
         #endregion
     }

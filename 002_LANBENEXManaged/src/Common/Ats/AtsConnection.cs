@@ -252,8 +252,7 @@ namespace LANBENEX.Managed.Common.Ats
 				Pin = pin
 			};
 			var ats_Device_getConnect = new Ats_device_getConnect(atsPanel, login, atsAccessLevel, atsApplicationType);
-			var resultCode = ats_Device_getConnect.Execute(out IMessage responseMessage);
-			return resultCode;
+			return ats_Device_getConnect.Execute(out IMessage responseMessage);
 		}
 		/// <summary>
 		/// Order matters: discovery selects the factory and the encryption mode, encryption must be
