@@ -86,14 +86,14 @@ namespace LANBENEX.Managed.Ats
         public static AtsResult ExecuteCommand(int alarmCenterId, int userId, string objectType, string objectId, string command)
         {
             AtsResult atsResult = new AtsResult();
-            if (!int.TryParse(objectId, out int zoneId))
+            if (!int.TryParse(objectId, out int objectIdInt))
             {
                 atsResult.resultCode = (int)AtsResultTypeMethod.ArgumentError;
                 return atsResult;
             }
             ExternalAlarmObjectType externalAlarmObjectType = (ExternalAlarmObjectType)Enum.Parse(typeof(ExternalAlarmObjectType), objectType);
             ExternalAlarmCommand externalAlarmCommand = (ExternalAlarmCommand)Enum.Parse(typeof(ExternalAlarmCommand), command);
-            return main?.ExecuteCommand(alarmCenterId, userId, externalAlarmObjectType, zoneId, externalAlarmCommand) ?? atsResult;
+            return main?.ExecuteCommand(alarmCenterId, userId, externalAlarmObjectType, objectIdInt, externalAlarmCommand) ?? atsResult;
         }
 
         /// <summary>

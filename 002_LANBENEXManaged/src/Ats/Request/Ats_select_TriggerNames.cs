@@ -16,12 +16,12 @@ namespace LANBENEX.Managed.Ats.Request
         private readonly BitArray validItems;
         #endregion
         #region Constructors
-        public Ats_select_TriggerNames(AtsPanel atsPanel, BitArray validExpanders)
+        public Ats_select_TriggerNames(AtsPanel atsPanel, BitArray validItems)
             :
             base(atsPanel, "select.TriggerNames")
         {
             this.names = new Dictionary<int, string>();
-            this.validItems = validExpanders;
+            this.validItems = validItems;
         }
         #endregion
         #region Public Functions

@@ -17,8 +17,8 @@ namespace LANBENEX.Managed.Ats.Response
         /// </summary>
         private readonly Dictionary<string, bool?> data = new Dictionary<string, bool?>();
 
-        internal AtsStatKeypad(IMessage expanderStatResponse)
-            : base(expanderStatResponse, "returnSTAT.RAS")
+        internal AtsStatKeypad(IMessage keypadStatResponse)
+            : base(keypadStatResponse, "returnSTAT.RAS")
         {
             // Set to -1 when the reply has no usable objectID.
             objectID = GetIntProperty("objectID");

@@ -17,8 +17,8 @@ namespace LANBENEX.Managed.Ats.Response
         /// </summary>
         private readonly Dictionary<string, bool?> data = new Dictionary<string, bool?>();
 
-        internal AtsStatTrigger(IMessage expanderStatResponse)
-            : base(expanderStatResponse, "returnSTAT.TRIGG")
+        internal AtsStatTrigger(IMessage triggerStatResponse)
+            : base(triggerStatResponse, "returnSTAT.TRIGG")
         {
             // Set to -1 when objectID is missing or its status is not Ok.
             objectID = GetIntProperty("objectID");
