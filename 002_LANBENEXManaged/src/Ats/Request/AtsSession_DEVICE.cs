@@ -42,7 +42,7 @@ namespace LANBENEX.Managed.Ats.Request
             IMessage response;
             return SendRequest(request, out response);
         }
-        internal bool OutputForcedDectivate(int outputId)
+        internal bool OutputForcedDeactivate(int outputId)
         {
             IMessage request = CreateMessage("fnCC.DEVICE_OUT_FORCED_DEACTIVATE");
             request.SetProperty("classID", 7);

@@ -117,7 +117,7 @@ namespace LANBENEX.Managed.Common.Ats
 		/// Reads the driver from a resource embedded in this assembly. This is the last fallback
 		/// when no driver file is found on disk.
 		/// </summary>
-		private static IMessageDriver LoadBuildInDriver(bool x500)
+		private static IMessageDriver LoadBuiltInDriver(bool x500)
 		{
 			var driverName = x500 ? "ats.x500.drv" : "ats.advanced.drv";
 			Main.DoInfo("Using build-in message driver.");
@@ -138,7 +138,7 @@ namespace LANBENEX.Managed.Common.Ats
 
 			return LoadMessageDriverFrom(Path.GetFullPath(driverName))
 				?? LoadMessageDriverFrom(Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), driverName))
-				?? LoadBuildInDriver(x500);
+				?? LoadBuiltInDriver(x500);
 		}
 		/// <summary>
 		/// Loads the driver lazily, once per connection lifetime. Disconnect clears messageDriver,

@@ -75,7 +75,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter.Command
             session.CreateSession();
             try
             {
-                return session.OutputForcedDectivate(outputId);
+                return session.OutputForcedDeactivate(outputId);
             }
             finally
             {
