@@ -371,22 +371,22 @@ namespace LANBENEX.Managed.Ats.Request {
     /// </summary>
     protected override Ace.IMessage DoExecute(Ace.IMessage request) {
       // With Length 17 it asks for index 1 and then 17.
-      for (int ix1 = 1; ix1 <= validItems.Length; ix1 += 16) {
-        request.SetProperty("index", 0, ix1);
+      for (int requestIndex = 1; requestIndex <= validItems.Length; requestIndex += 16) {
+        request.SetProperty("index", 0, requestIndex);
         var message = atsPanel.Send(request);
         var startIndex = (int) message.GetProperty("index", 0, typeof(int));
         for (int index = 0; index < message.Count; ++index) {
-          int ix = index + 1;
-          int ix2 = startIndex + index;
+          int realIndex = index + 1;
+          int itemIndex = startIndex + index;
           // Names past the end of validItems are dropped, since the 1-based index would fall
           // outside the bit array.
-          if (ix2 > validItems.Length) {
+          if (itemIndex > validItems.Length) {
             break;
           }
 
-          if (validItems[ix2 - 1]) {
-            var name = (string) message.GetProperty("name", ix);
-            names.Add(ix2, name);
+          if (validItems[itemIndex - 1]) {
+            var name = (string) message.GetProperty("name", realIndex);
+            names.Add(itemIndex, name);
           }
         }
       }
@@ -415,20 +415,20 @@ namespace LANBENEX.Managed.Ats.Request {
     /// panel indexes.
     /// </summary>
     protected override Ace.IMessage DoExecute(Ace.IMessage request) {
-      for (int ix1 = 1; ix1 <= validItems.Length; ix1 += 16) {
-        request.SetProperty("index", 0, ix1);
+      for (int requestIndex = 1; requestIndex <= validItems.Length; requestIndex += 16) {
+        request.SetProperty("index", 0, requestIndex);
         var message = atsPanel.Send(request);
         var startIndex = (int) message.GetProperty("index", 0, typeof(int));
         for (int index = 0; index < message.Count; ++index) {
-          int ix = index + 1;
-          int ix2 = startIndex + index;
-          if (ix2 > validItems.Length) {
+          int realIndex = index + 1;
+          int itemIndex = startIndex + index;
+          if (itemIndex > validItems.Length) {
             break;
           }
 
-          if (validItems[ix2 - 1]) {
-            var name = (string) message.GetProperty("name", ix);
-            Names.Add(ix2, name);
+          if (validItems[itemIndex - 1]) {
+            var name = (string) message.GetProperty("name", realIndex);
+            Names.Add(itemIndex, name);
           }
         }
       }

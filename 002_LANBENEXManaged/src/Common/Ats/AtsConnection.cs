@@ -1175,12 +1175,12 @@ namespace LANBENEX.Managed.Common.Ats
 						{
 							break;
 						}
-						var ats_Unit_getLOG = new Ats_return_getLOG(response);
-						unique_id_new = ats_Unit_getLOG.Unique_id;
+						var ats_Return_getLOG = new Ats_return_getLOG(response);
+						unique_id_new = ats_Return_getLOG.Unique_id;
 
 						// A field value of -1 means "not present" and is written as an empty
 						// column. Id fields are written both raw and as their enum name.
-						logItem = $"{ats_Unit_getLOG.Event_ID};{(EventType)ats_Unit_getLOG.Event_ID};{ats_Unit_getLOG.Event_source};{(EventSource)ats_Unit_getLOG.Event_source.Value};{((ats_Unit_getLOG.Source_ID != -1) ? ats_Unit_getLOG.Source_ID.ToString() : "")};{((ats_Unit_getLOG.Area != -1) ? ats_Unit_getLOG.Area.ToString() : "")};{((ats_Unit_getLOG.DetailsSiren != -1) ? ats_Unit_getLOG.DetailsSiren.ToString() : "")};{((ats_Unit_getLOG.DetailsTamper != -1) ? ats_Unit_getLOG.DetailsTamper.ToString() : "")};{((ats_Unit_getLOG.DetailsCS != -1) ? ats_Unit_getLOG.DetailsCS.ToString() : "")};{((ats_Unit_getLOG.SessionType != -1) ? ats_Unit_getLOG.SessionType.ToString() : "")};{((ats_Unit_getLOG.DetailsRAS != -1) ? ats_Unit_getLOG.DetailsRAS.ToString() : "")};{((ats_Unit_getLOG.DetailsBatteryRes != -1) ? ats_Unit_getLOG.DetailsBatteryRes.ToString() : "")};{((ats_Unit_getLOG.DetailsSubDGP != -1) ? ats_Unit_getLOG.DetailsSubDGP.ToString() : "")};{ats_Unit_getLOG.Event_text};{((ats_Unit_getLOG.User_card_size != -1) ? ats_Unit_getLOG.User_card_size.ToString() : "")};{ats_Unit_getLOG.LogType};{(LogType)ats_Unit_getLOG.LogType}";
+						logItem = $"{ats_Return_getLOG.Event_ID};{(EventType)ats_Return_getLOG.Event_ID};{ats_Return_getLOG.Event_source};{(EventSource)ats_Return_getLOG.Event_source.Value};{((ats_Return_getLOG.Source_ID != -1) ? ats_Return_getLOG.Source_ID.ToString() : "")};{((ats_Return_getLOG.Area != -1) ? ats_Return_getLOG.Area.ToString() : "")};{((ats_Return_getLOG.DetailsSiren != -1) ? ats_Return_getLOG.DetailsSiren.ToString() : "")};{((ats_Return_getLOG.DetailsTamper != -1) ? ats_Return_getLOG.DetailsTamper.ToString() : "")};{((ats_Return_getLOG.DetailsCS != -1) ? ats_Return_getLOG.DetailsCS.ToString() : "")};{((ats_Return_getLOG.SessionType != -1) ? ats_Return_getLOG.SessionType.ToString() : "")};{((ats_Return_getLOG.DetailsRAS != -1) ? ats_Return_getLOG.DetailsRAS.ToString() : "")};{((ats_Return_getLOG.DetailsBatteryRes != -1) ? ats_Return_getLOG.DetailsBatteryRes.ToString() : "")};{((ats_Return_getLOG.DetailsSubDGP != -1) ? ats_Return_getLOG.DetailsSubDGP.ToString() : "")};{ats_Return_getLOG.Event_text};{((ats_Return_getLOG.User_card_size != -1) ? ats_Return_getLOG.User_card_size.ToString() : "")};{ats_Return_getLOG.LogType};{(LogType)ats_Return_getLOG.LogType}";
 						if (!list.ContainsKey(logItem))
 						{
 							list.Add(logItem, true);
