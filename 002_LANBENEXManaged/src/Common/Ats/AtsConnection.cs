@@ -218,16 +218,16 @@ namespace LANBENEX.Managed.Common.Ats
 			}
 		}
 		/// <summary>
-		/// Returns null, with the request's result in errorMessage, when the panel rejects the
+		/// Returns null, with the request's result in atsResult, when the panel rejects the
 		/// description request. On success it tunes the message factory and records the serial
 		/// number, so later messages match this panel.
 		/// </summary>
-		private Ats_device_Description RunDiscovery(int timeout, int retries, out AtsResult errorMessage)
+		private Ats_device_Description RunDiscovery(int timeout, int retries, out AtsResult atsResult)
 		{
 			var ats_Device_getDescription = new Ats_device_getDescription(atsPanel, timeout, retries);
 			Ats_device_Description discovery;
-			errorMessage = ats_Device_getDescription.Execute(out IMessage responseMessage);
-			if (errorMessage.resultCode == 0)
+			atsResult = ats_Device_getDescription.Execute(out IMessage responseMessage);
+			if (atsResult.resultCode == 0)
 			{
 				discovery = new Ats_device_Description(responseMessage);
 				atsPanel.AdjustFactory(discovery);
@@ -376,8 +376,8 @@ namespace LANBENEX.Managed.Common.Ats
 		{
 			BitArray validZones = null;
 			var Ats_Get_ValidZones = new Ats_getValid_Zones(atsPanel);
-			var errorMessage = Ats_Get_ValidZones.Execute(out IMessage responseMessage);
-			if (errorMessage.resultCode == 0)
+			var atsResult = Ats_Get_ValidZones.Execute(out IMessage responseMessage);
+			if (atsResult.resultCode == 0)
 			{
 				var ats_Return_validZones = new Ats_return_validZones(responseMessage);
 				validZones = ats_Return_validZones.BitSet;
@@ -388,8 +388,8 @@ namespace LANBENEX.Managed.Common.Ats
 		{
 			BitArray validAreas = null;
 			var Ats_Get_ValidAreas = new Ats_getValid_Areas(atsPanel);
-			var errorMessage = Ats_Get_ValidAreas.Execute(out IMessage responseMessage);
-			if (errorMessage.resultCode == 0)
+			var atsResult = Ats_Get_ValidAreas.Execute(out IMessage responseMessage);
+			if (atsResult.resultCode == 0)
 			{
 				var ats_Return_validAreas = new Ats_return_validAreas(responseMessage);
 				validAreas = ats_Return_validAreas.BitSet;
@@ -400,8 +400,8 @@ namespace LANBENEX.Managed.Common.Ats
 		{
 			BitArray validOutputs = null;
 			var Ats_Get_ValidOutputs = new Ats_getValid_Outputs(atsPanel);
-			var errorMessage = Ats_Get_ValidOutputs.Execute(out IMessage responseMessage);
-			if (errorMessage.resultCode == 0)
+			var atsResult = Ats_Get_ValidOutputs.Execute(out IMessage responseMessage);
+			if (atsResult.resultCode == 0)
 			{
 				var ats_Return_validOutputs = new Ats_return_validOutputs(responseMessage);
 				validOutputs = ats_Return_validOutputs.BitSet;
@@ -412,8 +412,8 @@ namespace LANBENEX.Managed.Common.Ats
 		{
 			BitArray validUsers = null;
 			var Ats_Get_ValidUsers = new Ats_getValid_Users(atsPanel);
-			var errorMessage = Ats_Get_ValidUsers.Execute(out IMessage responseMessage);
-			if (errorMessage.resultCode == 0)
+			var atsResult = Ats_Get_ValidUsers.Execute(out IMessage responseMessage);
+			if (atsResult.resultCode == 0)
 			{
 				var ats_Return_validUsers = new Ats_return_validUsers(responseMessage);
 				validUsers = ats_Return_validUsers.BitSet;
@@ -424,8 +424,8 @@ namespace LANBENEX.Managed.Common.Ats
 		{
 			BitArray validUserGroups = null;
 			var Ats_Get_ValidUserGroups = new Ats_getValid_UserGroups(atsPanel);
-			var errorMessage = Ats_Get_ValidUserGroups.Execute(out IMessage responseMessage);
-			if (errorMessage.resultCode == 0)
+			var atsResult = Ats_Get_ValidUserGroups.Execute(out IMessage responseMessage);
+			if (atsResult.resultCode == 0)
 			{
 				var ats_Return_validUserGroups = new Ats_return_validUserGroups(responseMessage);
 				validUserGroups = ats_Return_validUserGroups.BitSet;
@@ -436,8 +436,8 @@ namespace LANBENEX.Managed.Common.Ats
 		{
 			BitArray validCentralStations = null;
 			var Ats_Get_ValidCentralStations = new Ats_getValid_CSs(atsPanel);
-			var errorMessage = Ats_Get_ValidCentralStations.Execute(out IMessage responseMessage);
-			if (errorMessage.resultCode == 0)
+			var atsResult = Ats_Get_ValidCentralStations.Execute(out IMessage responseMessage);
+			if (atsResult.resultCode == 0)
 			{
 				var ats_Return_validCSs = new Ats_return_validCSs(responseMessage);
 				validCentralStations = ats_Return_validCSs.BitSet;
@@ -448,8 +448,8 @@ namespace LANBENEX.Managed.Common.Ats
 		{
 			BitArray validExpanders = null;
 			var Ats_Get_ValidDgps = new Ats_getValid_Dgps(atsPanel);
-			var errorMessage = Ats_Get_ValidDgps.Execute(out IMessage responseMessage);
-			if (errorMessage.resultCode == 0)
+			var atsResult = Ats_Get_ValidDgps.Execute(out IMessage responseMessage);
+			if (atsResult.resultCode == 0)
 			{
 				var ats_Return_validDgps = new Ats_return_validDgps(responseMessage);
 				validExpanders = ats_Return_validDgps.BitSet;
@@ -460,8 +460,8 @@ namespace LANBENEX.Managed.Common.Ats
 		{
 			BitArray validKeypads = null;
 			var Ats_Get_Rases = new Ats_getValid_Rases(atsPanel);
-			var errorMessage = Ats_Get_Rases.Execute(out IMessage responseMessage);
-			if (errorMessage.resultCode == 0)
+			var atsResult = Ats_Get_Rases.Execute(out IMessage responseMessage);
+			if (atsResult.resultCode == 0)
 			{
 				var ats_Return_validRas = new Ats_return_validRases(responseMessage);
 				validKeypads = ats_Return_validRas.BitSet;
@@ -473,8 +473,8 @@ namespace LANBENEX.Managed.Common.Ats
 		{
 			BitArray validTriggers = null;
 			var Ats_Get_ValidTriggers = new Ats_getValid_Triggers(atsPanel);
-			var errorMessage = Ats_Get_ValidTriggers.Execute(out IMessage responseMessage);
-			if (errorMessage.resultCode == 0)
+			var atsResult = Ats_Get_ValidTriggers.Execute(out IMessage responseMessage);
+			if (atsResult.resultCode == 0)
 			{
 				var ats_Return_validTriggers = new Ats_return_validTriggers(responseMessage);
 				validTriggers = ats_Return_validTriggers.BitSet;
@@ -511,8 +511,8 @@ namespace LANBENEX.Managed.Common.Ats
 				var userName = name.Value;
 				if (validUsers[index - 1])
 				{
-					var errorMessage = new Ats_select_User(atsPanel, index).Execute(out IMessage response);
-					if (errorMessage.resultCode == 0)
+					var atsResult = new Ats_select_User(atsPanel, index).Execute(out IMessage response);
+					if (atsResult.resultCode == 0)
 					{
 						var ats_Return_User = new Ats_return_User(response);
 						var atsUser = new AtsUser(index, userName);
@@ -553,8 +553,8 @@ namespace LANBENEX.Managed.Common.Ats
 				var userGroupName = name.Value;
 				if (validUserGroups[index - 1])
 				{
-					var errorMessage = new Ats_select_UserGroup(atsPanel, index).Execute(out IMessage response);
-					if (errorMessage.resultCode == 0)
+					var atsResult = new Ats_select_UserGroup(atsPanel, index).Execute(out IMessage response);
+					if (atsResult.resultCode == 0)
 					{
 						var ats_Return_UserGroup = new Ats_return_UserGroup(response);
 						var atsUserGroup = new AtsUserGroup(index, userGroupName);
@@ -593,8 +593,8 @@ namespace LANBENEX.Managed.Common.Ats
 				var expanderName = name.Value;
 				if (validExpanders[index - 1])
 				{
-					var errorMessage = new Ats_select_DGP(atsPanel, index).Execute(out IMessage response);
-					if (errorMessage.resultCode == 0)
+					var atsResult = new Ats_select_DGP(atsPanel, index).Execute(out IMessage response);
+					if (atsResult.resultCode == 0)
 					{
 						var ats_Return_DGP = new Ats_return_DGP(response);
 						var atsExpander = new AtsExpander(index, expanderName);
@@ -628,8 +628,8 @@ namespace LANBENEX.Managed.Common.Ats
 				var keypadName = name.Value;
 				if (validKeypads[index - 1])
 				{
-					var errorMessage = new Ats_select_RAS(atsPanel, index).Execute(out IMessage response);
-					if (errorMessage.resultCode == 0)
+					var atsResult = new Ats_select_RAS(atsPanel, index).Execute(out IMessage response);
+					if (atsResult.resultCode == 0)
 					{
 						var ats_Return_RAS = new Ats_return_RAS(response);
 						var atsKeypad = new AtsKeypad(index, keypadName);
@@ -663,8 +663,8 @@ namespace LANBENEX.Managed.Common.Ats
 				var triggerName = name.Value;
 				if (validTriggers[index - 1])
 				{
-					var errorMessage = new Ats_select_Trigger(atsPanel, index).Execute(out IMessage response);
-					if (errorMessage.resultCode == 0)
+					var atsResult = new Ats_select_Trigger(atsPanel, index).Execute(out IMessage response);
+					if (atsResult.resultCode == 0)
 					{
 						var ats_Return_Trigger = new Ats_return_Trigger(response);
 						var atsTrigger = new AtsTrigger(index, triggerName);
@@ -698,8 +698,8 @@ namespace LANBENEX.Managed.Common.Ats
 				var outputName = name.Value;
 				if (validOutputs[index - 1])
 				{
-					var errorMessage = new Ats_select_Output(atsPanel, index).Execute(out IMessage response);
-					if (errorMessage.resultCode == 0)
+					var atsResult = new Ats_select_Output(atsPanel, index).Execute(out IMessage response);
+					if (atsResult.resultCode == 0)
 					{
 						var ats_Return_Output = new Ats_return_Output(response);
 						var atsOutput = new AtsOutput(index, outputName);
@@ -726,8 +726,8 @@ namespace LANBENEX.Managed.Common.Ats
 			}
 
 			var ats_select_ZoneNamesExt = new Ats_select_ZoneNamesExt(atsPanel, validItems);
-			var errorMessage = ats_select_ZoneNamesExt.Execute(out IMessage responseMessage);
-			if (errorMessage.resultCode != 0)
+			var atsResult = ats_select_ZoneNamesExt.Execute(out IMessage responseMessage);
+			if (atsResult.resultCode != 0)
 			{
 				return dictionary;
 			}
@@ -773,8 +773,8 @@ namespace LANBENEX.Managed.Common.Ats
 			}
 
 			var ats_select_AreaNamesExt = new Ats_select_AreaNamesExt(atsPanel, validItems);
-			var errorMessage = ats_select_AreaNamesExt.Execute(out IMessage responseMessage);
-			if (errorMessage.resultCode != 0)
+			var atsResult = ats_select_AreaNamesExt.Execute(out IMessage responseMessage);
+			if (atsResult.resultCode != 0)
 			{
 				return dictionary;
 			}
@@ -809,8 +809,8 @@ namespace LANBENEX.Managed.Common.Ats
 			}
 
 			var ats_select_OutputNames = new Ats_select_OutputNames(atsPanel, validItems);
-			var errorMessage = ats_select_OutputNames.Execute(out IMessage responseMessage);
-			if (errorMessage.resultCode != 0)
+			var atsResult = ats_select_OutputNames.Execute(out IMessage responseMessage);
+			if (atsResult.resultCode != 0)
 			{
 				return dictionary;
 			}
@@ -845,8 +845,8 @@ namespace LANBENEX.Managed.Common.Ats
 			}
 
 			var ats_select_CSNames = new Ats_select_CSNames(atsPanel, validItems);
-			var errorMessage = ats_select_CSNames.Execute(out IMessage responseMessage);
-			if (errorMessage.resultCode != 0)
+			var atsResult = ats_select_CSNames.Execute(out IMessage responseMessage);
+			if (atsResult.resultCode != 0)
 			{
 				return dictionary;
 			}
@@ -881,8 +881,8 @@ namespace LANBENEX.Managed.Common.Ats
 			}
 
 			var ats_select_DGPNames = new Ats_select_DGPNames(atsPanel, validItems);
-			var errorMessage = ats_select_DGPNames.Execute(out IMessage responseMessage);
-			if (errorMessage.resultCode != 0)
+			var atsResult = ats_select_DGPNames.Execute(out IMessage responseMessage);
+			if (atsResult.resultCode != 0)
 			{
 				return dictionary;
 			}
@@ -917,8 +917,8 @@ namespace LANBENEX.Managed.Common.Ats
 			}
 
 			var ats_select_RASNames = new Ats_select_RASNames(atsPanel, validItems);
-			var errorMessage = ats_select_RASNames.Execute(out IMessage responseMessage);
-			if (errorMessage.resultCode != 0)
+			var atsResult = ats_select_RASNames.Execute(out IMessage responseMessage);
+			if (atsResult.resultCode != 0)
 			{
 				return dictionary;
 			}
@@ -953,8 +953,8 @@ namespace LANBENEX.Managed.Common.Ats
 			}
 
 			var ats_select_TriggerNames = new Ats_select_TriggerNames(atsPanel, validItems);
-			var errorMessage = ats_select_TriggerNames.Execute(out IMessage responseMessage);
-			if (errorMessage.resultCode != 0)
+			var atsResult = ats_select_TriggerNames.Execute(out IMessage responseMessage);
+			if (atsResult.resultCode != 0)
 			{
 				return dictionary;
 			}
@@ -1082,14 +1082,14 @@ namespace LANBENEX.Managed.Common.Ats
 			// DoConfirmEncryption takes the first half of the key size from them.
 			Utils.FillRandomBytes(array);
 			var ats_Begin_ChangeSessionKey = new Ats_begin_changeSessionKey(atsPanel, array);
-			var errorMessage = ats_Begin_ChangeSessionKey.Execute(out IMessage responseMessage);
-			if (errorMessage.resultCode != 0)
+			var atsResult = ats_Begin_ChangeSessionKey.Execute(out IMessage responseMessage);
+			if (atsResult.resultCode != 0)
 			{
-				return errorMessage;
+				return atsResult;
 			}
 
 			DoConfirmEncryption(responseMessage, encryptionMode, array);
-			return errorMessage;
+			return atsResult;
 		}
 		/// <summary>
 		/// Called by the start-monitor request. The flag tells StopMonitoring whether a stop
@@ -1104,8 +1104,8 @@ namespace LANBENEX.Managed.Common.Ats
 			// Reset before the request so that a failed start never leaves an earlier true value.
 			monitoringStarted = false;
 			var ats_Start_Monitor = new Ats_start_MONITOR(atsPanel, OnStartMonitoringCompleted);
-			var errorMessage = ats_Start_Monitor.Execute(out IMessage responseMessage);
-			return errorMessage.resultCode == 0;
+			var atsResult = ats_Start_Monitor.Execute(out IMessage responseMessage);
+			return atsResult.resultCode == 0;
 		}
 		/// <summary>
 		/// Sends a stop only when connected and a start was confirmed. Failures are ignored because
@@ -1554,8 +1554,8 @@ namespace LANBENEX.Managed.Common.Ats
 						var id = int.Parse(@object.Key);
 
 						var ats_Get_ZonesAssignedToAreas = new Ats_get_ZonesAssignedToAreas(atsPanel, id);
-						var errorMessage = ats_Get_ZonesAssignedToAreas.Execute(out IMessage responseMessage);
-						if (errorMessage.resultCode == 0)
+						var atsResult = ats_Get_ZonesAssignedToAreas.Execute(out IMessage responseMessage);
+						if (atsResult.resultCode == 0)
 						{
 							var Ats_return_ZonesAssignedToAreas = new Ats_return_ZonesAssignedToAreas(responseMessage);
 							var validItems = Ats_return_ZonesAssignedToAreas.BitSet;
@@ -1592,8 +1592,8 @@ namespace LANBENEX.Managed.Common.Ats
 				{
 					int index = i + 1;
 					var ats_GetSTAT_Zone = new Ats_getSTAT_ZONE(atsPanel, index);
-					var errorMessage = ats_GetSTAT_Zone.Execute(out IMessage responseMessage);
-					if (errorMessage.resultCode == 0)
+					var atsResult = ats_GetSTAT_Zone.Execute(out IMessage responseMessage);
+					if (atsResult.resultCode == 0)
 					{
 						var atsStatZone = new AtsStatZone(responseMessage);
 						foreach (var stat in atsStatZone.Data)
@@ -1619,8 +1619,8 @@ namespace LANBENEX.Managed.Common.Ats
 				{
 					int index = i + 1;
 					var Ats_getSTAT_Area = new Ats_getSTAT_AREA(atsPanel, index);
-					var errorMessage = Ats_getSTAT_Area.Execute(out IMessage responseMessage);
-					if (errorMessage.resultCode == 0)
+					var atsResult = Ats_getSTAT_Area.Execute(out IMessage responseMessage);
+					if (atsResult.resultCode == 0)
 					{
 						var ats_returnSTAT_AREA = new Ats_returnSTAT_AREA(responseMessage);
 						foreach (var stat in ats_returnSTAT_AREA.Data)
@@ -1646,8 +1646,8 @@ namespace LANBENEX.Managed.Common.Ats
 				{
 					int index = i + 1;
 					var ats_GetSTAT_Output = new Ats_getSTAT_OUT(atsPanel, index);
-					var errorMessage = ats_GetSTAT_Output.Execute(out IMessage responseMessage);
-					if (errorMessage.resultCode == 0)
+					var atsResult = ats_GetSTAT_Output.Execute(out IMessage responseMessage);
+					if (atsResult.resultCode == 0)
 					{
 						var atsStatOutput = new AtsStatOutput(responseMessage);
 						foreach (var stat in atsStatOutput.Data)
@@ -1673,8 +1673,8 @@ namespace LANBENEX.Managed.Common.Ats
 				{
 					int index = i + 1;
 					var ats_GetSTAT_CS = new Ats_getSTAT_CS(atsPanel, index);
-					var errorMessage = ats_GetSTAT_CS.Execute(out IMessage responseMessage);
-					if (errorMessage.resultCode == 0)
+					var atsResult = ats_GetSTAT_CS.Execute(out IMessage responseMessage);
+					if (atsResult.resultCode == 0)
 					{
 						var atsStatCS = new AtsStatCentralStation(responseMessage);
 						foreach (var stat in atsStatCS.Data)
@@ -1700,8 +1700,8 @@ namespace LANBENEX.Managed.Common.Ats
 				{
 					int index = i + 1;
 					var ats_GetSTAT_Expander = new Ats_getSTAT_DGP(atsPanel, index);
-					var errorMessage = ats_GetSTAT_Expander.Execute(out IMessage responseMessage);
-					if (errorMessage.resultCode == 0)
+					var atsResult = ats_GetSTAT_Expander.Execute(out IMessage responseMessage);
+					if (atsResult.resultCode == 0)
 					{
 						var atsStatDGP = new AtsStatExpander(responseMessage);
 						foreach (var stat in atsStatDGP.Data)
@@ -1727,8 +1727,8 @@ namespace LANBENEX.Managed.Common.Ats
 				{
 					int index = i + 1;
 					var ats_GetSTAT_Ras = new Ats_getSTAT_RAS(atsPanel, index);
-					var errorMessage = ats_GetSTAT_Ras.Execute(out IMessage responseMessage);
-					if (errorMessage.resultCode == 0)
+					var atsResult = ats_GetSTAT_Ras.Execute(out IMessage responseMessage);
+					if (atsResult.resultCode == 0)
 					{
 						var atsStatRas = new AtsStatKeypad(responseMessage);
 						foreach (var stat in atsStatRas.Data)
@@ -1754,8 +1754,8 @@ namespace LANBENEX.Managed.Common.Ats
 				{
 					int index = i + 1;
 					var ats_GetSTAT_Trigger = new Ats_getSTAT_TRIGG(atsPanel, index);
-					var errorMessage = ats_GetSTAT_Trigger.Execute(out IMessage responseMessage);
-					if (errorMessage.resultCode == 0)
+					var atsResult = ats_GetSTAT_Trigger.Execute(out IMessage responseMessage);
+					if (atsResult.resultCode == 0)
 					{
 						var atsStatTrigger = new AtsStatTrigger(responseMessage);
 						foreach (var stat in atsStatTrigger.Data)
