@@ -27,9 +27,7 @@ namespace LANBENEX.Managed.Common.Ats
 	/// serialise on atsPanelLock; the other members take no lock themselves.
 	/// </summary>
 	internal class AtsConnection :
-#pragma warning disable CS0436
 		Connection
-#pragma warning restore CS0436
 	{
 		private readonly ConnectionType connectionType;
 		private AtsConnectionOptions atsConnectionOptions;
