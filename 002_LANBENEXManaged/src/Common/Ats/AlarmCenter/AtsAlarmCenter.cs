@@ -661,14 +661,14 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
             var atsConnection = CreateConnection(ConnectionType.Installer, atsConnectionOptions.InstallerPin, null, null);
             try
             {
-                // deviceId from Connect is needed to read the configuration that belongs to this
+                // The description from Connect is needed to read the configuration that belongs to this
                 // device.
-                atsResult = atsConnection.Connect(AlarmCenterId, out Ats_device_Description deviceId);
+                atsResult = atsConnection.Connect(AlarmCenterId, out Ats_device_Description deviceDescription);
                 if (atsResult.resultCode == (int)(Constants.common.ErrorType.None))
                 {
                     try
                     {
-                        deviceConfiguration = atsConnection.GetDeviceConfiguration(deviceId);
+                        deviceConfiguration = atsConnection.GetDeviceConfiguration(deviceDescription);
                         atsUsers = atsConnection.GetAtsUsers();
                         atsUserGroups = atsConnection.GetAtsUserGroups();
                         atsExpanders = atsConnection.GetAtsExpanders();
@@ -1073,7 +1073,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
                 return atsResult;
             }
             // The finally below disconnects even when Connect failed.
-            atsResult = atsConnection.Connect(AlarmCenterId, out Ats_device_Description deviceId);
+            atsResult = atsConnection.Connect(AlarmCenterId, out Ats_device_Description deviceDescription);
             try
             {
                 if (atsResult.resultCode == (int)Constants.common.ErrorType.None)
@@ -1103,7 +1103,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
                 atsResult.resultCode = AtsResult.CannotCreateConnection;
                 return atsResult;
             }
-            atsResult = atsConnection.Connect(AlarmCenterId, out Ats_device_Description deviceId);
+            atsResult = atsConnection.Connect(AlarmCenterId, out Ats_device_Description deviceDescription);
             try
             {
                 if (atsResult.resultCode == (int)Constants.common.ErrorType.None)
@@ -1131,7 +1131,7 @@ namespace LANBENEX.Managed.Common.Ats.AlarmCenter
                 atsResult.resultCode = AtsResult.CannotCreateConnection;
                 return atsResult;
             }
-            atsResult = atsConnection.Connect(AlarmCenterId, out Ats_device_Description deviceId);
+            atsResult = atsConnection.Connect(AlarmCenterId, out Ats_device_Description deviceDescription);
             try
             {
                 if (atsResult.resultCode == (int)Constants.common.ErrorType.None)
