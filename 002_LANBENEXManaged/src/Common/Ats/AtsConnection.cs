@@ -1054,16 +1054,16 @@ namespace LANBENEX.Managed.Common.Ats
 		private void DoConfirmEncryption(IMessage confirmEncryptionResponse, int encryptionMode, byte[] sessionKey)
 		{
 			int encryptionKeySize = Utils.GetEncryptionKeySize(encryptionMode);
-			byte[] destinationArray = new byte[encryptionKeySize];
+			byte[] newSessionKey = new byte[encryptionKeySize];
 			// Copies encryptionKeySize / 2 bytes from the local array, which SetEncryption sizes
 			// for the key.
-			Buffer.BlockCopy(sessionKey, 0, destinationArray, 0, encryptionKeySize / 2);
+			Buffer.BlockCopy(sessionKey, 0, newSessionKey, 0, encryptionKeySize / 2);
 			sessionKey = atsPanel.ReadExternalSessionKey(confirmEncryptionResponse);
-			Buffer.BlockCopy(sessionKey, 0, destinationArray, encryptionKeySize / 2, encryptionKeySize / 2);
+			Buffer.BlockCopy(sessionKey, 0, newSessionKey, encryptionKeySize / 2, encryptionKeySize / 2);
 			IMessage message = atsPanel.CreateMessage("end.changeSessionKey");
 			// The key actually installed is the one handed back through the async state of Send,
-			// not destinationArray itself.
-			atsPanel.Send(message, destinationArray, out IAsyncResult asyncResult);
+			// not newSessionKey itself.
+			atsPanel.Send(message, newSessionKey, out IAsyncResult asyncResult);
 			byte[] keyData = asyncResult.AsyncState as byte[];
 			atsPanel.SetEncryptionKey(keyData);
 		}
@@ -1075,18 +1075,18 @@ namespace LANBENEX.Managed.Common.Ats
 		private AtsResult SetEncryption(string password, int encryptionMode)
 		{
 			atsPanel.SetEncryptionKey(new AtsMasterKeyProvider(password).GetKeyData(encryptionMode));
-			byte[] array = new byte[Utils.GetEncryptionKeySize(encryptionMode)];
+			byte[] localKey = new byte[Utils.GetEncryptionKeySize(encryptionMode)];
 			// These random bytes are the local contribution to the session key.
 			// DoConfirmEncryption takes the first half of the key size from them.
-			Utils.FillRandomBytes(array);
-			var ats_Begin_ChangeSessionKey = new Ats_begin_changeSessionKey(atsPanel, array);
+			Utils.FillRandomBytes(localKey);
+			var ats_Begin_ChangeSessionKey = new Ats_begin_changeSessionKey(atsPanel, localKey);
 			var atsResult = ats_Begin_ChangeSessionKey.Execute(out IMessage responseMessage);
 			if (atsResult.resultCode != 0)
 			{
 				return atsResult;
 			}
 
-			DoConfirmEncryption(responseMessage, encryptionMode, array);
+			DoConfirmEncryption(responseMessage, encryptionMode, localKey);
 			return atsResult;
 		}
 		/// <summary>
@@ -1160,12 +1160,12 @@ namespace LANBENEX.Managed.Common.Ats
 				{
 					// The dictionary works as a set of lines. The header is added first, and
 					// repeated records collapse into a single line.
-					Dictionary<string, bool> list = new Dictionary<string, bool>();
+					Dictionary<string, bool> logLines = new Dictionary<string, bool>();
 					string logItem;
 					var unique_id = 0;
 					var unique_id_new = 0;
 
-					list.Add("Event_ID;Event_IDValue;Event_source;Event_sourceValue;Source_ID;Area;DetailsSiren;DetailsTamper;DetailsCS;SessionType;DetailsRAS;DetailsBatteryRes;DetailsSubDGP;Event_text;User_card_size;LogType;LogTypeValue", true);
+					logLines.Add("Event_ID;Event_IDValue;Event_source;Event_sourceValue;Source_ID;Area;DetailsSiren;DetailsTamper;DetailsCS;SessionType;DetailsRAS;DetailsBatteryRes;DetailsSubDGP;Event_text;User_card_size;LogType;LogTypeValue", true);
 					do
 					{
 						resultCode = getLogNext(out IMessage response);
@@ -1179,9 +1179,9 @@ namespace LANBENEX.Managed.Common.Ats
 						// A field value of -1 means "not present" and is written as an empty
 						// column. Id fields are written both raw and as their enum name.
 						logItem = $"{ats_Return_getLOG.Event_ID};{(EventType)ats_Return_getLOG.Event_ID};{ats_Return_getLOG.Event_source};{(EventSource)ats_Return_getLOG.Event_source.Value};{((ats_Return_getLOG.Source_ID != -1) ? ats_Return_getLOG.Source_ID.ToString() : "")};{((ats_Return_getLOG.Area != -1) ? ats_Return_getLOG.Area.ToString() : "")};{((ats_Return_getLOG.DetailsSiren != -1) ? ats_Return_getLOG.DetailsSiren.ToString() : "")};{((ats_Return_getLOG.DetailsTamper != -1) ? ats_Return_getLOG.DetailsTamper.ToString() : "")};{((ats_Return_getLOG.DetailsCS != -1) ? ats_Return_getLOG.DetailsCS.ToString() : "")};{((ats_Return_getLOG.SessionType != -1) ? ats_Return_getLOG.SessionType.ToString() : "")};{((ats_Return_getLOG.DetailsRAS != -1) ? ats_Return_getLOG.DetailsRAS.ToString() : "")};{((ats_Return_getLOG.DetailsBatteryRes != -1) ? ats_Return_getLOG.DetailsBatteryRes.ToString() : "")};{((ats_Return_getLOG.DetailsSubDGP != -1) ? ats_Return_getLOG.DetailsSubDGP.ToString() : "")};{ats_Return_getLOG.Event_text};{((ats_Return_getLOG.User_card_size != -1) ? ats_Return_getLOG.User_card_size.ToString() : "")};{ats_Return_getLOG.LogType};{(LogType)ats_Return_getLOG.LogType}";
-						if (!list.ContainsKey(logItem))
+						if (!logLines.ContainsKey(logItem))
 						{
-							list.Add(logItem, true);
+							logLines.Add(logItem, true);
 						}
 
 						// The first record's id becomes the stop marker. unique_id_new is reset so
@@ -1198,7 +1198,7 @@ namespace LANBENEX.Managed.Common.Ats
 					}
 					while (unique_id != unique_id_new);
 					StringBuilder stringBuilder = new StringBuilder();
-					foreach (KeyValuePair<string, bool> item in list)
+					foreach (KeyValuePair<string, bool> item in logLines)
 					{
 						stringBuilder.AppendLine(item.Key);
 					}
@@ -1230,12 +1230,12 @@ namespace LANBENEX.Managed.Common.Ats
 			userId = 0;
 			try
 			{
-				List<int> list = new List<int>();
+				List<int> usedIndexes = new List<int>();
 				foreach (var user in GetAtsUsers().GetValues())
 				{
-					list.Add(user.Index);
+					usedIndexes.Add(user.Index);
 				}
-				var newIndex = Enumerable.Range(1, int.MaxValue).Except(list).FirstOrDefault();
+				var newIndex = Enumerable.Range(1, int.MaxValue).Except(usedIndexes).FirstOrDefault();
 				userId = newIndex;
 				// The index set here overrides any UserId or Index in the JSON.
 				AtsUser atsUser = JsonConvert.DeserializeObject<AtsUser>(userDataAsJson);
