@@ -258,12 +258,12 @@ namespace LANBENEX.Managed.Common.Ats
 		/// </summary>
 		private AtsResult DoLoginSteps(string userPin, out Ats_device_Description discoveryResult)
 		{
-			AtsResult resultCode = new AtsResult();
+			AtsResult atsResult = new AtsResult();
 
-			discoveryResult = RunDiscovery(atsConnectionOptions.Timeout, atsConnectionOptions.Retries, out resultCode);
+			discoveryResult = RunDiscovery(atsConnectionOptions.Timeout, atsConnectionOptions.Retries, out atsResult);
 			if (discoveryResult == null)
 			{
-				return resultCode;
+				return atsResult;
 			}
 			Main.DoInfo(discoveryResult?.ToJsonString());
 
@@ -271,10 +271,10 @@ namespace LANBENEX.Managed.Common.Ats
 			// done.
 			if (discoveryResult.FWID_EncMode != 0)
 			{
-				resultCode = SetEncryption(atsConnectionOptions.Password, discoveryResult.FWID_EncMode);
-				if (resultCode.resultCode != 0)
+				atsResult = SetEncryption(atsConnectionOptions.Password, discoveryResult.FWID_EncMode);
+				if (atsResult.resultCode != 0)
 				{
-					return resultCode;
+					return atsResult;
 				}
 			}
 
@@ -321,18 +321,18 @@ namespace LANBENEX.Managed.Common.Ats
 				// the panel object stays created.
 				default:
 					{
-						return resultCode;
+						return atsResult;
 					}
 			}
-			resultCode = DoLogin(pin, atsAccessLevel, AtsApplicationType.ManagementSoftware);
+			atsResult = DoLogin(pin, atsAccessLevel, AtsApplicationType.ManagementSoftware);
 			// User info is read only after a zero result. A failed user-info read leaves UserId at
 			// its previous value.
-			if (resultCode.resultCode == 0 && GetUserInfo(out AtsUserInfo atsUserInfo))
+			if (atsResult.resultCode == 0 && GetUserInfo(out AtsUserInfo atsUserInfo))
 			{
 				UserId = atsUserInfo?.UserID ?? 0;
 				Main.DoInfo("UserInfo: " + atsUserInfo?.ToJsonString());
 			}
-			return resultCode;
+			return atsResult;
 		}       
 		/// <summary>
 		/// The logout result is not checked. Disconnect closes the panel regardless.
@@ -354,8 +354,8 @@ namespace LANBENEX.Managed.Common.Ats
 			atsUserInfo = null;
 
 			var ats_getUserInfo = new Ats_get_UserInfo(atsPanel);
-			var resultCode = ats_getUserInfo.Execute(out IMessage responseMessage);
-			if (resultCode.resultCode == 0)
+			var atsResult = ats_getUserInfo.Execute(out IMessage responseMessage);
+			if (atsResult.resultCode == 0)
 			{
 				var ats_return_userInfo = new Ats_return_UserInfo(responseMessage);
 				atsUserInfo = new AtsUserInfo(ats_return_userInfo);
@@ -1015,7 +1015,7 @@ namespace LANBENEX.Managed.Common.Ats
 		/// </summary>
 		internal AtsResult GetStates(out DeviceState deviceState)
 		{
-			AtsResult resultCode = new AtsResult();
+			AtsResult atsResult = new AtsResult();
 			try
 			{
 				lock (atsPanelLock)
@@ -1043,9 +1043,9 @@ namespace LANBENEX.Managed.Common.Ats
 			catch (Exception exception)
 			{
 				deviceState = null;
-				resultCode = AtsAlarmCenterCommand.HandleException(this, "GetStates", exception);
+				atsResult = AtsAlarmCenterCommand.HandleException(this, "GetStates", exception);
 			}
-			return resultCode;
+			return atsResult;
 		}
 		/// <summary>
 		/// The new session key is half local and half from the panel. Example: with a key size of
@@ -1146,14 +1146,14 @@ namespace LANBENEX.Managed.Common.Ats
 				return ats_Close_Log.Execute(out IMessage responseMessage);
 			}
 
-			AtsResult resultCode = new AtsResult();
+			AtsResult atsResult = new AtsResult();
 			try
 			{
-				resultCode = openLog();
+				atsResult = openLog();
 
-				if (resultCode.resultCode != 0)
+				if (atsResult.resultCode != 0)
 				{
-					return resultCode;
+					return atsResult;
 				}
 
 				try
@@ -1168,8 +1168,8 @@ namespace LANBENEX.Managed.Common.Ats
 					logLines.Add("Event_ID;Event_IDValue;Event_source;Event_sourceValue;Source_ID;Area;DetailsSiren;DetailsTamper;DetailsCS;SessionType;DetailsRAS;DetailsBatteryRes;DetailsSubDGP;Event_text;User_card_size;LogType;LogTypeValue", true);
 					do
 					{
-						resultCode = getLogNext(out IMessage response);
-						if (resultCode.resultCode != 0)
+						atsResult = getLogNext(out IMessage response);
+						if (atsResult.resultCode != 0)
 						{
 							break;
 						}
@@ -1210,9 +1210,9 @@ namespace LANBENEX.Managed.Common.Ats
 				}
 				finally
 				{
-					resultCode = closeLog();
+					atsResult = closeLog();
 				}
-				return resultCode;
+				return atsResult;
 			}
 			catch (Exception exception)
 			{
@@ -1270,18 +1270,18 @@ namespace LANBENEX.Managed.Common.Ats
 		internal AtsResult GetUserPin(int userId, out string userPin)
 		{
 
-			AtsResult resultCode = new AtsResult();
+			AtsResult atsResult = new AtsResult();
 			userPin = null;
 			try
 			{
 				Ats_select_getPIN ats_Select_GetPin = new Ats_select_getPIN(atsPanel, userId);
-				resultCode = ats_Select_GetPin.Execute(out IMessage responseMessage);
-				if (resultCode.resultCode == 0)
+				atsResult = ats_Select_GetPin.Execute(out IMessage responseMessage);
+				if (atsResult.resultCode == 0)
 				{
 					var ats_Return_GetPin = new Ats_return_getPIN(responseMessage);
 					userPin = ats_Return_GetPin.userPIN;
 				}
-				return resultCode;
+				return atsResult;
 			}
 			catch (Exception exception)
 			{
