@@ -494,8 +494,8 @@ namespace LANBENEX.Managed.Common.Ats
 				return atsUserList;
 			}
 
-			var Ats_select_UserNames = new Ats_select_UserNames(atsPanel, validUsers);
-			var result = Ats_select_UserNames.Execute(out IMessage responseMessage);
+			var ats_select_UserNames = new Ats_select_UserNames(atsPanel, validUsers);
+			var result = ats_select_UserNames.Execute(out IMessage responseMessage);
 			if (result.resultCode != 0)
 			{
 				return atsUserList;
@@ -503,7 +503,7 @@ namespace LANBENEX.Managed.Common.Ats
 
 			// Names are keyed by 1-based index, hence the index - 1 lookup. Example: name key 5 is
 			// checked against bit 4.
-			foreach (var name in Ats_select_UserNames.Names)
+			foreach (var name in ats_select_UserNames.Names)
 			{
 				var index = name.Key;
 				var userName = name.Value;
@@ -538,14 +538,14 @@ namespace LANBENEX.Managed.Common.Ats
 				return atsUserGroupList;
 			}
 
-			var Ats_select_UserGroupNames = new Ats_select_UserGroupNames(atsPanel, validUserGroups);
-			var result = Ats_select_UserGroupNames.Execute(out IMessage responseMessage);
+			var ats_select_UserGroupNames = new Ats_select_UserGroupNames(atsPanel, validUserGroups);
+			var result = ats_select_UserGroupNames.Execute(out IMessage responseMessage);
 			if (result.resultCode != 0)
 			{
 				return atsUserGroupList;
 			}
 
-			foreach (var name in Ats_select_UserGroupNames.Names)
+			foreach (var name in ats_select_UserGroupNames.Names)
 			{
 				var index = name.Key;
 				var userGroupName = name.Value;
@@ -578,14 +578,14 @@ namespace LANBENEX.Managed.Common.Ats
 				return atsExpanderDictionary;
 			}
 
-			var Ats_select_DGPNames = new Ats_select_DGPNames(atsPanel, validExpanders);
-			var result = Ats_select_DGPNames.Execute(out IMessage responseMessage);
+			var ats_select_DGPNames = new Ats_select_DGPNames(atsPanel, validExpanders);
+			var result = ats_select_DGPNames.Execute(out IMessage responseMessage);
 			if (result.resultCode != 0)
 			{
 				return atsExpanderDictionary;
 			}
 
-			foreach (var name in Ats_select_DGPNames.Names)
+			foreach (var name in ats_select_DGPNames.Names)
 			{
 				var index = name.Key;
 				var expanderName = name.Value;
@@ -613,14 +613,14 @@ namespace LANBENEX.Managed.Common.Ats
 				return atsKeypadDictionary;
 			}
 
-			var Ats_select_RASNames = new Ats_select_RASNames(atsPanel, validKeypads);
-			var result = Ats_select_RASNames.Execute(out IMessage responseMessage);
+			var ats_select_RASNames = new Ats_select_RASNames(atsPanel, validKeypads);
+			var result = ats_select_RASNames.Execute(out IMessage responseMessage);
 			if (result.resultCode != 0)
 			{
 				return atsKeypadDictionary;
 			}
 
-			foreach (var name in Ats_select_RASNames.Names)
+			foreach (var name in ats_select_RASNames.Names)
 			{
 				var index = name.Key;
 				var keypadName = name.Value;
@@ -648,14 +648,14 @@ namespace LANBENEX.Managed.Common.Ats
 				return atsTriggerDictionary;
 			}
 
-			var Ats_select_TriggerNames = new Ats_select_TriggerNames(atsPanel, validTriggers);
-			var result = Ats_select_TriggerNames.Execute(out IMessage responseMessage);
+			var ats_select_TriggerNames = new Ats_select_TriggerNames(atsPanel, validTriggers);
+			var result = ats_select_TriggerNames.Execute(out IMessage responseMessage);
 			if (result.resultCode != 0)
 			{
 				return atsTriggerDictionary;
 			}
 
-			foreach (var name in Ats_select_TriggerNames.Names)
+			foreach (var name in ats_select_TriggerNames.Names)
 			{
 				var index = name.Key;
 				var triggerName = name.Value;
@@ -683,14 +683,14 @@ namespace LANBENEX.Managed.Common.Ats
 				return atsOutputDictionary;
 			}
 
-			var Ats_select_OutputNames = new Ats_select_OutputNames(atsPanel, validOutputs);
-			var result = Ats_select_OutputNames.Execute(out IMessage responseMessage);
+			var ats_select_OutputNames = new Ats_select_OutputNames(atsPanel, validOutputs);
+			var result = ats_select_OutputNames.Execute(out IMessage responseMessage);
 			if (result.resultCode != 0)
 			{
 				return atsOutputDictionary;
 			}
 
-			foreach (var name in Ats_select_OutputNames.Names)
+			foreach (var name in ats_select_OutputNames.Names)
 			{
 				var index = name.Key;
 				var outputName = name.Value;
@@ -1555,8 +1555,8 @@ namespace LANBENEX.Managed.Common.Ats
 						var atsResult = ats_Get_ZonesAssignedToAreas.Execute(out IMessage responseMessage);
 						if (atsResult.resultCode == 0)
 						{
-							var Ats_return_ZonesAssignedToAreas = new Ats_return_ZonesAssignedToAreas(responseMessage);
-							var validItems = Ats_return_ZonesAssignedToAreas.BitSet;
+							var ats_return_ZonesAssignedToAreas = new Ats_return_ZonesAssignedToAreas(responseMessage);
+							var validItems = ats_return_ZonesAssignedToAreas.BitSet;
 							deviceConfiguration.ProcessZonesAssignedToArea(@object.Key, validItems);
 						}
 					}
