@@ -7,7 +7,7 @@ namespace LANBENEX.Managed.Common {
   /// </summary>
   internal struct AtsMasterKeyProvider {
 
-    private const int PasswordLength = 12;
+    private const int PieceLength = 12;
 
     private readonly string password;
 
@@ -36,10 +36,10 @@ namespace LANBENEX.Managed.Common {
     /// password, piece 3 is characters 24-29 and piece 4 is empty.
     /// </summary>
     private readonly string Sub(int index) {
-      var startIndex = (index - 1) * PasswordLength;
+      var startIndex = (index - 1) * PieceLength;
       var length = password.Length - startIndex;
       if (length > 0) {
-        return length > PasswordLength ? password.Substring(startIndex, PasswordLength) : password.Substring(startIndex);
+        return length > PieceLength ? password.Substring(startIndex, PieceLength) : password.Substring(startIndex);
       }
       return string.Empty;
     }
