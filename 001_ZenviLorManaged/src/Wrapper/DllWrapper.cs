@@ -319,9 +319,9 @@ namespace ZenviLorManaged.Wrapper
                     switch ((ParserMetaType)p_MetaType)
                     {
                         case ParserMetaType.HIK:
-                            // ParserMetaType.HIK is handled by TalrerioMetaParser. DAHUA falls
+                            // ParserMetaType.HIK is handled by HIKMetaParser. DAHUA falls
                             // through to the Hanwha parser below.
-                            currentMeta = TalrerioMetaParser.ParseXML(Encoding.ASCII.GetString(p_MetaData, p_MetaDataLength));
+                            currentMeta = HIKMetaParser.ParseXML(Encoding.ASCII.GetString(p_MetaData, p_MetaDataLength));
                             break;
                         case ParserMetaType.HANWHA:
                         case ParserMetaType.DAHUA:

@@ -52,7 +52,7 @@ namespace Program.Tests.ZenviLorManaged
             Assert.NotEqual(0ul, human.TargetID);
 
             // A region of five points gives the box around all of them.
-            var pentagon = TalrerioMetaParser.ParseXML(Hik((6, "human", 500, 250)).Replace("</RegionList>", "<Region><x>500</x><y>300</y></Region></RegionList>")).ParserResult.Single();
+            var pentagon = HIKMetaParser.ParseXML(Hik((6, "human", 500, 250)).Replace("</RegionList>", "<Region><x>500</x><y>300</y></Region></RegionList>")).ParserResult.Single();
             Assert.Equal((655, 1474), (pentagon.Width, pentagon.Height));
         }
 

@@ -287,7 +287,7 @@ namespace ZenviLorManaged.Parser.HIK
     #endregion
 
 
-    public class TalrerioMetaParser
+    public class HIKMetaParser
     {
         /// <summary>
         /// Camera coordinates are taken to lie in a 0..1000 range and are scaled to
