@@ -115,7 +115,7 @@ namespace ZenviLorManaged.Parser.Hanwha
 
         private int objectIdField;
 
-        private string videoAnaliticsType;
+        private string typeField;
 
         private int parentField;
 
@@ -155,11 +155,11 @@ namespace ZenviLorManaged.Parser.Hanwha
         {
             get
             {
-                return this.videoAnaliticsType;
+                return this.typeField;
             }
             set
             {
-                this.videoAnaliticsType = value;
+                this.typeField = value;
             }
         }
 
