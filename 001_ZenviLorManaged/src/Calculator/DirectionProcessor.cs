@@ -16,7 +16,7 @@ namespace ZenviLorManaged.Calculator
         public override List<DetectorResultElement> Calculate(BaseDetector p_Detector, List<MetaLife> p_LifeToCheck, MetaCache p_Cache, bool p_IsLiveProcessor)
         {
             // The detector must be a DirectionDetector, or this cast throws.
-            DirectionDetector od = (DirectionDetector)(Object)p_Detector;
+            DirectionDetector od = (DirectionDetector)p_Detector;
             p_LifeToCheck = DropUnselectedType(od, p_LifeToCheck);
 
             List<DetectorResultElement> res = new List<DetectorResultElement>();

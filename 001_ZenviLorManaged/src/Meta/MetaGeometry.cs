@@ -634,7 +634,7 @@ namespace ZenviLorManaged.Meta
             float x = p_TestPoint.X;
             float y = p_TestPoint.Y;
             Vector2[] polygon = (from p in p_Polygon
-                                 select new Vector2((float)p.X, (float)p.Y)).ToArray();
+                                 select new Vector2(p.X, p.Y)).ToArray();
             if (polygon == null || polygon.Length < 3)
             {
                 return false;

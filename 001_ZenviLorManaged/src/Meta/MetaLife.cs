@@ -285,7 +285,7 @@ namespace ZenviLorManaged.Meta
                     var M = new MetaElement();
                     M.TargetID = this.TargetID;
                     M.MetaType = type;
-                    M.Center = new SPoint((int)iPoint.X, (int)iPoint.Y);
+                    M.Center = new SPoint(iPoint.X, iPoint.Y);
                     double tolerance_left = MetaGeometry.CalculateDistance(interList[j - 1], iPoint);
                     double tolerance_right = MetaGeometry.CalculateDistance(iPoint, interList[j + 1]);
                     MetaElement n = null;
