@@ -375,8 +375,8 @@ namespace ZenviLorManaged.Meta
 
         private ObjectType GetLifeType()
         {
-            // Defaults to the zero value when every element has that type or the list is empty.
-            var type = (ObjectType)0;
+            // Defaults to UNKNOWN when every element has that type or the list is empty.
+            var type = ObjectType.UNKNOWN;
             for (int i = 0; i < LifeCycle.Count; i++)
             {
                 var meta = LifeCycle[i];
