@@ -34,9 +34,7 @@ namespace ZenviLorManaged.Parser
             var reader = XmlReader.Create(ToStream(p_Data.Trim()), new XmlReaderSettings() { ConformanceLevel = ConformanceLevel.Auto });
 
             var serializer = new XmlSerializer(typeof(T));
-            T obj = serializer.Deserialize(reader) as T;
-
-            return obj;
+            return serializer.Deserialize(reader) as T;
         }
     }
 }
