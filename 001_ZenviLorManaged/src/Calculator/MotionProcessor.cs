@@ -25,7 +25,7 @@ namespace ZenviLorManaged.Calculator
                 foreach (var life in p_LifeToCheck)
                 {
                     //Only for Violation time check
-                    var mectLifePointer = life.GetMetaLifePointer(p_Cache);
+                    var metaLifePointer = life.GetMetaLifePointer(p_Cache);
 
                     List<Meta.MetaElement> lifeSection = new List<Meta.MetaElement>();
 
@@ -60,20 +60,20 @@ namespace ZenviLorManaged.Calculator
                                 // point follows to close it.
                                 if (mete == life.LifeCycle[life.LifeCycle.Count - 1])
                                 {
-                                    TestViolationTimeAndResult(lifeSection, motion, detectorResult, mectLifePointer, p_LiveProcessor, false);
+                                    TestViolationTimeAndResult(lifeSection, motion, detectorResult, metaLifePointer, p_LiveProcessor, false);
                                 }
                             }
                             else
                             {
                                 // An outside point ends the current section; this call always
                                 // clears it, so an empty section is a no-op.
-                                TestViolationTimeAndResult(lifeSection, motion, detectorResult, mectLifePointer, p_LiveProcessor, true);
+                                TestViolationTimeAndResult(lifeSection, motion, detectorResult, metaLifePointer, p_LiveProcessor, true);
                             }
                         }
                     }
                     else if (motion.Mask == null || motion.Mask.Count == 0)
                     {
-                        TestViolationTimeAndResult(new List<Meta.MetaElement>(life.LifeCycle), motion, detectorResult, mectLifePointer, p_LiveProcessor, false);
+                        TestViolationTimeAndResult(new List<Meta.MetaElement>(life.LifeCycle), motion, detectorResult, metaLifePointer, p_LiveProcessor, false);
                     }
                 }
             }

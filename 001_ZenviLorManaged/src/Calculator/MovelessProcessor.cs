@@ -21,7 +21,7 @@ namespace ZenviLorManaged.Calculator
                 foreach (var life in p_LifeToCheck)
                 {
                     //Only for Violation time check
-                    var mectLifePointer = life.GetMetaLifePointer(p_Cache);
+                    var metaLifePointer = life.GetMetaLifePointer(p_Cache);
 
                     List<Meta.MetaElement> lifeInvestigation = new List<Meta.MetaElement>();
 
@@ -44,12 +44,12 @@ namespace ZenviLorManaged.Calculator
                         {
                             if (Meta.MetaGeometry.PointInPolygon(mete.Center, moveless.Mask) != Meta.PointLocation.Outside)
                             {
-                                TestViolationTimeAndResult(mete, moveless, detectorResult, mectLifePointer, p_LiveProcessor, false);
+                                TestViolationTimeAndResult(mete, moveless, detectorResult, metaLifePointer, p_LiveProcessor, false);
                             }
                         }
                         else if(moveless.Mask ==null || moveless.Mask.Count ==0)
                         {
-                            TestViolationTimeAndResult(mete, moveless, detectorResult, mectLifePointer, p_LiveProcessor, false);
+                            TestViolationTimeAndResult(mete, moveless, detectorResult, metaLifePointer, p_LiveProcessor, false);
 
                         }
                     }
