@@ -192,15 +192,15 @@ namespace ZenviLorManaged.Calculator
         /// </summary>
         public override RCData SerializeData()
         {
-            RCData p_Data = new RCData();
+            RCData data = new RCData();
 
             // The unsigned ID is stored through a signed long cast. The reverse cast on read
             // restores the same bits.
-            p_Data.WriteLong("TargetID", (long)TargetID);
-            p_Data.WriteBoolean("AIValidated", AIValidated);
-            p_Data.WriteUTCTime("TimeStamp", Timestamp);
-            p_Data.WriteInteger("EventType", (int)EventType);
-            p_Data.WriteRCData("EventMeta", EventMeta.SerializeData());
+            data.WriteLong("TargetID", (long)TargetID);
+            data.WriteBoolean("AIValidated", AIValidated);
+            data.WriteUTCTime("TimeStamp", Timestamp);
+            data.WriteInteger("EventType", (int)EventType);
+            data.WriteRCData("EventMeta", EventMeta.SerializeData());
 
 
             RCData desc = new RCData();
@@ -216,7 +216,7 @@ namespace ZenviLorManaged.Calculator
                 }
             }
 
-            p_Data.WriteRCData("Descriptors", desc);
+            data.WriteRCData("Descriptors", desc);
 
             // The life data is written only when a debugger is attached. Otherwise a round trip
             // gives LifeCycle and EventLifeCycleIndx as null and EventIndex as 0.
@@ -235,11 +235,11 @@ namespace ZenviLorManaged.Calculator
                     lifeIndx.AddRCObject(indLife);
                 }
 
-                p_Data.WriteRCData("Lifecycle", life);
-                p_Data.WriteRCData("EventLifeIndx", lifeIndx);
-                p_Data.WriteInteger("EventIndx", EventIndex);
+                data.WriteRCData("Lifecycle", life);
+                data.WriteRCData("EventLifeIndx", lifeIndx);
+                data.WriteInteger("EventIndx", EventIndex);
             }
-            return p_Data;
+            return data;
         }
 
         /// <summary>

@@ -383,14 +383,14 @@ namespace ZenviLorManaged.Calculator
             // unchanged.
             if (AIDescResults != null && AIDescResults.Count > 1)
             {
-                var p_ImgWidth = config.ImageCoordinatesROI.Width;
-                var p_ImgHeight = config.ImageCoordinatesROI.Height;
+                var imgWidth = config.ImageCoordinatesROI.Width;
+                var imgHeight = config.ImageCoordinatesROI.Height;
                 Logger.WriteLog(LogLevel.DEBUG, "!!!!!!!!!!!!!!!!!!!!! TARGET (" + iRes.TargetIDString + ") HAS MORE THAN ONE DESCRIPTOR !!!!!!!!!!!!!!!!!!!!!");
 
                 // Boxes covering the whole ROI are removed, since they do not locate the target.
-                AIDescResults.RemoveAll(v => { return v.ObjectBound.X == 0 && v.ObjectBound.Y == 0 && v.ObjectBound.Width == p_ImgWidth && v.ObjectBound.Height == p_ImgHeight; });
+                AIDescResults.RemoveAll(v => { return v.ObjectBound.X == 0 && v.ObjectBound.Y == 0 && v.ObjectBound.Width == imgWidth && v.ObjectBound.Height == imgHeight; });
                 // The default pick is the box closest to the image centre.
-                var descriptor = AIDescResults.MinBy(v => { return DetectorYoloAI.DistanceCenter(Rectangle.FromLTRB(v.ObjectBound.Left, v.ObjectBound.Top, v.ObjectBound.Right, v.ObjectBound.Bottom), p_ImgWidth, p_ImgHeight); });
+                var descriptor = AIDescResults.MinBy(v => { return DetectorYoloAI.DistanceCenter(Rectangle.FromLTRB(v.ObjectBound.Left, v.ObjectBound.Top, v.ObjectBound.Right, v.ObjectBound.Bottom), imgWidth, imgHeight); });
                 // When both a human and a vehicle are found, a two-wheeled vehicle (a person riding)
                 // replaces the centre pick.
                 if (AIDescResults.Count >= 2)

@@ -84,10 +84,10 @@ namespace ZenviLorManaged.Meta
                     {
                         // Wraps to the first point only for the closing side, which is reached
                         // only when p_IsClosed is set.
-                        SPoint p_EndPoint = p_Polygon[0];
+                        SPoint endPoint = p_Polygon[0];
                         if (i < p_Polygon.Count - 1)
                         {
-                            p_EndPoint = p_Polygon[i + 1];
+                            endPoint = p_Polygon[i + 1];
                         }
                         // Each element is tested on both its incoming segment (PrePoint to Center)
                         // and its outgoing segment (Center to NextPoint), so one crossing can be
@@ -95,7 +95,7 @@ namespace ZenviLorManaged.Meta
                         // duplicates only as far as MetaElement equality allows.
                         if (metaFirst.PrePoint != null)
                         {
-                            SPoint temp = CalculateSegmentIntersect(p_Polygon[i], p_EndPoint, metaFirst.PrePoint, metaFirst.Center);
+                            SPoint temp = CalculateSegmentIntersect(p_Polygon[i], endPoint, metaFirst.PrePoint, metaFirst.Center);
                             if (temp != null)
                             {
                                 MetaElement metaClone = new MetaElement();
@@ -137,7 +137,7 @@ namespace ZenviLorManaged.Meta
                                 metaClone.NextTimeStamp = metaFirst.CenterTimeStamp;
                                 // Direction is taken from the same side and segment that produced
                                 // the crossing point.
-                                metaClone.CrossDirection = CalculateDirection(p_Polygon[i], p_EndPoint, metaFirst.PrePoint, metaFirst.Center);
+                                metaClone.CrossDirection = CalculateDirection(p_Polygon[i], endPoint, metaFirst.PrePoint, metaFirst.Center);
                                 if (!exMetaList.Contains(metaClone))
                                 {
                                     exMetaList.Add(metaClone);
@@ -146,7 +146,7 @@ namespace ZenviLorManaged.Meta
                         }
                         if (metaFirst.NextPoint != null)
                         {
-                            SPoint temp = CalculateSegmentIntersect(p_Polygon[i], p_EndPoint, metaFirst.Center, metaFirst.NextPoint);
+                            SPoint temp = CalculateSegmentIntersect(p_Polygon[i], endPoint, metaFirst.Center, metaFirst.NextPoint);
                             if (temp != null)
                             {
                                 MetaElement metaClone = new MetaElement();
@@ -180,7 +180,7 @@ namespace ZenviLorManaged.Meta
                                 metaClone.PreTimeStamp = metaFirst.CenterTimeStamp;
                                 metaClone.NextPoint = metaFirst.NextPoint;
                                 metaClone.NextTimeStamp = metaFirst.NextTimeStamp;
-                                metaClone.CrossDirection = CalculateDirection(p_Polygon[i], p_EndPoint, metaFirst.Center, metaFirst.NextPoint);
+                                metaClone.CrossDirection = CalculateDirection(p_Polygon[i], endPoint, metaFirst.Center, metaFirst.NextPoint);
                                 if (!exMetaList.Contains(metaClone))
                                 {
                                     exMetaList.Add(metaClone);

@@ -108,7 +108,7 @@ namespace ZenviLorManaged.Meta
         {
             Logger.WriteLog(LogLevel.DEBUG, $"START MetalifeManager - Collect and Storage");
 
-            MetaParserResult p_MetaParserResult = null;
+            MetaParserResult metaParserResult = null;
 
             // Purges once at startup. Guid.Empty together with DateTime.MinValue is passed as the
             // whole range for the delete call.
@@ -126,7 +126,7 @@ namespace ZenviLorManaged.Meta
                 {
                     // A take that throws leaves the previous value, which is null after handling,
                     // so the pass goes on to the timer work.
-                    p_MetaParserResult = m_DeviceTargets.Take(10); 
+                    metaParserResult = m_DeviceTargets.Take(10); 
                 }
                 catch (Exception ex)
                 {
@@ -143,13 +143,13 @@ namespace ZenviLorManaged.Meta
                     if (!m_DoRun)
                         break;
 
-                    if (p_MetaParserResult != null)
+                    if (metaParserResult != null)
                     {
                         // Results for a camera removed after queueing are silently dropped here.
-                        if (Collectors.TryGetValue(p_MetaParserResult.CameraID, out var collector))
-                            collector?.AddTargets(p_MetaParserResult);
+                        if (Collectors.TryGetValue(metaParserResult.CameraID, out var collector))
+                            collector?.AddTargets(metaParserResult);
 
-                        p_MetaParserResult = null;
+                        metaParserResult = null;
                     }
                     else if (afterCollectorTimeoutWatch.ElapsedMilliseconds > 1000)
                     {
@@ -253,9 +253,9 @@ namespace ZenviLorManaged.Meta
             {
                 // Enumerating the keys while removing is allowed by ConcurrentDictionary. The
                 // result is false if any single removal failed.
-                foreach (var p_CameraID in Collectors.Keys)
+                foreach (var cameraID in Collectors.Keys)
                 {
-                    var result = RemoveCollector(p_CameraID);
+                    var result = RemoveCollector(cameraID);
 
                     if (removeResult && !result)
                         removeResult = false;
