@@ -70,10 +70,10 @@ namespace ZenviLorManaged.Calculator
 
         }
 
-        public LiveMetaProcessor(BaseDetector p_LiveDetectors, BaseProcessor p_LiveCalculators)
+        public LiveMetaProcessor(BaseDetector p_LiveDetector, BaseProcessor p_LiveProcessor)
         {
-            m_LiveProcessor = p_LiveCalculators;
-            m_LiveDetector = p_LiveDetectors;
+            m_LiveProcessor = p_LiveProcessor;
+            m_LiveDetector = p_LiveDetector;
 
             m_DetectorLocation = m_LiveDetector.GetDetectorLocations();
 
