@@ -399,10 +399,10 @@ namespace ZenviLorManaged.Calculator
                     {
                         if (AIDescResults.Exists(d => d is DescriptorVehicle))
                         {
-                            var vdesriptor = AIDescResults.Find(d => d is DescriptorVehicle) as DescriptorVehicle;
-                            var cat = BaseProperty.GetProperty<VehicleCategoryProperty>(PropertyNames.VehicleCategory, vdesriptor?.Properties);
+                            var vdescriptor = AIDescResults.Find(d => d is DescriptorVehicle) as DescriptorVehicle;
+                            var cat = BaseProperty.GetProperty<VehicleCategoryProperty>(PropertyNames.VehicleCategory, vdescriptor?.Properties);
                             if (cat != null && (VehicleCategory)cat.EnumValue == VehicleCategory.TWOWHEELED)
-                                descriptor = vdesriptor;
+                                descriptor = vdescriptor;
                         }
                     }
                 }
@@ -420,21 +420,21 @@ namespace ZenviLorManaged.Calculator
             var fromTime = DateTime.Now.AddMilliseconds(offsetMSec);
             // Boxes touching the top or left edge, or reaching the limits, are skipped because
             // they may be cut off. The largest diagonal wins.
-            var metaElemw = p_LifeCycle.Where(
+            var metaElem = p_LifeCycle.Where(
                 m => m.CenterTimeStamp > fromTime &&
                 m.Region.Top > 0 && m.Region.Left > 0 &&
                 m.Region.Bottom < Meta.MetaGeometry.MetaSizeY && m.Region.Right < Meta.MetaGeometry.MetaSizeY
                 ).MaxBy(m => Math.Sqrt(m.Width * m.Width + m.Height * m.Height));
-            if (metaElemw == null)
+            if (metaElem == null)
             {
                 Logger.WriteLog(LogLevel.DEBUG, "No matching metadata found ... ");
                 // If no box lies fully inside, the time window alone is applied.
-                metaElemw = p_LifeCycle.Where(m => m.CenterTimeStamp > DateTime.Now.AddMilliseconds(offsetMSec)).
+                metaElem = p_LifeCycle.Where(m => m.CenterTimeStamp > DateTime.Now.AddMilliseconds(offsetMSec)).
                     MaxBy(m => Math.Sqrt(m.Width * m.Width + m.Height * m.Height));
             }
-            if (metaElemw != null)
+            if (metaElem != null)
             {
-                return metaElemw.CenterTimeStamp;
+                return metaElem.CenterTimeStamp;
             }
             // With no recent element at all, the middle element is used. For example, a count of 5
             // gives index 2. The lifecycle must not be empty here.

@@ -297,11 +297,11 @@ namespace ZenviLorManaged.Meta
                     // interpolated points.
                     while (b_index < n_index)
                     {
-                        var l_tolelance = MetaGeometry.CalculateDistance(M.Center, LifeCycle[b_index].Center);
-                        if (l_tolelance < min_tolerance)
+                        var l_tolerance = MetaGeometry.CalculateDistance(M.Center, LifeCycle[b_index].Center);
+                        if (l_tolerance < min_tolerance)
                         {
                             n = LifeCycle[b_index];
-                            min_tolerance = l_tolelance;
+                            min_tolerance = l_tolerance;
                             preIndex = b_index;
                         }
 

@@ -546,7 +546,7 @@ namespace ZenviLorManaged.Wrapper
                 // dates only bound the time range.
                 var myDetector = RCDataSerializer.DeSerializeRCData<BaseDetector>(detectorConfig);
 
-                var detClalculator = myDetector.GetCalculator();
+                var detCalculator = myDetector.GetCalculator();
 
                 var calcReq = new Request();
 
@@ -563,7 +563,7 @@ namespace ZenviLorManaged.Wrapper
                 Logger.WriteLog(LogLevel.DEBUG, " ===> ExecuteQuery call  <===" + Environment.NewLine);
 
                 var mCache = new MetaCache(m_BaseMetaPath, myDetector.CameraID);
-                var detResult = detClalculator.Run(calcReq, mCache);
+                var detResult = detCalculator.Run(calcReq, mCache);
 
                 swCalc.Stop();
 

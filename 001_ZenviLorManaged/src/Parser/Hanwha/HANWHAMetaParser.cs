@@ -64,8 +64,8 @@ namespace ZenviLorManaged.Parser.Hanwha
                                 {
                                     // This reads Type.Value without a null check on Type, unlike
                                     // GetObjectDescriptor, so Class implies Type here.
-                                    var hanwhaTye = resultObject.Appearance.Class.Type.Value;
-                                    switch (hanwhaTye)
+                                    var hanwhaType = resultObject.Appearance.Class.Type.Value;
+                                    switch (hanwhaType)
                                     {
                                         case "Vehicle":
                                             element.MetaType = ObjectType.VEHICLE;
