@@ -33,7 +33,7 @@ namespace ZenviLorManaged.Calculator
         static AIAnalytics.AIAnalyzer AIDetector = null;
         static object m_AIServiceLock = new object();
         static MovingAverage m_AverageAIProcessTime = new DaltaDor.Utils.MovingAverage(100, 25);
-        static DateTime m_LastAIBanchmarkTime = DateTime.Now;
+        static DateTime m_LastAIBenchmarkTime = DateTime.Now;
         public static void StartAIAnalytics()
         {
             if (AIDetector == null)
@@ -357,9 +357,9 @@ namespace ZenviLorManaged.Calculator
             if (DllWrapper.DebugFunctions.AIBenchamarkMilliSec > 100)
             {
                 m_AverageAIProcessTime.AddSample(getImgTime + processTime);
-                if (DateTime.Now.Subtract(m_LastAIBanchmarkTime).TotalMilliseconds > DllWrapper.DebugFunctions.AIBenchamarkMilliSec)
+                if (DateTime.Now.Subtract(m_LastAIBenchmarkTime).TotalMilliseconds > DllWrapper.DebugFunctions.AIBenchamarkMilliSec)
                 {
-                    m_LastAIBanchmarkTime = DateTime.Now;
+                    m_LastAIBenchmarkTime = DateTime.Now;
                     if (m_AverageAIProcessTime.Average > 0)
                     {
                         Logger.WriteLog(LogLevel.INFO, "AI average process time : " + m_AverageAIProcessTime.Average.ToString("0.000") +"ms");

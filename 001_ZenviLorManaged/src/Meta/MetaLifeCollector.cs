@@ -28,11 +28,11 @@ namespace ZenviLorManaged.Meta
         private double m_DPRTolerance;
         private string m_CollectorPath;
         private MetaLifeStorageHandler m_StorageHandler;
-        private double m_AvargeWindowSec = 3.0; // Meta element-ek átlagolására készített ablak hossza (3 mperc)
+        private double m_AverageWindowSec = 3.0; // Meta element-ek átlagolására készített ablak hossza (3 mperc)
         private double m_MovelessObjectDistancePercent = 1.5; // Ennyi százalék alatti átlagos elmozdulás esetén tekintjük az objektumot mozdulatlannak
         private double m_LongLifeInterval = 60.0; // Meta element-ek hatékony tárolását ezzel az idő intervallummal végezzük  (60 mp)
         private DateTime m_LastLiveEventCheck;
-        private double m_LiveProcessRuningIntervalMsec = 500; // A metalife-ek normalizálása és az élő detektálás eseményének generálásának periódusa
+        private double m_LiveProcessRunningIntervalMsec = 500; // A metalife-ek normalizálása és az élő detektálás eseményének generálásának periódusa
         private bool m_TargetsAdd;
 
         private MetaCache m_MetaCache;
@@ -249,14 +249,14 @@ namespace ZenviLorManaged.Meta
         /// child properties are matched by name against the camera's children. Properties absent on
         /// the camera side are skipped.
         /// </summary>
-        private static bool UpdateDetectionCount(List<BaseProperty> p_ActualLifeProperties, List<BaseProperty> p_CameraProperrties )
+        private static bool UpdateDetectionCount(List<BaseProperty> p_ActualLifeProperties, List<BaseProperty> p_CameraProperties )
         {
             bool descriptorUpdated = false;
-            if (p_ActualLifeProperties.HasElement() && p_CameraProperrties.HasElement())
+            if (p_ActualLifeProperties.HasElement() && p_CameraProperties.HasElement())
             {
                 foreach (BaseProperty iActualLifeProp in p_ActualLifeProperties)
                 {
-                    BaseProperty cameraProperty = p_CameraProperrties.Find(p => p.Name == iActualLifeProp.Name);
+                    BaseProperty cameraProperty = p_CameraProperties.Find(p => p.Name == iActualLifeProp.Name);
                     var allowedProperties = cameraProperty?.AllowedProperties;
                     if (allowedProperties.HasElement())
                     {
@@ -361,7 +361,7 @@ namespace ZenviLorManaged.Meta
         /// Groups cached pointers by the calendar day of the life's birth, then by target ID. With
         /// p_ChangePointer the existing pointers are replaced, otherwise the new ones are appended.
         /// </summary>
-        private void UpdateChaches(MetaLifePointer p_Mlp, bool p_ChangePointer = false)
+        private void UpdateCaches(MetaLifePointer p_Mlp, bool p_ChangePointer = false)
         {
             if (!m_MetaCache.CacheLifePointers.ContainsKey(p_Mlp.DateOfBirthOfLifeCycle.Date))
             {
@@ -398,7 +398,7 @@ namespace ZenviLorManaged.Meta
                 removingList.Add(date, new List<ulong>(from u in m_MetaCache.CacheLifePointers[date].Keys where !p_ActiveTargets.Contains(u) select u));
             }
 
-            List<DateTime> removeEmpyKeys = new List<DateTime>();
+            List<DateTime> removeEmptyKeys = new List<DateTime>();
             foreach (DateTime date in removingList.Keys)
             {
                 foreach (ulong targetID in removingList[date])
@@ -409,11 +409,11 @@ namespace ZenviLorManaged.Meta
 
                 if (m_MetaCache.CacheLifePointers[date].Values.Count == 0)
                 {
-                    removeEmpyKeys.Add(date);
+                    removeEmptyKeys.Add(date);
                 }
             }
 
-            foreach (var date in removeEmpyKeys)
+            foreach (var date in removeEmptyKeys)
             {
                 m_MetaCache.CacheLifePointers.Remove(date);
             }
@@ -421,14 +421,14 @@ namespace ZenviLorManaged.Meta
 
 
         /// <summary>
-        /// Runs at most once per m_LiveProcessRuningIntervalMsec (500 ms), and only if new samples
+        /// Runs at most once per m_LiveProcessRunningIntervalMsec (500 ms), and only if new samples
         /// arrived since the last run, there are active targets and at least one detector exists.
         /// </summary>
         public void PrepareMetalifesAndProcessLiveDetectors()
         {
             if (m_TargetsAdd && m_ActiveTargets.Count > 0 && LiveProcessors.Count > 0)
             {
-                if ((DateTime.Now - m_LastLiveEventCheck).TotalMilliseconds > m_LiveProcessRuningIntervalMsec)
+                if ((DateTime.Now - m_LastLiveEventCheck).TotalMilliseconds > m_LiveProcessRunningIntervalMsec)
                 {
                     m_TargetsAdd = false;
                     m_LastLiveEventCheck = DateTime.Now;
@@ -456,7 +456,7 @@ namespace ZenviLorManaged.Meta
                             MetaLifePointer normalizedLifePointerBase = MetaLifePointer.CreateFromLifeCycle(CameraID, iTarget.NormalizedLifeCycleForLiveEvent);
                             if (normalizedLifePointerBase != null)
                             {
-                                UpdateChaches(normalizedLifePointerBase, true);
+                                UpdateCaches(normalizedLifePointerBase, true);
                             }
                         }
 
@@ -464,7 +464,7 @@ namespace ZenviLorManaged.Meta
 
                         if (normalizedLifePointer != null)
                         {
-                            UpdateChaches(normalizedLifePointer);
+                            UpdateCaches(normalizedLifePointer);
                             normalizedMetalifeCounter++;
                         }
                     }
@@ -479,7 +479,7 @@ namespace ZenviLorManaged.Meta
                     {
                         if (LiveProcessors.TryGetValue(iDetectorID, out LiveMetaProcessor liveDetector))
                         {
-                            liveDetector.RunLiveDetector(actualTargets, m_MetaCache, m_LiveProcessRuningIntervalMsec);
+                            liveDetector.RunLiveDetector(actualTargets, m_MetaCache, m_LiveProcessRunningIntervalMsec);
                         }
                     }
                     metalifeSW.Stop();
@@ -534,7 +534,7 @@ namespace ZenviLorManaged.Meta
             return p_SourceDescriptor;
         }
 
-        public void PeroiodicFlushOldTargets()
+        public void PeriodicFlushOldTargets()
         {
             StorageOldTargets(m_ActiveTargets.Keys.ToList(), true, false);
         }
@@ -611,7 +611,7 @@ namespace ZenviLorManaged.Meta
                     yDists.Add(Math.Abs(dist.Y / (double)now.Height) * 100.0);
                     now = before;
 
-                    if (MetaGeometry.CalculateAbsTimeSec(before.CenterTimeStamp, p_Meta.CenterTimeStamp) >= m_AvargeWindowSec)
+                    if (MetaGeometry.CalculateAbsTimeSec(before.CenterTimeStamp, p_Meta.CenterTimeStamp) >= m_AverageWindowSec)
                     {
                         windowEnded = true;
                         break;

@@ -157,7 +157,7 @@ namespace ZenviLorManaged.Meta
                         {
                             if (Collectors.TryGetValue(key, out var collector))
                             {
-                                collector?.PeroiodicFlushOldTargets();
+                                collector?.PeriodicFlushOldTargets();
                             }
                         }
                         afterCollectorTimeoutWatch.Restart();
