@@ -12,7 +12,7 @@ namespace ZenviLorManaged.Meta
     /// </summary>
     public class MetaLifeStorageHandler
     {
-        private Dictionary<string, List<DataBuffer>> m_MetaLifeElemetBuffer;
+        private Dictionary<string, List<DataBuffer>> m_MetaLifeElementBuffer;
 
         private List<DataBuffer> m_MetaLifePointerBuffer;
 
@@ -25,7 +25,7 @@ namespace ZenviLorManaged.Meta
             m_DeviceBaseFolder = p_BaseFolder;
             m_StorageFlusherIntervalSec = p_StorageFlusherIntervalSec;
 
-            m_MetaLifeElemetBuffer = new Dictionary<string, List<DataBuffer>>();
+            m_MetaLifeElementBuffer = new Dictionary<string, List<DataBuffer>>();
         }
 
         private static MetaElementFilePointer CreateMetaPointer(MetaElement iElement, FilePointer fp)
@@ -137,12 +137,12 @@ namespace ZenviLorManaged.Meta
 
             foreach (var iElement in p_MetaLife.LifeCycle)
             {
-                if (!m_MetaLifeElemetBuffer.ContainsKey(iElement.MapLocationName))
+                if (!m_MetaLifeElementBuffer.ContainsKey(iElement.MapLocationName))
                 {
-                    m_MetaLifeElemetBuffer.Add(iElement.MapLocationName, CreateAndCheckBufferList(iElement.CenterTimeStamp, iElement.MapLocationName));
+                    m_MetaLifeElementBuffer.Add(iElement.MapLocationName, CreateAndCheckBufferList(iElement.CenterTimeStamp, iElement.MapLocationName));
                 }
 
-                var buff = m_MetaLifeElemetBuffer[iElement.MapLocationName];
+                var buff = m_MetaLifeElementBuffer[iElement.MapLocationName];
 
                 var fp = AddDataToBuffer(iElement, iElement.CenterTimeStamp, iElement.MapLocationName, ref buff);
 
@@ -170,9 +170,9 @@ namespace ZenviLorManaged.Meta
             // Buffers re-created after the save are dated now, not with the date of the data they
             // will hold.
             var dt = DateTime.Now;
-            foreach (var key in m_MetaLifeElemetBuffer.Keys)
+            foreach (var key in m_MetaLifeElementBuffer.Keys)
             {
-                SaveBuffers(dt, m_MetaLifeElemetBuffer[key], key, p_ForceToSaveInstantly);
+                SaveBuffers(dt, m_MetaLifeElementBuffer[key], key, p_ForceToSaveInstantly);
             }
 
             SaveBuffers(dt, m_MetaLifePointerBuffer, MetaLifePointer.FileName, p_ForceToSaveInstantly);
