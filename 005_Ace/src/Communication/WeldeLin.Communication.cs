@@ -173,7 +173,7 @@ namespace Ace.Communication
 
     public partial class ModemChannel : SerialPortChannel
     {
-        public const Int32 MinimumEscapePrompDelay = 0;
+        public const Int32 MinimumEscapePromptDelay = 0;
         public const Int32 MaximumEscapePromptDelay = 4000;
 
         private readonly ResponseMatcher responseMatcher = new ResponseMatcher();
@@ -263,7 +263,7 @@ namespace Ace.Communication
             {
                 // The valid range is 0 to MaximumEscapePromptDelay (4000 ms). A value of 0 turns
                 // off the guard-time sleep before "+++".
-                if (value < MinimumEscapePrompDelay || value > MaximumEscapePromptDelay)
+                if (value < MinimumEscapePromptDelay || value > MaximumEscapePromptDelay)
                 {
                     throw new ArgumentException(Errors.InvalidArgument(), StringTable.Get(1026248638));
                 }
