@@ -405,7 +405,7 @@ namespace ZenviLorManaged.Wrapper
                     {
                         HIKDescriptorCommon.CreateHumanDescriptor(),
                         HIKDescriptorCommon.CreateVehicleDescriptor(),
-                        HIKDescriptorCommon.CreateUnkownDescriptor()
+                        HIKDescriptorCommon.CreateUnknownDescriptor()
                     };
                     break;
                 case ParserMetaType.HANWHA:
@@ -414,7 +414,7 @@ namespace ZenviLorManaged.Wrapper
                     {
                         HANWHADescriptorCommon.CreateHumanDescriptor(),
                         HANWHADescriptorCommon.CreateVehicleDescriptor(),
-                        HANWHADescriptorCommon.CreateUnkownDescriptor()
+                        HANWHADescriptorCommon.CreateUnknownDescriptor()
                     };
                     break;
                 case ParserMetaType.AI:
@@ -422,7 +422,7 @@ namespace ZenviLorManaged.Wrapper
                     {
                         AIDescriptorCommon.CreateHumanDescriptor(),
                         AIDescriptorCommon.CreateVehicleDescriptor(),
-                        AIDescriptorCommon.CreateUnkownDescriptor()
+                        AIDescriptorCommon.CreateUnknownDescriptor()
                     };
                     break;
             }

@@ -20,7 +20,7 @@ namespace DaltaDor.Meta.Descriptor.AI
                 ObjectType = ObjectType.HUMAN,
                 Properties =
                 {                    
-                    new AccessoryPropertyList((p_WithoutAllowing)?(null):(DefaultAccesorry))
+                    new AccessoryPropertyList((p_WithoutAllowing)?(null):(DefaultAccessory))
                     {
                         Name = PropertyNames.Accesories,
                         UseInLiveFunction = true
@@ -52,7 +52,7 @@ namespace DaltaDor.Meta.Descriptor.AI
         /// Returns an empty descriptor. The p_WithoutAllowing parameter is accepted only to keep
         /// the signature the same as the other factories.
         /// </summary>
-        public static DescriptorBase CreateUnkownDescriptor(bool p_WithoutAllowing = false)
+        public static DescriptorBase CreateUnknownDescriptor(bool p_WithoutAllowing = false)
         {
             return new DescriptorUnknown
             {
@@ -80,7 +80,7 @@ namespace DaltaDor.Meta.Descriptor.AI
         /// The accessory values differ from the other source's list. Only UNKNOWN and BAG appear in
         /// both.
         /// </summary>
-        public static readonly List<AccessoryType> DefaultAccesorry = new List<AccessoryType>()
+        public static readonly List<AccessoryType> DefaultAccessory = new List<AccessoryType>()
         {
             AccessoryType.UNKNOWN,
             AccessoryType.BAG,

@@ -74,7 +74,7 @@ namespace DaltaDor.Meta.Descriptor.HANWHA
         /// <summary>
         /// Az alapértelmezett tárgy típus adatstruktúra
         /// </summary>
-        public static readonly List<AccessoryType> DefaultAccesorry = new List<AccessoryType>()
+        public static readonly List<AccessoryType> DefaultAccessory = new List<AccessoryType>()
         {
             AccessoryType.UNKNOWN,
             AccessoryType.HAT,
@@ -117,7 +117,7 @@ namespace DaltaDor.Meta.Descriptor.HANWHA
                     {
                         Name = PropertyNames.UpperClothing
                     },
-                    new AccessoryPropertyList((p_WithoutAllowing)?(null):(DefaultAccesorry))
+                    new AccessoryPropertyList((p_WithoutAllowing)?(null):(DefaultAccessory))
                     {
                         Name = PropertyNames.Accesories
                     }
@@ -157,7 +157,7 @@ namespace DaltaDor.Meta.Descriptor.HANWHA
         /// Ismeretlen típusú leírókat készítő haláló
         /// </summary>
         /// <param name="p_WithoutAllowing">Paraméter nélküli mezők használatának engedélyezése</param>
-        public static DescriptorBase CreateUnkownDescriptor(bool p_WithoutAllowing = false)
+        public static DescriptorBase CreateUnknownDescriptor(bool p_WithoutAllowing = false)
         {
             // The unknown descriptor has no properties, so p_WithoutAllowing has no effect here.
             return new DescriptorUnknown

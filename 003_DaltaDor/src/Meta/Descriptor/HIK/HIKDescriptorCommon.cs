@@ -18,7 +18,7 @@ namespace DaltaDor.Meta.Descriptor.HIK
             return new DescriptorVehicle() { ObjectType = ObjectType.VEHICLE };
         }
 
-        public static DescriptorBase CreateUnkownDescriptor()
+        public static DescriptorBase CreateUnknownDescriptor()
         {
             return new DescriptorUnknown() { ObjectType = ObjectType.UNKNOWN };
         }
