@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 namespace DaltaDor.Utils
 {
   /// <summary>
-  /// A single thread dispatches queued tasks. At most MaxiumRuningTaskCount of them (1) are started
+  /// A single thread dispatches queued tasks. At most MaximumRunningTaskCount of them (1) are started
   /// at once, and the rest wait in FIFO order.
   /// </summary>
   public class LongTimeTaskScheduler
@@ -16,13 +16,13 @@ namespace DaltaDor.Utils
     private MutableBlockingCollection<TaskDescriptor> m_Tasks;
     private Thread m_ProcessThread = null;
     private bool m_DoRun = false;
-    public int MaxiumRuningTaskCount { get; private set; }
+    public int MaximumRunningTaskCount { get; private set; }
     public string Name { get; private set; }
 
     public LongTimeTaskScheduler(string p_Name)
     {
       m_Tasks = new MutableBlockingCollection<TaskDescriptor>(2048);
-      MaxiumRuningTaskCount = 1;
+      MaximumRunningTaskCount = 1;
       Name = p_Name;
     }
 
@@ -113,7 +113,7 @@ namespace DaltaDor.Utils
                        t.Status != TaskStatus.Running;
               });
             }
-            if (_TaskList.Count < MaxiumRuningTaskCount)
+            if (_TaskList.Count < MaximumRunningTaskCount)
             {
               _Descriptor.LongTimeProcess.Start();
               _TaskList.Add(_Descriptor.LongTimeProcess);
