@@ -11,21 +11,21 @@ namespace DaltaDor.RCData
         /// <summary>
         /// Milliseconds from 0001-01-01 to 1601-01-01: 584388 days times 86400000.
         /// </summary>
-        private static long MILISECONDS_FROM_1_TO_1601 = 50491123200000L;
+        private static long MILLISECONDS_FROM_1_TO_1601 = 50491123200000L;
 
-        private static DateTime dateWithMiliSecondsSince1601(long miliseconds, bool toLocal)
+        private static DateTime dateWithMillisecondsSince1601(long milliseconds, bool toLocal)
         {
-            // convert miliseconds to ticks ( hundreds of nanoseconds )
-            DateTime date = new DateTime((miliseconds + MILISECONDS_FROM_1_TO_1601) * 10000);
+            // convert milliseconds to ticks ( hundreds of nanoseconds )
+            DateTime date = new DateTime((milliseconds + MILLISECONDS_FROM_1_TO_1601) * TimeSpan.TicksPerMillisecond);
 
             // Convert universal date time to local date time
             if (toLocal) { return date.ToLocalTime(); }
             return date;
         }
 
-        private static long miliSecondsSince1601(DateTime date)
+        private static long millisecondsSince1601(DateTime date)
         {
-            return date.Ticks / 10000 - MILISECONDS_FROM_1_TO_1601;
+            return date.Ticks / TimeSpan.TicksPerMillisecond - MILLISECONDS_FROM_1_TO_1601;
         }
 
         /// <summary>
@@ -45,7 +45,7 @@ namespace DaltaDor.RCData
         {
             if (utc == 0)
                 return DateTime.UtcNow;
-            return dateWithMiliSecondsSince1601(utc, toLocal);
+            return dateWithMillisecondsSince1601(utc, toLocal);
         }
 
         public static string utcToTimeStr(long utc)
