@@ -16,14 +16,14 @@ namespace ZenviLorManaged.Calculator
         public override List<DetectorResultElement> Calculate(BaseDetector p_Detector, List<MetaLife> p_LifeToCheck, MetaCache p_Cache, bool p_IsLiveProcessor)
         {
             // The detector must be a DirectionDetector, or this cast throws.
-            DirectionDetector od = (DirectionDetector)p_Detector;
-            p_LifeToCheck = DropUnselectedType(od, p_LifeToCheck);
+            DirectionDetector directionDetector = (DirectionDetector)p_Detector;
+            p_LifeToCheck = DropUnselectedType(directionDetector, p_LifeToCheck);
 
             List<DetectorResultElement> res = new List<DetectorResultElement>();
             if (p_LifeToCheck != null && p_LifeToCheck.Count > 0)
             {
                 // Object direction
-                SPoint obj_direction = od.GetDirectionVector();
+                SPoint obj_direction = directionDetector.GetDirectionVector();
 
 
                 foreach (MetaLife ml in p_LifeToCheck)
@@ -32,11 +32,11 @@ namespace ZenviLorManaged.Calculator
                     List<MetaElement> LifeSection = new List<MetaElement>();//Contains violated object step. Current life section.
                     // A mask needs at least three points to be a polygon. A mask with one or two
                     // points makes no results at all, because neither branch runs.
-                    if (od.Mask != null && od.Mask.Count > 2)    // Creates life section, which will be closed and
+                    if (directionDetector.Mask != null && directionDetector.Mask.Count > 2)    // Creates life section, which will be closed and
                     {                                            // violating the detector mask.
                         // By calculating object intersections with detector polygon
                         // calculates life section violating the border.
-                        List<MetaElement> intersections = MetaGeometry.CalculatePolygonIntersect(od.Mask, ml, true);
+                        List<MetaElement> intersections = MetaGeometry.CalculatePolygonIntersect(directionDetector.Mask, ml, true);
                         // Points where the path crosses the mask edge are added to the life and
                         // sorted by time. This lets a section start and end exactly on the border.
                         ml.AddLifeSteps(intersections, true, false);
@@ -57,7 +57,7 @@ namespace ZenviLorManaged.Calculator
                         {
                             // Border crossing points count as inside, even if the point test puts
                             // them outside.
-                            if (MetaGeometry.PointInPolygon(metaEl.Center, od.Mask) != PointLocation.Outside ||
+                            if (MetaGeometry.PointInPolygon(metaEl.Center, directionDetector.Mask) != PointLocation.Outside ||
                                 intersections.Contains(metaEl))
                             {
                                 LifeSection.Add(metaEl);
@@ -65,22 +65,22 @@ namespace ZenviLorManaged.Calculator
                                 // checked here, without Restore.
                                 if (metaEl == ml.LifeCycle.Last())
                                 {
-                                    CheckSectionDirectionAndViolationTime(LifeSection, od, obj_direction, res, meta_ptr, p_IsLiveProcessor, false);
+                                    CheckSectionDirectionAndViolationTime(LifeSection, directionDetector, obj_direction, res, meta_ptr, p_IsLiveProcessor, false);
                                 }
                             }
                             else
                             {
                                 // Leaving the mask closes the section. The called method clears
                                 // it, so the next entry starts a fresh section.
-                                CheckSectionDirectionAndViolationTime(LifeSection, od, obj_direction, res, meta_ptr, p_IsLiveProcessor, true);
+                                CheckSectionDirectionAndViolationTime(LifeSection, directionDetector, obj_direction, res, meta_ptr, p_IsLiveProcessor, true);
                             }
                         }
                         continue;
                     }
-                    if (od.Mask == null || od.Mask.Count == 0) //// object already in the mask. Perform 
+                    if (directionDetector.Mask == null || directionDetector.Mask.Count == 0) //// object already in the mask. Perform 
                     {                                          //// calculation without mask specific.
                         // With no mask, the whole life is one section.
-                        CheckSectionDirectionAndViolationTime(new List<MetaElement>(ml.LifeCycle), od, obj_direction, res, meta_ptr, p_IsLiveProcessor, false);
+                        CheckSectionDirectionAndViolationTime(new List<MetaElement>(ml.LifeCycle), directionDetector, obj_direction, res, meta_ptr, p_IsLiveProcessor, false);
                     }
                 }
             }
